@@ -1,0 +1,62 @@
+using System;
+using System.Data.SQLite;
+using System.Globalization;
+using System.IO.Compression;
+using System.Linq;
+using System.Web.Script.Serialization;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+
+namespace IxleTia.ERechnungAssistent
+{
+    internal sealed partial class ExcelInvoiceReader
+    {
+        private static MappingConfig LoadConfig(dynamic workbook)
+        {
+            // Any COM or parse failure yields null, just like a workbook without settings.
+            try
+            {
+                object parts = workbook.CustomXMLParts;
+                for (int i = 1; i <= ((dynamic)parts).Count; i++)
+                {
+                    object part = ((dynamic)parts).Item(i);
+                    string namespaceUri = Convert.ToString(((dynamic)part).NamespaceURI, CultureInfo.InvariantCulture);
+                    // The first part with this exact namespace wins.
+                    if (string.Equals(
+                            namespaceUri,
+                            "urn:ixletia:erechnung-assistent:config:v1",
+                            StringComparison.Ordinal))
+                        return MappingConfig.FromXml(Convert.ToString(((dynamic)part).XML, CultureInfo.InvariantCulture));
+                }
+            }
+            catch
+            {
+            }
+
+            return null;
+        }
+
+        private static void SaveConfig(dynamic workbook, MappingConfig config)
+        {
+            object parts = workbook.CustomXMLParts;
+            // Walks backwards because deleting an item renumbers the later items in this 1-based
+            // collection, so a forward loop would skip parts.
+            for (int i = Convert.ToInt32(((dynamic)parts).Count); i >= 1; i--)
+            {
+                object part = ((dynamic)parts).Item(i);
+                string namespaceUri = Convert.ToString(((dynamic)part).NamespaceURI, CultureInfo.InvariantCulture);
+                if (string.Equals(
+                        namespaceUri,
+                        "urn:ixletia:erechnung-assistent:config:v1",
+                        StringComparison.Ordinal))
+                {
+                    ((dynamic)part).Delete();
+                }
+            }
+
+            ((dynamic)parts).Add(config.ToXml());
+            // Marks the workbook as changed so Excel offers to save the new settings part.
+            workbook.Saved = false;
+        }
+    }
+}
