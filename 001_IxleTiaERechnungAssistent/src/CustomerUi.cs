@@ -49,7 +49,7 @@ namespace IxleTia.ERechnungAssistent
             {
                 // Scale never drops below 1, so screens at 96 DPI or less use the base sizes. At
                 // 144 DPI the scale is 1.5 and the height is max(51, font height + 21).
-                float scale = Math.Max(1f, input.DeviceDpi / 96f);
+                float scale = Math.Max(1f, ResponsiveLayout.DeviceDpi(input) / 96f);
                 int height = Math.Max((int)Math.Round(34f * scale), input.Font.Height + (int)Math.Round(14f * scale));
                 frame.Height = height;
                 // Pinning minimum and maximum height stops the layout from stretching or squashing
@@ -110,7 +110,7 @@ namespace IxleTia.ERechnungAssistent
             /// </summary>
             public override Size GetPreferredSize(Size proposedSize)
             {
-                float scale = Math.Max(1f, input.DeviceDpi / 96f);
+                float scale = Math.Max(1f, ResponsiveLayout.DeviceDpi(input) / 96f);
                 int height = Math.Max((int)Math.Round(34f * scale), input.Font.Height + (int)Math.Round(14f * scale));
                 return new Size(100, height);
             }

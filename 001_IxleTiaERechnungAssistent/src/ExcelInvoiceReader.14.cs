@@ -2,7 +2,7 @@ using System;
 
 namespace IxleTia.ERechnungAssistent
 {
-    internal sealed class ExcelInvoiceReader
+    internal sealed partial class ExcelInvoiceReader
     {
         private DateTime ReadRequiredDate(dynamic workbook, MappingConfig config, string key)
         {
@@ -77,7 +77,5 @@ namespace IxleTia.ERechnungAssistent
             if (workbook == null) throw new InvalidOperationException("Bitte öffnen oder aktivieren Sie zuerst eine Rechnung in Excel.");
             return workbook;
         }
-
-        public dynamic ActiveWorkbook { get; }
     }
 }

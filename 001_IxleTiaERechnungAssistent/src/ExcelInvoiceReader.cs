@@ -13,7 +13,7 @@ namespace IxleTia.ERechnungAssistent
     /// Reads workbook details from a spreadsheet application through late binding, so member errors
     /// surface only at run time.
     /// </summary>
-    internal sealed class ExcelInvoiceReader
+    internal sealed partial class ExcelInvoiceReader
     {
         private readonly dynamic application;
 

@@ -170,7 +170,7 @@ namespace IxleTia.ERechnungAssistent
                 Size measured = TextRenderer.MeasureText(help.Text, help.Font, new Size(width, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
                 // Extra bottom space grows with DPI but never drops below 16 px: 96 DPI gives 16,
                 // 144 DPI gives 24.
-                int spacing = Math.Max(16, (int)Math.Ceiling(16f * help.DeviceDpi / 96f));
+                int spacing = Math.Max(16, (int)Math.Ceiling(16f * ResponsiveLayout.DeviceDpi(help) / 96f));
                 int height = measured.Height + help.Padding.Vertical + spacing;
                 help.MinimumSize = new Size(0, height);
                 help.Size = new Size(width, height);

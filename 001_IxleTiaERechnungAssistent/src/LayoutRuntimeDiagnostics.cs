@@ -66,7 +66,7 @@ namespace IxleTia.ERechnungAssistent
 
             // The settings form is created without a store, so only layout and closing are tested
             // here.
-            using (var settings = new InvoiceManagementSettingsForm(store: null))
+            using (var settings = new InvoiceManagementSettingsForm(activeWorkbook: null))
             {
                 settings.ShowInTaskbar = false;
                 settings.Show();
@@ -174,7 +174,7 @@ namespace IxleTia.ERechnungAssistent
             // DPI ceil(24) = 24, at 192 DPI 32.
             int descenderSafety = Math.Max(
                 16,
-                (int)Math.Ceiling(16f * text.DeviceDpi / 96f));
+                (int)Math.Ceiling(16f * ResponsiveLayout.DeviceDpi(text) / 96f));
 
             // The label must hold the wrapped text, its vertical padding and the descender
             // reserve.
@@ -204,7 +204,7 @@ namespace IxleTia.ERechnungAssistent
             int buttonRight = buttonBounds.Right;
             // The tolerance grows with DPI from a floor of 2 px. At 168 DPI it is ceil(3.5) = 4
             // px.
-            int tolerance = Math.Max(2, (int)Math.Ceiling(2f * form.DeviceDpi / 96f));
+            int tolerance = Math.Max(2, (int)Math.Ceiling(2f * ResponsiveLayout.DeviceDpi(form) / 96f));
             Assert(
                 Math.Abs(referenceRight - buttonRight) <= tolerance,
                 context + ": Die rechte Schaltfläche endet nicht bündig mit dem Inhaltsbereich (Abweichung " +
@@ -441,7 +441,7 @@ namespace IxleTia.ERechnungAssistent
                 // DeviceDpi already reflects the real monitor scale, so only the rest up to the
                 // target is applied. At 120 DPI (1.25) with target 2.0 the extra factor is 1.6.
                 // Scales below 100 % count as 1.
-                float loadedScale = Math.Max(1f, form.DeviceDpi / 96f);
+                float loadedScale = Math.Max(1f, ResponsiveLayout.DeviceDpi(form) / 96f);
                 float remainingFactor = targetScale / loadedScale;
                 // A difference within 1 % is treated as no change, which avoids rescaling by
                 // rounding noise.

@@ -434,8 +434,8 @@ namespace IxleTia.ERechnungAssistent
             scrollHost.ClientSizeChanged += (sender, args) => UpdateTextWidths();
             // Deferred until after Shown so DeviceDpi and the first layout are final. The dialog
             // is then placed on the screen under the cursor.
-            Shown += (sender, args) => BeginInvoke(new Action(() => { ResponsiveLayout.Apply(this); FitForScale(Math.Max(1f, DeviceDpi / 96f), Screen.FromPoint(Cursor.Position).WorkingArea); codeBox.Focus(); codeBox.SelectAll(); }));
-            DpiChanged += (sender, args) => BeginInvoke(new Action(() => { ResponsiveLayout.Apply(this); FitForScale(Math.Max(1f, DeviceDpi / 96f), Screen.FromControl(this).WorkingArea); }));
+            Shown += (sender, args) => BeginInvoke(new Action(() => { ResponsiveLayout.Apply(this); FitForScale(Math.Max(1f, ResponsiveLayout.DeviceDpi(this) / 96f), Screen.FromPoint(Cursor.Position).WorkingArea); codeBox.Focus(); codeBox.SelectAll(); }));
+            ResponsiveLayout.OnDpiChanged(this, (sender, args) => BeginInvoke(new Action(() => { ResponsiveLayout.Apply(this); FitForScale(Math.Max(1f, ResponsiveLayout.DeviceDpi(this) / 96f), Screen.FromControl(this).WorkingArea); })));
         }
 
         internal void FitForScale(float scale, Rectangle workingArea)
@@ -519,7 +519,7 @@ namespace IxleTia.ERechnungAssistent
             codeBox.Focus();
             codeBox.SelectAll();
             ResponsiveLayout.Apply(this);
-            FitForScale(Math.Max(1f, DeviceDpi / 96f), Screen.FromControl(this).WorkingArea);
+            FitForScale(Math.Max(1f, ResponsiveLayout.DeviceDpi(this) / 96f), Screen.FromControl(this).WorkingArea);
         }
     }
 }

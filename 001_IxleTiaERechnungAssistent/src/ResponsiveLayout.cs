@@ -1,11 +1,29 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace IxleTia.ERechnungAssistent
 {
     internal static class ResponsiveLayout
     {
+        // Mono's WinForms has neither Control.DeviceDpi nor Form.DpiChanged, and a method that
+        // names either fails there as a whole. Both are reached by reflection, so the real value
+        // is used where the runtime has it and Mono's fixed 96 DPI elsewhere.
+        private static readonly PropertyInfo DeviceDpiProperty = typeof(Control).GetProperty("DeviceDpi");
+
+        public static int DeviceDpi(Control control)
+        {
+            return DeviceDpiProperty == null ? 96 : (int)DeviceDpiProperty.GetValue(control, null);
+        }
+
+        public static void OnDpiChanged(Form form, EventHandler handler)
+        {
+            EventInfo dpiChanged = typeof(Form).GetEvent("DpiChanged");
+            if (dpiChanged != null)
+                dpiChanged.AddEventHandler(form, Delegate.CreateDelegate(dpiChanged.EventHandlerType, handler.Target, handler.Method));
+        }
+
         public static void FitToWorkingArea(Form form, bool maximize)
         {
             FitToWorkingArea(form, maximize, Size.Empty);
@@ -30,7 +48,7 @@ namespace IxleTia.ERechnungAssistent
             Rectangle workingArea = Screen.FromControl(form).WorkingArea;
             // The scale never drops below 1, so screens under 96 DPI never shrink the preferred
             // size. At 144 DPI a preferred 800x600 becomes 1200x900.
-            float scale = Math.Max(1f, form.DeviceDpi / 96f);
+            float scale = Math.Max(1f, ResponsiveLayout.DeviceDpi(form) / 96f);
             int desiredWidth = preferredLogicalSize.IsEmpty ? form.Width : (int)Math.Round(preferredLogicalSize.Width * scale);
             int desiredHeight = preferredLogicalSize.IsEmpty ? form.Height : (int)Math.Round(preferredLogicalSize.Height * scale);
             // Without a preferred size, the form keeps its current size and is capped more
