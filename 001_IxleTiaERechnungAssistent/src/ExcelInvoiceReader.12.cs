@@ -12,7 +12,7 @@ namespace IxleTia.ERechnungAssistent
         public InvoiceData ReadInvoice(MappingConfig config)
         {
             dynamic workbook = RequireWorkbook();
-            dynamic sheet = GetSheet(workbook, config.SheetName);
+            dynamic sheet = workbook; // the header reads find their sheet in the workbook themselves
             // A blank currency defaults to "EUR"; otherwise it is trimmed and uppercased, so " eur
             // " gives "EUR". DocumentKind defaults only on null, so an empty string is kept.
             var invoice = new InvoiceData
@@ -79,7 +79,7 @@ namespace IxleTia.ERechnungAssistent
             invoice.WorkbookTaxTotal = ReadOptionalDecimal(sheet, config, "WorkbookTaxTotal");
             invoice.WorkbookGrandTotal = ReadOptionalDecimal(sheet, config, "WorkbookGrandTotal");
 
-            ReadLines(sheet, config, invoice);
+            ReadLines(GetSheet(workbook, config.SheetName), config, invoice);
 
             return invoice;
         }
