@@ -77,7 +77,7 @@ namespace IxleTia.ERechnungAssistent
             CheckParty(invoice.Seller, "des Verkäufers", "BR-06", "BR-08", "BR-09", errors);
             CheckParty(invoice.Buyer, "des Käufers", "BR-07", "BR-10", "BR-11", errors);
             if (Blank(invoice.Seller.VatId) && Blank(invoice.Seller.TaxNumber))
-                errors.Add("Die USt-IdNr. oder die Steuernummer des Verkäufers fehlt. Eine der beiden Angaben ist Pflicht (BR-CO-26).");
+                errors.Add("Die USt-IdNr. oder die Steuernummer des Verkäufers fehlt. Eine der beiden Angaben ist Pflicht (BR-S-02).");
             if (!Blank(invoice.Seller.VatId) && !IsVatId(invoice.Seller.VatId))
                 errors.Add("Die USt-IdNr. des Verkäufers muss mit dem Ländercode beginnen, zum Beispiel „DE123456789“ (BR-CO-09).");
             if (!Blank(invoice.Buyer.VatId) && !IsVatId(invoice.Buyer.VatId))
