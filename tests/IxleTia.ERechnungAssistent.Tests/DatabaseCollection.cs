@@ -1,0 +1,7 @@
+using Xunit;
+
+namespace IxleTia.ERechnungAssistent.Tests
+{
+    [CollectionDefinition("Database", DisableParallelization = true)]
+    public class DatabaseCollection {}
+}
