@@ -60,7 +60,9 @@ namespace IxleTia.ERechnungAssistent
             BackColor = Color.White;
             ForeColor = Ink;
             Font = new Font("Segoe UI", 10f);
+            // Sizes below are logical at 96 DPI and scale with the screen.
             AutoScaleMode = AutoScaleMode.Dpi;
+            AutoScaleDimensions = new SizeF(96F, 96F);
             BrandResources.Apply(this);
             WindowSizeStore.Configure(this, WindowLayoutProfiles.EmailDraft, null, null);
 
@@ -141,8 +143,8 @@ namespace IxleTia.ERechnungAssistent
             messageFormat.Items.Add(new Choice("outlook", "Wie in Outlook eingestellt"));
             messageFormat.Items.Add(new Choice("html", "HTML"));
             messageFormat.Items.Add(new Choice("text", "Nur Text"));
-            recipient = new PaddedTextBox { Name = "EmailRecipient", Dock = DockStyle.Fill, Text = this.context.RecipientEmail ?? "" };
-            subjectTemplate = new PaddedTextBox { Name = "EmailSubjectTemplate", Dock = DockStyle.Fill };
+            recipient = new PaddedTextBox { Name = "EmailRecipient", MinimumSize = new Size(0, 38), Text = this.context.RecipientEmail ?? "" };
+            subjectTemplate = new PaddedTextBox { Name = "EmailSubjectTemplate", MinimumSize = new Size(0, 38) };
             bodyTemplate = TextArea("EmailBodyTemplate", 190, false);
 
             TableLayoutPanel message = Section(settingsOnly ? "Nachrichtenvorlage" : "Nachricht");
@@ -166,7 +168,7 @@ namespace IxleTia.ERechnungAssistent
             AddGrip(message, bodyTemplate);
             content.Controls.Add(message, 0, 1);
 
-            previewSubject = new PaddedTextBox { Name = "EmailPreviewSubject", Dock = DockStyle.Fill, ReadOnly = true, BackColor = Color.White };
+            previewSubject = new PaddedTextBox { Name = "EmailPreviewSubject", MinimumSize = new Size(0, 38), ReadOnly = true, BackColor = Color.White };
             previewBody = TextArea("EmailPreviewBody", 170, true);
             TableLayoutPanel preview = Section(settingsOnly ? "Vorschau mit einer Beispielrechnung" : "Vorschau");
             AddRow(preview, "Betreff", previewSubject);
@@ -570,21 +572,28 @@ namespace IxleTia.ERechnungAssistent
             int row = section.RowCount;
             section.RowCount = row + 1;
             section.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            // Text areas and the placeholder buttons fill their cell with the caption at the top;
+            // one-line fields are centred in the row like their caption, whatever height the
+            // platform gives them.
+            bool tall = control is FlowLayoutPanel || (control is TextBox && ((TextBox)control).Multiline);
             if (!string.IsNullOrEmpty(caption))
             {
-                // The caption keeps the height of a one-line field and sits at the top, so it
-                // lines up with the first line of a tall text area too.
                 section.Controls.Add(new Label
                 {
                     Text = caption,
                     AutoSize = true,
-                    Dock = DockStyle.Top,
+                    Dock = tall ? DockStyle.Top : DockStyle.Fill,
                     TextAlign = ContentAlignment.MiddleLeft,
                     Font = new Font("Segoe UI Semibold", 10f),
                     Margin = new Padding(0, 8, 18, 8),
                     Padding = Padding.Empty,
                     MinimumSize = new Size(170, 38)
                 }, 0, row);
+            }
+            if (!tall && !(control is Label))
+            {
+                control.Dock = DockStyle.None;
+                control.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             }
             control.Margin = new Padding(0, 8, 0, 8);
             section.Controls.Add(control, 1, row);
@@ -606,7 +615,6 @@ namespace IxleTia.ERechnungAssistent
             return new PaddedComboBox
             {
                 Name = name,
-                Dock = DockStyle.Fill,
                 DropDownStyle = ComboBoxStyle.DropDownList,
                 MinimumSize = new Size(360, 38)
             };
