@@ -43,6 +43,7 @@ namespace IxleTia.ERechnungAssistent
         private EmailTemplateSettings loaded = new EmailTemplateSettings();
         private List<OutlookAccountInfo> outlookAccounts = new List<OutlookAccountInfo>();
         private List<OutlookSignatureInfo> outlookSignatures = new List<OutlookSignatureInfo>();
+        private bool outlookRead;
 
         /// <summary>
         /// settingsOnly opens the settings window (ribbon): no recipient, no draft button, and saving
@@ -280,6 +281,7 @@ namespace IxleTia.ERechnungAssistent
                     {
                         outlookAccounts = accounts;
                         outlookSignatures = signatures;
+                        outlookRead = true;
                         FillOutlookLists();
                     });
                 }
@@ -321,6 +323,8 @@ namespace IxleTia.ERechnungAssistent
                 .FirstOrDefault(item => string.Equals(item.Name, loaded.SignatureName ?? "", StringComparison.OrdinalIgnoreCase));
             if (signature != null) signatureName.SelectedItem = signature;
 
+            // Until the reading thread reports back, the hint keeps saying that it is still reading.
+            if (!outlookRead) return;
             var hint = new List<string>();
             if (outlookAccounts.Count == 0)
             {

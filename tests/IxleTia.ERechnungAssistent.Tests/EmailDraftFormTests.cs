@@ -119,6 +119,9 @@ namespace IxleTia.ERechnungAssistent.Tests
         [Fact]
         public void SettingsWindowOpensQuicklyAndItsGripResizesTheHost()
         {
+            // The first window of a process also pays for starting WinForms on X. The layout check
+            // opens the About window before this one, so a plain window goes first here.
+            using (Open(new Form())) { }
             var timer = Stopwatch.StartNew();
             using (var form = Open(new EmailDraftForm(EmailInvoiceContext.Example(), true, isEditing: true)))
             {
