@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
-using Extensibility;
 using IxleTia.ERechnungAssistent;
 
 namespace ExcelHost
@@ -23,9 +22,11 @@ namespace ExcelHost
         // The ribbon id Excel asks GetCustomUI for when it loads a workbook window's ribbon.
         private const string RibbonId = "Microsoft.Excel.Workbook";
 
+        private static readonly Size ButtonSize = new Size(96, 56);
+
         private readonly ExcelStandIn.Application excel;
-        private readonly IxleTiaAddIn addIn;
-        private readonly FlowLayoutPanel ribbon;
+        private readonly object addIn;
+        private readonly Panel ribbon;
         private readonly ComboBox sheets;
         private readonly Label nameBox;
         private readonly Label cellText;
@@ -38,18 +39,12 @@ namespace ExcelHost
             addIn = new IxleTiaAddIn();
 
             Text = "Excel-Host";
-            Size = new Size(1400, 900);
+            Rectangle screen = Screen.PrimaryScreen.WorkingArea;
+            Size = new Size(Math.Min(1760, screen.Width), Math.Min(960, screen.Height));
             StartPosition = FormStartPosition.CenterScreen;
 
-            ribbon = new FlowLayoutPanel
-            {
-                Name = "Ribbon",
-                Dock = DockStyle.Top,
-                AutoSize = true,
-                WrapContents = true,
-                Padding = new Padding(4),
-                BackColor = Color.FromArgb(243, 243, 243)
-            };
+            ribbon = new Panel { Name = "Ribbon", Dock = DockStyle.Top, BackColor = Color.FromArgb(243, 243, 243) };
+            ribbon.Resize += delegate { PlaceGroups(); };
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Padding = new Padding(4) };
             var save = new Button { Name = "SaveWorkbook", Text = "Speichern", AutoSize = true };
@@ -84,8 +79,7 @@ namespace ExcelHost
             excel.InputBoxHandler = (prompt, title) => AddressPrompt.Ask(this, prompt, title, ActiveCellAddress());
 
             // Excel connects the add-in at startup, then loads its ribbon.
-            Array custom = new object[0];
-            ((IDTExtensibility2)addIn).OnConnection(excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            AddInLifecycle.OnConnection(addIn, excel);
             BuildRibbon(((IRibbonExtensibility)addIn).GetCustomUI(RibbonId));
             RefreshSheet();
         }
@@ -93,10 +87,9 @@ namespace ExcelHost
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            // Excel's startup is complete once its window is shown.
-            Array custom = new object[0];
-            ((IDTExtensibility2)addIn).OnStartupComplete(ref custom);
             RefreshSheet();
+            // Excel's startup is complete once its window is shown with the workbook.
+            AddInLifecycle.OnStartupComplete(addIn);
         }
 
         protected override void OnActivated(EventArgs e)
@@ -130,9 +123,8 @@ namespace ExcelHost
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             // Excel's order when it quits: OnBeginShutdown, then OnDisconnection.
-            Array custom = new object[0];
-            ((IDTExtensibility2)addIn).OnBeginShutdown(ref custom);
-            ((IDTExtensibility2)addIn).OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            AddInLifecycle.OnBeginShutdown(addIn);
+            AddInLifecycle.OnDisconnection(addIn);
             base.OnFormClosed(e);
         }
 
@@ -141,28 +133,51 @@ namespace ExcelHost
             var tips = new ToolTip();
             foreach (RibbonGroup group in RibbonCallbacks.ReadGroups(customUi))
             {
-                var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false, FlowDirection = FlowDirection.LeftToRight };
+                // Fixed places, so the ribbon looks the same on Mono; the label may widen the group.
+                int width = Math.Max(12 + group.Buttons.Count * (ButtonSize.Width + 4), TextRenderer.MeasureText(group.Label, Font).Width + 20);
+                var box = new GroupBox { Text = group.Label, Size = new Size(width, ButtonSize.Height + 32) };
+                int left = 8;
                 foreach (RibbonButton button in group.Buttons)
                 {
                     var control = new Button
                     {
                         Name = button.Id,
                         Text = button.Label,
-                        Size = button.Large ? new Size(120, 64) : new Size(120, 40),
-                        Margin = new Padding(2),
+                        Location = new Point(left, 22),
+                        Size = ButtonSize,
                         BackColor = Color.White,
                         UseVisualStyleBackColor = false
                     };
+                    left += ButtonSize.Width + 4;
                     string tip = string.IsNullOrEmpty(button.ScreenTip) ? button.Label : button.ScreenTip;
                     tips.SetToolTip(control, string.IsNullOrEmpty(button.SuperTip) ? tip : tip + "\n" + button.SuperTip);
                     RibbonButton clicked = button;
                     control.Click += delegate { RunCallback(clicked); };
-                    buttons.Controls.Add(control);
+                    box.Controls.Add(control);
                 }
-
-                var box = new GroupBox { Text = group.Label, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(3) };
-                box.Controls.Add(buttons);
                 ribbon.Controls.Add(box);
+            }
+            PlaceGroups();
+        }
+
+        /// <summary>The groups side by side, wrapping into another row when the window is too narrow.</summary>
+        private void PlaceGroups()
+        {
+            int left = 4, top = 4, bottom = 4;
+            foreach (Control box in ribbon.Controls)
+            {
+                if (left > 4 && left + box.Width > ribbon.ClientSize.Width)
+                {
+                    left = 4;
+                    top = bottom + 4;
+                }
+                box.Location = new Point(left, top);
+                left += box.Width + 6;
+                bottom = Math.Max(bottom, top + box.Height);
+            }
+            if (ribbon.Height != bottom + 6)
+            {
+                ribbon.Height = bottom + 6;
             }
         }
 

@@ -72,7 +72,6 @@ namespace ExcelHost
                             Id = (string)button.Attribute("id") ?? "",
                             Tag = (string)button.Attribute("tag") ?? "",
                             Label = (string)button.Attribute("label") ?? "",
-                            Large = (string)button.Attribute("size") == "large",
                             OnAction = (string)button.Attribute("onAction") ?? "",
                             ScreenTip = (string)button.Attribute("screentip") ?? "",
                             SuperTip = (string)button.Attribute("supertip") ?? ""
@@ -92,7 +91,6 @@ namespace ExcelHost
         public string Id;
         public string Tag;
         public string Label;
-        public bool Large;
         public string OnAction;
         public string ScreenTip;
         public string SuperTip;
