@@ -317,7 +317,7 @@ namespace IxleTia.ERechnungAssistent
             return button;
         }
 
-        private static Bitmap CreateButtonIcon(string text, Color color)
+        internal static Bitmap CreateButtonIcon(string text, Color color)
         {
             // The bitmap stays with the button as its Image and is not disposed here.
             var bitmap = new Bitmap(28, 24);

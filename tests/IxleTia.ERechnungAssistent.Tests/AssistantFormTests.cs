@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace IxleTia.ERechnungAssistent.Tests
+{
+    [Collection("Database")]
+    public class AssistantFormTests
+    {
+        /// <summary>
+        /// A complete invoice on sheet "Rechnung": header fields in column B (label in A), lines
+        /// from row 30, the mapping stored in the workbook. Fields named in leaveOut stay unmapped;
+        /// the active cell is B60, which holds "Stadtwerke Kiel".
+        /// </summary>
+        private static ExcelStandIn.Application OpenWorkbook(string folder, bool storeMapping, params string[] leaveOut)
+        {
+            var fields = new Dictionary<string, string>
+            {
+                { "SellerName", "Musterwerk Digital GmbH" }, { "SellerStreet", "Hafenstraße 1" }, { "SellerPostcode", "20457" },
+                { "SellerCity", "Hamburg" }, { "SellerCountry", "DE" }, { "SellerVatId", "DE123456789" },
+                { "SellerEmail", "rechnung@musterwerk.example" }, { "SellerPhone", "+49 40 123456" }, { "BuyerName", "Stadtverwaltung Kiel" }, { "BuyerStreet", "Fleethörn 9" },
+                { "BuyerPostcode", "24103" }, { "BuyerCity", "Kiel" }, { "BuyerCountry", "DE" }, { "BuyerEmail", "rechnung@kiel.example" },
+                { "InvoiceNumber", "RE-2026-0077" }, { "InvoiceDate", "=2026-08-12" }, { "DueDate", "=2026-09-11" },
+                { "BuyerReference", "04011000-12345-67" }, { "PaymentIban", "DE89370400440532013000" }
+            };
+            var config = new MappingConfig { SheetName = "Rechnung", LineStartRow = 30, LineEndRow = 40, LineDescriptionColumn = "A",
+                LineQuantityColumn = "B", LineUnitColumn = "C", LineUnitPriceColumn = "D" };
+            var text = new StringBuilder("[sheet Rechnung]\nactive B60\nB60: Stadtwerke Kiel\n");
+            int row = 1;
+            foreach (KeyValuePair<string, string> field in fields.Where(field => !leaveOut.Contains(field.Key)))
+            {
+                config.Get(field.Key).Address = "B" + row;
+                text.Append(field.Value.StartsWith("=") ? "B" + row + " = " + field.Value.Substring(1) + "\n" : "B" + row + ": " + field.Value + "\n");
+                row++;
+            }
+            text.Append("A30: Beratung\nB30 = 3\nC30: Stunde\nD30 = 120\n");
+            if (storeMapping) text.Append("[customxml]\n" + config.ToXml() + "\n[end]\n");
+            string path = Path.Combine(folder, "Rechnung.tfwb");
+            File.WriteAllText(path, text.ToString(), new UTF8Encoding(false));
+            var excel = new ExcelStandIn.Application();
+            excel.Workbooks.Open(path);
+            return excel;
+        }
+
+        [Fact]
+        public void MappingAssistantTakesTheActiveCellAndSavesTheMappingInTheWorkbook()
+        {
+            using (var folder = new JournalTestFolder())
+            {
+                var excel = OpenWorkbook(folder.Root, false, "BuyerName");
+                using (var form = Open(new AssistantForm(excel, true)))
+                {
+                    Find<ListBox>(form, "AssistantNavigation").SelectedIndex = 2;
+                    var grid = Find<DataGridView>(form, "AssistantFieldGrid");
+                    DataGridViewRow buyer = grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Tag == "BuyerName");
+                    grid.CurrentCell = buyer.Cells[1];
+                    Find<Button>(form, "AssistantTakeActiveCell").PerformClick();
+                    Assert.Equal("'Rechnung'!B60", buyer.Cells[1].Value);
+                    Assert.Equal("Stadtwerke Kiel", buyer.Cells[3].Value);
+
+                    Find<ComboBox>(form, "AssistantStorageScope").SelectedIndex = 1;
+                    Find<Button>(form, "AssistantSave").PerformClick();
+                    Assert.Contains("gespeichert", Find<Label>(form, "AssistantStatus").Text);
+
+                    // The mapping assistant checks, but creates nothing.
+                    Find<ListBox>(form, "AssistantNavigation").SelectedIndex = 8;
+                    Assert.False(Find<Button>(form, "AssistantCreate").Visible);
+                }
+
+                Assert.Equal(1, excel.ActiveWorkbook.CustomXMLParts.Count);
+                MappingConfig saved = new ExcelInvoiceReader(excel).LoadOrDetectConfig();
+                Assert.Equal("'Rechnung'!B60", saved.Get("BuyerName").Address);
+            }
+        }
+
+        [Fact]
+        public void RibbonValidationOpensTheCheckStepWithTheMissingItem()
+        {
+            using (var folder = new JournalTestFolder())
+            {
+                var excel = OpenWorkbook(folder.Root, true, "BuyerName", "BuyerReference");
+                using (var form = Open(new AssistantForm(excel, AssistantOutputMode.XRechnung)))
+                {
+                    form.RunValidationFromRibbon();
+
+                    Assert.Equal(8, Find<ListBox>(form, "AssistantNavigation").SelectedIndex);
+                    string list = Find<TextBox>(form, "AssistantCheckList").Text;
+                    Assert.Contains("Der Name des Käufers fehlt (BR-07).", list);
+                    // The XRechnung assistant checks the XRechnung rules too.
+                    Assert.Contains("(BR-DE-15)", list);
+                    Assert.Contains("2 Angaben fehlen", Find<Label>(form, "AssistantCheckStatus").Text);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(false, typeof(GeneratedInvoicePreviewForm), "RE-2026-0077.pdf")]
+        [InlineData(true, typeof(XRechnungResultForm), "RE-2026-0077.xml")]
+        public void CreationOpensTheResultWindowAndRefusesTheNumberAgain(bool xrechnung, Type resultWindow, string file)
+        {
+            using (var folder = new JournalTestFolder())
+            {
+                string archive = Path.Combine(folder.Root, "Archiv");
+                InvoiceManagementPreferences.Set("archive.root", archive, null, SettingsStorageScope.Central);
+                var excel = OpenWorkbook(folder.Root, true);
+                using (var form = Open(new AssistantForm(excel, xrechnung ? AssistantOutputMode.XRechnung : AssistantOutputMode.Zugferd)))
+                {
+                    Find<ListBox>(form, "AssistantNavigation").SelectedIndex = 8;
+                    var create = Find<Button>(form, "AssistantCreate");
+                    create.PerformClick();
+                    Pump();
+                    Form result = Application.OpenForms.Cast<Form>().SingleOrDefault(open => open.GetType() == resultWindow);
+                    try
+                    {
+                        Assert.True(result != null, Find<Label>(form, "AssistantStatus").Text);
+                        Assert.True(File.Exists(Path.Combine(archive, file)));
+                    }
+                    finally
+                    {
+                        if (result != null) result.Close();
+                    }
+
+                    // The same number again is refused, with the reason in the window.
+                    create.PerformClick();
+                    Assert.Contains("bereits endgültig vergeben", Find<Label>(form, "AssistantStatus").Text);
+                    Assert.Contains("RE-2026-0077", Find<TextBox>(form, "AssistantCheckList").Text);
+                    Assert.Single(InvoiceJournalStore.ListInvoices());
+                }
+            }
+        }
+
+        private static AssistantForm Open(AssistantForm form)
+        {
+            form.ShowInTaskbar = false;
+            form.Show();
+            Pump();
+            return form;
+        }
+
+        private static void Pump()
+        {
+            for (int i = 0; i < 8; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(15);
+            }
+        }
+
+        private static T Find<T>(Control root, string name) where T : Control
+        {
+            return (T)root.Controls.Find(name, true).Single();
+        }
+    }
+}
