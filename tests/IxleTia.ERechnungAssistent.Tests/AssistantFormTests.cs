@@ -134,6 +134,67 @@ namespace IxleTia.ERechnungAssistent.Tests
             }
         }
 
+        [Fact]
+        public void PreviewAndTemplateWindowsOpenOnTheWorkbookAndTheTemplateOpensTheMappingAssistant()
+        {
+            using (var folder = new JournalTestFolder())
+            {
+                var excel = OpenWorkbook(folder.Root, true);
+                using (var preview = new InvoicePreviewForm(excel))
+                {
+                    preview.ShowInTaskbar = false;
+                    preview.Show();
+                    Pump();
+                    Assert.Contains(All<Label>(preview), label => label.Text == "✓ vollständig");
+                }
+
+                using (var template = new TemplatePreparationForm(excel))
+                {
+                    template.ShowInTaskbar = false;
+                    template.Show();
+                    Pump();
+                    string opened = null;
+                    // The mapping assistant opens modally; the timer closes it once it is shown.
+                    using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                    {
+                        timer.Tick += delegate
+                        {
+                            AssistantForm assistant = Application.OpenForms.OfType<AssistantForm>().FirstOrDefault();
+                            if (assistant == null) return;
+                            timer.Stop();
+                            opened = assistant.Text;
+                            assistant.Close();
+                        };
+                        timer.Start();
+                        All<Button>(template).Single(button => button.Text == "Felder zuordnen und Mindestangaben prüfen").PerformClick();
+                    }
+                    Assert.Equal("Rechnungsfelder zuordnen – TabellenFaktura", opened);
+                    Assert.Contains(All<Label>(template), label => label.Text.StartsWith("19 von 40 Rechnungsfeldern"));
+                }
+            }
+        }
+
+        [Fact]
+        public void AboutFindsTheLicenceNoticesBesideTheAddIn()
+        {
+            // Where AboutForm looks; a missing file would end in a modal box, so it is checked first.
+            string license = Path.Combine(Path.GetDirectoryName(typeof(AboutForm).Assembly.Location), "LICENSE.txt");
+            Assert.True(File.Exists(license));
+            Assert.Contains("GNU General Public License, Version 2, mit Classpath Exception", File.ReadAllText(license));
+
+            using (var about = new AboutForm())
+            {
+                about.ShowInTaskbar = false;
+                about.Show();
+                Pump();
+                Button notices = about.Controls.Find("AboutFooter", true).Single().Controls.OfType<Button>().Single(button => button.Text == "Lizenzhinweise öffnen");
+                // Windows opens the file with its .txt program. Mono 6.8 cannot shell-open a
+                // document (it finds xdg-open but never starts it) and reports Win32Exception.
+                Exception error = Record.Exception(() => notices.PerformClick());
+                Assert.True(error == null || error is System.ComponentModel.Win32Exception, Convert.ToString(error));
+            }
+        }
+
         private static AssistantForm Open(AssistantForm form)
         {
             form.ShowInTaskbar = false;
@@ -149,6 +210,11 @@ namespace IxleTia.ERechnungAssistent.Tests
                 Application.DoEvents();
                 Thread.Sleep(15);
             }
+        }
+
+        private static IEnumerable<T> All<T>(Control root) where T : Control
+        {
+            return root.Controls.Cast<Control>().SelectMany(child => All<T>(child).Concat(child is T typed ? new[] { typed } : new T[0]));
         }
 
         private static T Find<T>(Control root, string name) where T : Control
