@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -30,28 +33,191 @@ namespace IxleTia.ERechnungAssistent.Tests
         [Fact]
         public void WindowSizeIsStoredRestoredAndForgottenByResetAll()
         {
-            WindowLayoutProfile profile = WindowLayoutProfiles.InvoiceJournal;
             Size preferred;
-            using (Form form = Open(profile))
+            using (var form = Open(new CustomerManagementForm(null)))
             {
                 preferred = form.Size;
-                form.Size = new Size(preferred.Width - 120, preferred.Height - 80);
+                form.Size = new Size(preferred.Width - 10, preferred.Height - 60);
                 form.Close();
             }
-            using (Form form = Open(profile))
+            using (var form = Open(new CustomerManagementForm(null)))
             {
-                Assert.Equal(new Size(preferred.Width - 120, preferred.Height - 80), form.Size);
+                Assert.Equal(new Size(preferred.Width - 10, preferred.Height - 60), form.Size);
                 form.Close();
             }
             WindowSizeStore.ResetAll();
-            using (Form form = Open(profile)) Assert.Equal(preferred, form.Size);
+            using (var form = Open(new CustomerManagementForm(null))) Assert.Equal(preferred, form.Size);
         }
 
-        private static Form Open(WindowLayoutProfile profile)
+        [Fact]
+        public void JournalListsReservedAndFinalInvoices()
         {
-            Form form = new Form { ShowInTaskbar = false };
-            WindowSizeStore.Configure(form, profile, null, null);
-            return Open(form);
+            using (var folder = new JournalTestFolder())
+            {
+                InvoiceData invoice = JournalTestFolder.Invoice(new DateTime(2025, 3, 1));
+                InvoiceJournalRecord final = folder.Finish(invoice);
+                InvoiceJournalStore.ReserveNextNumber(invoice, "RE-{JJJJ}-", 4, 1, "RE-2025-0002");
+
+                using (var journal = Open(new InvoiceJournalForm()))
+                {
+                    var grid = Find<DataGridView>(journal, "JournalGrid");
+                    Assert.Equal(2, grid.Rows.Count);
+                    DataGridViewRow finalRow = Row(grid, "RE-2025-0001");
+                    DataGridViewRow reservedRow = Row(grid, "RE-2025-0002");
+                    Assert.Equal(new object[] { "01.03.2025", "Kunde AG", final.Total.ToString("N2", CultureInfo.CurrentCulture) + " EUR", "ZUGFeRD", "Endgültig", "RE-2025-0001.pdf" },
+                        finalRow.Cells.Cast<DataGridViewCell>().Skip(1).Select(cell => cell.Value).ToArray());
+                    Assert.Equal(new object[] { "Reserviert", "" }, new[] { reservedRow.Cells["Status"].Value, reservedRow.Cells["File"].Value });
+                    Assert.Contains("2 Einträge", Find<Label>(journal, "JournalSummary").Text);
+
+                    // Only an entry with a file can be opened.
+                    reservedRow.Selected = true;
+                    Assert.False(Find<Button>(journal, "JournalOpenFile").Enabled);
+                    finalRow.Selected = true;
+                    Assert.True(Find<Button>(journal, "JournalOpenFile").Enabled);
+
+                    InvoiceJournalStore.ReserveNextNumber(invoice, "RE-{JJJJ}-", 4, 1, "RE-2025-0003");
+                    journal.Reload();
+                    Assert.Equal(3, grid.Rows.Count);
+                    Assert.Equal("RE-2025-0001", grid.SelectedRows[0].Cells["Number"].Value);
+                }
+            }
+        }
+
+        [Fact]
+        public void PickerOffersActiveCustomersMatchingTheSearch()
+        {
+            CustomerStore.Save(Customer("Müller GmbH", "01067", "Dresden"));
+            CustomerStore.Save(Customer("Schulz KG", "80331", "München"));
+            CustomerStore.SetArchived(CustomerStore.Save(Customer("Meyer OHG", "10115", "Berlin")).Id, true);
+
+            using (var picker = Open(new CustomerPickerForm(null)))
+            {
+                var grid = Find<DataGridView>(picker, "PickerGrid");
+                var search = Find<TextBox>(picker, "PickerSearch");
+                Assert.Equal(new[] { "Müller GmbH", "Schulz KG" }, Names(grid));
+                search.Text = "münchen";
+                Assert.Equal(new[] { "Schulz KG" }, Names(grid));
+                Assert.True(Find<Button>(picker, "PickerInsert").Enabled);
+                search.Text = "Meyer";
+                Assert.Empty(Names(grid));
+                Assert.False(Find<Button>(picker, "PickerInsert").Enabled);
+                Assert.Contains("Kein aktiver Kunde", Find<Label>(picker, "PickerHint").Text);
+            }
+        }
+
+        [Fact]
+        public void InvoiceManagementSettingsAreSavedPerScope()
+        {
+            var workbook = new Workbook();
+            string centralArchive = Path.Combine(directory, "Zentral");
+            string workbookArchive = Path.Combine(directory, "Mappe");
+            using (var form = Open(new InvoiceManagementSettingsForm(workbook)))
+            {
+                Assert.Equal(0, Find<ComboBox>(form, "ManagementStorageScope").SelectedIndex);
+                SaveSettings(form, "ZE-{JJJJ}-", 5, 100, centralArchive);
+                Assert.True(form.IsDisposed);
+            }
+            using (var form = Open(new InvoiceManagementSettingsForm(workbook)))
+            {
+                Assert.Equal("ZE-{JJJJ}-", FindAll<PaddedTextBox>(form)[0].Text);
+                // Switching to the workbook shows its own values, still the defaults.
+                Find<ComboBox>(form, "ManagementStorageScope").SelectedIndex = 1;
+                Assert.Equal("RE-{JJJJ}-", FindAll<PaddedTextBox>(form)[0].Text);
+                Assert.Equal(4m, FindAll<PaddedNumericUpDown>(form)[0].Value);
+                SaveSettings(form, "WB-", 3, 7, workbookArchive);
+            }
+
+            Assert.Equal(new[] { "ZE-{JJJJ}-", "5", "100", centralArchive },
+                new[] { "number.prefix", "number.digits", "number.start", "archive.root" }.Select(key => InvoiceManagementPreferences.Get(key, "", workbook, SettingsStorageScope.Central)));
+            Assert.Equal(new[] { "WB-", "3", "7", workbookArchive },
+                new[] { "number.prefix", "number.digits", "number.start", "archive.root" }.Select(key => InvoiceManagementPreferences.Get(key, "", workbook, SettingsStorageScope.Workbook)));
+            // The last scope saved is the one the number series uses and the window opens with.
+            Assert.Equal("WB-", InvoiceManagementPreferences.Get("number.prefix", "", workbook));
+            Assert.True(Directory.Exists(workbookArchive));
+            using (var form = Open(new InvoiceManagementSettingsForm(workbook)))
+                Assert.Equal(1, Find<ComboBox>(form, "ManagementStorageScope").SelectedIndex);
+        }
+
+        [Fact]
+        public void CustomerManagementSavesAndArchivesACustomer()
+        {
+            using (var form = Open(new CustomerManagementForm(null)))
+            {
+                Find<TextBox>(form, "CustomerField_name").Text = "Müller GmbH";
+                Find<TextBox>(form, "CustomerField_street").Text = "Hauptstraße 1";
+                Find<TextBox>(form, "CustomerField_postcode").Text = "01067";
+                Find<TextBox>(form, "CustomerField_city").Text = "Dresden";
+                Find<TextBox>(form, "CustomerField_country").Text = "de";
+                Find<TextBox>(form, "CustomerField_paymentDays").Text = "14";
+                Assert.Equal(new[] { "Kundenverwaltung" }, AnswerMessageBoxes(() => Find<Button>(form, "CustomerSave").PerformClick()));
+
+                CustomerRecord stored = CustomerStore.Search("", true).Single();
+                Assert.Equal(new object[] { "Müller GmbH", "DE", 14, false }, new object[] { stored.Name, stored.CountryCode, stored.PaymentTermsDays, stored.Archived });
+                var grid = Find<DataGridView>(form, "CustomerGrid");
+                Assert.Equal(new[] { "Müller GmbH" }, Names(grid));
+                Assert.Equal(stored.CustomerNumber, Find<TextBox>(form, "CustomerField_number").Text);
+
+                AnswerMessageBoxes(() => Find<Button>(form, "CustomerArchive").PerformClick());
+                Assert.True(CustomerStore.Search("", true).Single().Archived);
+                Assert.Empty(Names(grid));
+                FindAll<CheckBox>(form).Single().Checked = true;
+                Assert.Equal(new[] { "Müller GmbH (archiviert)" }, Names(grid));
+            }
+        }
+
+        private static void SaveSettings(Form form, string prefix, int digits, int start, string archive)
+        {
+            List<PaddedTextBox> texts = FindAll<PaddedTextBox>(form);
+            List<PaddedNumericUpDown> numbers = FindAll<PaddedNumericUpDown>(form);
+            texts[0].Text = prefix;
+            numbers[0].Value = digits;
+            numbers[1].Value = start;
+            texts[1].Text = archive;
+            Find<Button>(form, "ManagementSave").PerformClick();
+            Pump();
+        }
+
+        private static CustomerRecord Customer(string name, string postcode, string city)
+        {
+            return new CustomerRecord { Name = name, Street = "Hauptstraße 1", Postcode = postcode, City = city };
+        }
+
+        private static DataGridViewRow Row(DataGridView grid, string number)
+        {
+            return grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[0].Value == number);
+        }
+
+        private static string[] Names(DataGridView grid)
+        {
+            return grid.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells[1].Value).ToArray();
+        }
+
+        /// <summary>
+        /// Runs the action and confirms every message box it shows (Mono's own message box form),
+        /// returning their captions.
+        /// </summary>
+        private static List<string> AnswerMessageBoxes(Action action)
+        {
+            var captions = new List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += delegate
+                {
+                    foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (!open.GetType().FullName.Contains("MessageBox")) continue;
+                        Button confirm = FindAll<Button>(open).FirstOrDefault(button => button.Text == "Yes" || button.Text == "OK");
+                        if (confirm == null) continue;
+                        captions.Add(open.Text);
+                        confirm.PerformClick();
+                    }
+                };
+                timer.Start();
+                action();
+                timer.Stop();
+            }
+            Pump();
+            return captions;
         }
 
         internal static T Open<T>(T form) where T : Form
@@ -69,6 +235,46 @@ namespace IxleTia.ERechnungAssistent.Tests
                 Application.DoEvents();
                 Thread.Sleep(15);
             }
+        }
+
+        private static T Find<T>(Control root, string name) where T : Control
+        {
+            T found = FindAll<T>(root).FirstOrDefault(control => control.Name == name);
+            Assert.True(found != null, name + " fehlt.");
+            return found;
+        }
+
+        private static List<T> FindAll<T>(Control root) where T : Control
+        {
+            var result = new List<T>();
+            if (root is T typed) result.Add(typed);
+            foreach (Control child in root.Controls) result.AddRange(FindAll<T>(child));
+            return result;
+        }
+
+        /// <summary>The workbook members ScopedSettingsStore reaches through dynamic.</summary>
+        public sealed class Workbook
+        {
+            public string Name = "Rechnung.xlsx";
+            public bool Saved = true;
+            public XmlParts CustomXMLParts = new XmlParts();
+        }
+
+        public sealed class XmlParts
+        {
+            internal readonly List<XmlPart> Parts = new List<XmlPart>();
+            public int Count { get { return Parts.Count; } }
+            public XmlPart Item(int index) { return Parts[index - 1]; }
+            public void Add(string xml) { Parts.Add(new XmlPart(this, xml)); }
+        }
+
+        public sealed class XmlPart
+        {
+            private readonly XmlParts owner;
+            internal XmlPart(XmlParts parts, string xml) { owner = parts; XML = xml; }
+            public string XML { get; private set; }
+            public string NamespaceURI { get { return System.Xml.Linq.XDocument.Parse(XML).Root.Name.NamespaceName; } }
+            public void Delete() { owner.Parts.Remove(this); }
         }
     }
 }
