@@ -139,29 +139,38 @@ namespace IxleTia.ERechnungAssistent.Tests
         }
 
         [Fact]
-        public void CustomerManagementSavesAndArchivesACustomer()
+        public void CustomerManagementImportsSavesAndArchivesACustomer()
         {
-            using (var form = Open(new CustomerManagementForm(null)))
+            var config = new MappingConfig { SheetName = "Rechnung" };
+            string[] keys = { "BuyerName", "BuyerStreet", "BuyerPostcode", "BuyerCity", "BuyerCountry", "InvoiceDate", "DueDate" };
+            for (int i = 0; i < keys.Length; i++) config.Get(keys[i]).Address = "B" + (i + 1);
+            string path = Path.Combine(directory, "Rechnung.xlsx");
+            File.WriteAllText(path, "[sheet Rechnung]\nB1: Schulz KG\nB2: Marktplatz 3\nB3: 80331\nB4: München\nB5: de\nB6 = 2025-03-01\nB7 = 2025-03-31\n"
+                + "[customxml]\n" + config.ToXml() + "\n[end]\n");
+            var excel = new ExcelStandIn.Application();
+            excel.Workbooks.Open(path);
+
+            using (var form = Open(new CustomerManagementForm(excel)))
             {
-                Find<TextBox>(form, "CustomerField_name").Text = "Müller GmbH";
-                Find<TextBox>(form, "CustomerField_street").Text = "Hauptstraße 1";
-                Find<TextBox>(form, "CustomerField_postcode").Text = "01067";
-                Find<TextBox>(form, "CustomerField_city").Text = "Dresden";
-                Find<TextBox>(form, "CustomerField_country").Text = "de";
-                Find<TextBox>(form, "CustomerField_paymentDays").Text = "14";
+                Find<Button>(form, "CustomerImport").PerformClick();
+                Assert.Equal(new[] { "Schulz KG", "Marktplatz 3", "80331", "München", "DE", "30" },
+                    new[] { "name", "street", "postcode", "city", "country", "paymentDays" }.Select(key => Find<TextBox>(form, "CustomerField_" + key).Text));
+                // An imported customer is only stored by saving it.
+                Assert.Empty(CustomerStore.Search("", true));
+                Find<TextBox>(form, "CustomerField_email").Text = "rechnung@schulz.example";
                 Assert.Equal(new[] { "Kundenverwaltung" }, AnswerMessageBoxes(() => Find<Button>(form, "CustomerSave").PerformClick()));
 
                 CustomerRecord stored = CustomerStore.Search("", true).Single();
-                Assert.Equal(new object[] { "Müller GmbH", "DE", 14, false }, new object[] { stored.Name, stored.CountryCode, stored.PaymentTermsDays, stored.Archived });
+                Assert.Equal(new object[] { "Schulz KG", "rechnung@schulz.example", 30, false }, new object[] { stored.Name, stored.Email, stored.PaymentTermsDays, stored.Archived });
                 var grid = Find<DataGridView>(form, "CustomerGrid");
-                Assert.Equal(new[] { "Müller GmbH" }, Names(grid));
+                Assert.Equal(new[] { "Schulz KG" }, Names(grid));
                 Assert.Equal(stored.CustomerNumber, Find<TextBox>(form, "CustomerField_number").Text);
 
                 AnswerMessageBoxes(() => Find<Button>(form, "CustomerArchive").PerformClick());
                 Assert.True(CustomerStore.Search("", true).Single().Archived);
                 Assert.Empty(Names(grid));
                 FindAll<CheckBox>(form).Single().Checked = true;
-                Assert.Equal(new[] { "Müller GmbH (archiviert)" }, Names(grid));
+                Assert.Equal(new[] { "Schulz KG (archiviert)" }, Names(grid));
             }
         }
 
