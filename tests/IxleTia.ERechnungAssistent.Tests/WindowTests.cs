@@ -84,24 +84,33 @@ namespace IxleTia.ERechnungAssistent.Tests
         }
 
         [Fact]
-        public void PickerOffersActiveCustomersMatchingTheSearch()
+        public void PickerOffersActiveCustomersMatchingTheSearchAndInsertsTheChosenOne()
         {
             CustomerStore.Save(Customer("Müller GmbH", "01067", "Dresden"));
             CustomerStore.Save(Customer("Schulz KG", "80331", "München"));
             CustomerStore.SetArchived(CustomerStore.Save(Customer("Meyer OHG", "10115", "Berlin")).Id, true);
+            string path = Path.Combine(directory, "Leer.xlsx");
+            File.WriteAllText(path, "[sheet Rechnung]\nactive D5\n");
+            var excel = new ExcelStandIn.Application();
+            excel.Workbooks.Open(path);
 
-            using (var picker = Open(new CustomerPickerForm(null)))
+            using (var picker = Open(new CustomerPickerForm(excel)))
             {
                 var grid = Find<DataGridView>(picker, "PickerGrid");
                 var search = Find<TextBox>(picker, "PickerSearch");
                 Assert.Equal(new[] { "Müller GmbH", "Schulz KG" }, Names(grid));
-                search.Text = "münchen";
-                Assert.Equal(new[] { "Schulz KG" }, Names(grid));
-                Assert.True(Find<Button>(picker, "PickerInsert").Enabled);
                 search.Text = "Meyer";
                 Assert.Empty(Names(grid));
                 Assert.False(Find<Button>(picker, "PickerInsert").Enabled);
                 Assert.Contains("Kein aktiver Kunde", Find<Label>(picker, "PickerHint").Text);
+                search.Text = "münchen";
+                Assert.Equal(new[] { "Schulz KG" }, Names(grid));
+
+                // Without mapped customer fields the block is written at the active cell.
+                Assert.Equal(new[] { "In Excel einfügen", "Kundendaten übernommen" }, AnswerMessageBoxes(() => Find<Button>(picker, "PickerInsert").PerformClick()));
+                Assert.True(picker.IsDisposed);
+                dynamic sheet = excel.ActiveWorkbook.ActiveSheet;
+                Assert.Equal("Schulz KG", (string)sheet.Range["E6"].Text);
             }
         }
 
