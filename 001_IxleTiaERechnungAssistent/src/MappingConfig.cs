@@ -101,7 +101,7 @@ namespace IxleTia.ERechnungAssistent
                     new XAttribute("transform", pair.Value.Transform ?? "")));
             }
 
-            return new XDocument(new XDeclaration("1.0", "utf-8", "yes"), root).ToString(SaveOptions.DisableFormatting);
+            return root.ToString(SaveOptions.DisableFormatting);
         }
 
         /// <summary>
