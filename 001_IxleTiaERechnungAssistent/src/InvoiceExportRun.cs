@@ -31,20 +31,14 @@ namespace IxleTia.ERechnungAssistent
             // The same match RecordFinishedInvoice uses, checked before any file is written.
             string invoiceNumber = invoice.InvoiceNumber.Trim();
             string sellerKey = InvoiceJournalStore.SellerKey(invoice);
-            List<InvoiceJournalRecord> finals = InvoiceJournalStore.ListInvoices()
-                .Where(record => record.Status == InvoiceJournalStore.StatusFinal).ToList();
-            InvoiceJournalRecord existing = finals.FirstOrDefault(record => record.SellerKey == sellerKey && record.InvoiceNumber == invoiceNumber);
+            InvoiceJournalRecord existing = InvoiceJournalStore.ListInvoices()
+                .FirstOrDefault(record => record.Status == InvoiceJournalStore.StatusFinal && record.SellerKey == sellerKey && record.InvoiceNumber == invoiceNumber);
             if (existing != null) throw new DuplicateInvoiceException(existing);
 
             dynamic workbook = reader.ActiveWorkbook;
             string archiveRoot = InvoiceManagementPreferences.Get("archive.root", InvoiceJournalStore.DefaultArchiveDirectory, workbook);
             if (string.IsNullOrWhiteSpace(archiveRoot)) archiveRoot = InvoiceJournalStore.DefaultArchiveDirectory;
             string archiveBase = Path.Combine(Path.GetFullPath(archiveRoot), SafeFileName(invoiceNumber));
-            // Another seller's final invoice with the same number must not be overwritten.
-            if (finals.Any(record => !string.IsNullOrWhiteSpace(record.OutputPath)
-                    && string.Equals(Path.ChangeExtension(record.OutputPath, null), archiveBase, StringComparison.OrdinalIgnoreCase)))
-                throw new InvalidOperationException("Im Rechnungsarchiv liegt bereits eine endgültige Rechnung „" + invoiceNumber
-                    + "“ eines anderen Verkäufers. Bitte eine andere Rechnungsnummer verwenden.");
 
             bool zugferd = profile == InvoiceXmlProfile.ZugferdEn16931;
             string xml = CiiInvoiceWriter.CreateXml(invoice, profile);

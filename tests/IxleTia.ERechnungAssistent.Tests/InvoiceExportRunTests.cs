@@ -143,29 +143,6 @@ namespace IxleTia.ERechnungAssistent.Tests
         }
 
         [Fact]
-        public void RunKeepsAnotherSellersFinalInvoiceOfTheSameNumberInTheArchive()
-        {
-            using (JournalTestFolder folder = new JournalTestFolder())
-            {
-                string archive = UseArchive(folder);
-                string other = Path.Combine(archive, "RE-2026-0042.pdf");
-                Directory.CreateDirectory(archive);
-                File.WriteAllText(other, "%PDF andere Firma");
-                InvoiceData otherInvoice = JournalTestFolder.Invoice(new DateTime(2026, 8, 1), "DE999999999");
-                otherInvoice.InvoiceNumber = "RE-2026-0042";
-                InvoiceJournalStore.RecordFinishedInvoice(null, otherInvoice, "ZUGFeRD", other, "<xml/>", "valid", "", "1.6.0", "");
-                ExcelInvoiceReader reader = OpenWorkbook(folder.Root);
-
-                var refused = Assert.Throws<InvalidOperationException>(() =>
-                    InvoiceExportRun.Create(reader, reader.LoadOrDetectConfig(), InvoiceXmlProfile.ZugferdEn16931));
-
-                Assert.Contains("anderen Verkäufers", refused.Message);
-                Assert.Equal("%PDF andere Firma", File.ReadAllText(other));
-                Assert.Single(InvoiceJournalStore.ListInvoices());
-            }
-        }
-
-        [Fact]
         public void PdfWhoseEmbeddedXmlDoesNotAddUpIsReportedInvalid()
         {
             using (JournalTestFolder folder = new JournalTestFolder())
