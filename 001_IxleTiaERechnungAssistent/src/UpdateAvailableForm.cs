@@ -26,13 +26,12 @@ namespace IxleTia.ERechnungAssistent
         private WebClient client;
 
         /// <summary>
-        /// Throws ArgumentException for a download address that is not an absolute https address;
-        /// LicenseService reports that instead of showing the window.
+        /// A download address that is no absolute URI throws; LicenseService reports that instead
+        /// of showing the window.
         /// </summary>
         internal UpdateAvailableForm(string downloadUrl, string updateVersion, string sha256, bool required)
         {
-            if (!Uri.TryCreate((downloadUrl ?? "").Trim(), UriKind.Absolute, out downloadUri) || downloadUri.Scheme != Uri.UriSchemeHttps)
-                throw new ArgumentException("Der Lizenzserver hat keine gültige sichere Downloadadresse (https) übermittelt.", "downloadUrl");
+            downloadUri = new Uri((downloadUrl ?? "").Trim(), UriKind.Absolute);
             version = string.IsNullOrWhiteSpace(updateVersion) ? "" : updateVersion.Trim();
             expectedSha256 = (sha256 ?? "").Trim();
 
