@@ -477,16 +477,16 @@ namespace IxleTia.ERechnungAssistent
             footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             footer.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            Button save = FormButton("EmailSave", settingsOnly ? "Einstellungen speichern" : "Vorlagen speichern", settingsOnly, 200);
+            Button save = InvoiceManagementSettingsForm.FormButton("EmailSave", settingsOnly ? "Einstellungen speichern" : "Vorlagen speichern", settingsOnly, 200);
             save.Click += SaveSettings;
             footer.Controls.Add(save, 1, 0);
             if (!settingsOnly)
             {
-                Button draft = FormButton("EmailDraft", "Outlook-Entwurf erstellen", true, 230);
+                Button draft = InvoiceManagementSettingsForm.FormButton("EmailDraft", "Outlook-Entwurf erstellen", true, 230);
                 draft.Click += CreateDraft;
                 footer.Controls.Add(draft, 2, 0);
             }
-            Button cancel = FormButton("EmailCancel", settingsOnly ? "Schließen" : "Abbrechen", false, 145);
+            Button cancel = InvoiceManagementSettingsForm.FormButton("EmailCancel", settingsOnly ? "Schließen" : "Abbrechen", false, 145);
             cancel.DialogResult = DialogResult.Cancel;
             cancel.Click += delegate { Close(); };
             footer.Controls.Add(cancel, 3, 0);
@@ -642,24 +642,6 @@ namespace IxleTia.ERechnungAssistent
                 Dock = DockStyle.Fill,
                 Height = height
             };
-        }
-
-        private static Button FormButton(string name, string text, bool primary, int minimumWidth)
-        {
-            Button button = new Button
-            {
-                Name = name,
-                Text = text,
-                AutoSize = true,
-                AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                MinimumSize = new Size(minimumWidth, 42),
-                Padding = new Padding(14, 6, 14, 6),
-                Margin = new Padding(8, 0, 0, 0),
-                FlatStyle = FlatStyle.Flat
-            };
-            button.FlatAppearance.BorderColor = Color.FromArgb(126, 158, 190);
-            if (primary) PrimaryButtonStyle.Configure(button);
-            return button;
         }
 
         private static void Select(ComboBox box, string value)

@@ -392,7 +392,7 @@ namespace IxleTia.ERechnungAssistent
         /// Builds a flat, auto-sized button with a fixed minimum size; primary buttons also get the
         /// shared primary style.
         /// </summary>
-        private static Button FormButton(string name, string text, bool primary, int minimumWidth)
+        internal static Button FormButton(string name, string text, bool primary, int minimumWidth)
         {
             Button button = new Button
             {

@@ -26,27 +26,17 @@ namespace IxleTia.ERechnungAssistent.Tests
             "<ram:SpecifiedTradeSettlementHeaderMonetarySummation><ram:DuePayableAmount>1234.5</ram:DuePayableAmount></ram:SpecifiedTradeSettlementHeaderMonetarySummation>" +
             "</ram:ApplicableHeaderTradeSettlement></rsm:SupplyChainTradeTransaction></rsm:CrossIndustryInvoice>";
 
-        private readonly string directory;
-        private readonly string previousDirectory;
-
-        public EmailDraftFormTests()
-        {
-            previousDirectory = Environment.GetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY");
-            directory = Path.Combine(Path.GetTempPath(), "tf-email-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
-            Environment.SetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY", directory);
-        }
+        private readonly JournalTestFolder folder = new JournalTestFolder();
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY", previousDirectory);
-            try { Directory.Delete(directory, true); } catch { }
+            folder.Dispose();
         }
 
         [Fact]
         public void TemplatesAreSavedPerScopeAndReadBack()
         {
-            var workbook = new TestWorkbook();
+            object workbook = new ExcelStandIn.Application().Workbooks.Add();
             SaveFromWindow(workbook, 0, "Zentral {Rechnungsnummer}");
             SaveFromWindow(workbook, 1, "Mappe {Rechnungsnummer}");
 
@@ -79,7 +69,7 @@ namespace IxleTia.ERechnungAssistent.Tests
         [Fact]
         public void PreviewFillsThePlaceholdersFromTheInvoiceXml()
         {
-            var context = EmailInvoiceContext.FromInvoiceXml(CiiXml, Path.Combine(directory, "R-2026-7.xml"));
+            var context = EmailInvoiceContext.FromInvoiceXml(CiiXml, Path.Combine(folder.Root, "R-2026-7.xml"));
             using (var form = Open(new EmailDraftForm(context)))
             {
                 Assert.Equal("rechnung@stadt.example", Find<TextBox>(form, "EmailRecipient").Text);
@@ -100,7 +90,7 @@ namespace IxleTia.ERechnungAssistent.Tests
         [InlineData("rechnung@stadt.example", false, "Die fertige Rechnungsdatei wurde nicht gefunden.")]
         public void DraftErrorsStayInTheWindow(string recipient, bool attachmentExists, string expected)
         {
-            string attachment = Path.Combine(directory, "R-2026-7.xml");
+            string attachment = Path.Combine(folder.Root, "R-2026-7.xml");
             if (attachmentExists) File.WriteAllText(attachment, CiiXml);
             using (var form = Open(new EmailDraftForm(EmailInvoiceContext.FromInvoiceXml(CiiXml, attachment))))
             {
@@ -161,7 +151,7 @@ namespace IxleTia.ERechnungAssistent.Tests
         [InlineData(".pdf", "ZUGFeRD-Rechnung R-2026-7 vom 01.03.2026")]
         public void ResultWindowShowsItsXmlAndOpensTheDraftWindow(string extension, string subject)
         {
-            string path = Path.Combine(directory, "R-2026-7" + extension);
+            string path = Path.Combine(folder.Root, "R-2026-7" + extension);
             Form result = extension == ".xml" ? (Form)new XRechnungResultForm(path, CiiXml) : new GeneratedInvoicePreviewForm(path, CiiXml);
             using (Open(result))
             {
@@ -185,7 +175,7 @@ namespace IxleTia.ERechnungAssistent.Tests
             }
         }
 
-        private static void SaveFromWindow(TestWorkbook workbook, int scope, string subject)
+        private static void SaveFromWindow(object workbook, int scope, string subject)
         {
             using (var form = Open(new EmailDraftForm(EmailInvoiceContext.Example(), true, false, workbook)))
             {
@@ -240,44 +230,5 @@ namespace IxleTia.ERechnungAssistent.Tests
             foreach (Control child in root.Controls) result.AddRange(FindAll<T>(child));
             return result;
         }
-    }
-
-    /// <summary>
-    /// Just the workbook members the settings store reaches through dynamic: the name and the
-    /// custom XML parts.
-    /// </summary>
-    public class TestWorkbook
-    {
-        public string Name = "Rechnung.xlsx";
-        public bool Saved = true;
-        public TestXmlParts CustomXMLParts = new TestXmlParts();
-    }
-
-    public class TestXmlParts
-    {
-        internal readonly List<TestXmlPart> Parts = new List<TestXmlPart>();
-
-        public int Count { get { return Parts.Count; } }
-
-        public TestXmlPart Item(int index) { return Parts[index - 1]; }
-
-        public void Add(string xml) { Parts.Add(new TestXmlPart(this, xml)); }
-    }
-
-    public class TestXmlPart
-    {
-        private readonly TestXmlParts owner;
-
-        internal TestXmlPart(TestXmlParts parts, string xml)
-        {
-            owner = parts;
-            XML = xml;
-        }
-
-        public string XML { get; private set; }
-
-        public string NamespaceURI { get { return System.Xml.Linq.XDocument.Parse(XML).Root.Name.NamespaceName; } }
-
-        public void Delete() { owner.Parts.Remove(this); }
     }
 }

@@ -13,21 +13,11 @@ namespace IxleTia.ERechnungAssistent.Tests
     [Collection("Database")]
     public class WindowTests : IDisposable
     {
-        private readonly string directory;
-        private readonly string previousDirectory;
-
-        public WindowTests()
-        {
-            previousDirectory = Environment.GetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY");
-            directory = Path.Combine(Path.GetTempPath(), "tf-windows-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
-            Environment.SetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY", directory);
-        }
+        private readonly JournalTestFolder folder = new JournalTestFolder();
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY", previousDirectory);
-            try { Directory.Delete(directory, true); } catch { }
+            folder.Dispose();
         }
 
         [Fact]
@@ -89,7 +79,7 @@ namespace IxleTia.ERechnungAssistent.Tests
             CustomerStore.Save(Customer("Müller GmbH", "01067", "Dresden"));
             CustomerStore.Save(Customer("Schulz KG", "80331", "München"));
             CustomerStore.SetArchived(CustomerStore.Save(Customer("Meyer OHG", "10115", "Berlin")).Id, true);
-            string path = Path.Combine(directory, "Leer.xlsx");
+            string path = Path.Combine(folder.Root, "Leer.xlsx");
             File.WriteAllText(path, "[sheet Rechnung]\nactive D5\n");
             var excel = new ExcelStandIn.Application();
             excel.Workbooks.Open(path);
@@ -118,8 +108,8 @@ namespace IxleTia.ERechnungAssistent.Tests
         public void InvoiceManagementSettingsAreSavedPerScope()
         {
             var workbook = new Workbook();
-            string centralArchive = Path.Combine(directory, "Zentral");
-            string workbookArchive = Path.Combine(directory, "Mappe");
+            string centralArchive = Path.Combine(folder.Root, "Zentral");
+            string workbookArchive = Path.Combine(folder.Root, "Mappe");
             using (var form = Open(new InvoiceManagementSettingsForm(workbook)))
             {
                 Assert.Equal(0, Find<ComboBox>(form, "ManagementStorageScope").SelectedIndex);
@@ -153,7 +143,7 @@ namespace IxleTia.ERechnungAssistent.Tests
             var config = new MappingConfig { SheetName = "Rechnung" };
             string[] keys = { "BuyerName", "BuyerStreet", "BuyerPostcode", "BuyerCity", "BuyerCountry", "InvoiceDate", "DueDate" };
             for (int i = 0; i < keys.Length; i++) config.Get(keys[i]).Address = "B" + (i + 1);
-            string path = Path.Combine(directory, "Rechnung.xlsx");
+            string path = Path.Combine(folder.Root, "Rechnung.xlsx");
             File.WriteAllText(path, "[sheet Rechnung]\nB1: Schulz KG\nB2: Marktplatz 3\nB3: 80331\nB4: München\nB5: de\nB6 = 2025-03-01\nB7 = 2025-03-31\n"
                 + "[customxml]\n" + config.ToXml() + "\n[end]\n");
             var excel = new ExcelStandIn.Application();
