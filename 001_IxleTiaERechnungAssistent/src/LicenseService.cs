@@ -505,7 +505,7 @@ namespace IxleTia.ERechnungAssistent
             if (IsDisposed || codeFrame == null || footer == null || codeFrame.Width <= 0 || footer.Width <= 0) return;
             // The footer's right padding is set to the input frame's right margin so the buttons
             // end flush with the input.
-            int rightBoundary = Math.Max(0, codeFrame.Margin.Right);
+            int rightBoundary = Math.Max(0, scrollHost.Padding.Right + codeFrame.Margin.Right);
             var padding = footer.Padding;
             if (padding.Right != rightBoundary) footer.Padding = new Padding(padding.Left, padding.Top, rightBoundary, padding.Bottom);
         }

@@ -34,8 +34,10 @@ namespace IxleTia.ERechnungAssistent
         internal static readonly WindowLayoutProfile About = new WindowLayoutProfile("about", new Size(760, 600), new Size(900, 760));
         internal static readonly WindowLayoutProfile XRechnungResult = new WindowLayoutProfile("xrechnungResult", new Size(900, 640), new Size(1280, 900));
         internal static readonly WindowLayoutProfile GeneratedInvoice = new WindowLayoutProfile("generatedInvoice", new Size(980, 680), new Size(1500, 1000));
-        // The layout check resizes this window down to 700x590 without clearing its minimum.
-        internal static readonly WindowLayoutProfile InvoiceManagementSettings = new WindowLayoutProfile("invoiceManagementSettings", new Size(700, 590), new Size(980, 800));
+        // The layout check resizes this window down to 700x590 without clearing its minimum, so
+        // the minimum holds it where the 440 px scope box fits beside its caption and the five
+        // rows need no scroll bar (which would move the field edge off the footer's).
+        internal static readonly WindowLayoutProfile InvoiceManagementSettings = new WindowLayoutProfile("invoiceManagementSettings", new Size(760, 680), new Size(980, 800));
         internal static readonly WindowLayoutProfile InvoiceJournal = new WindowLayoutProfile("invoiceJournal", new Size(900, 560), new Size(1120, 760));
         internal static readonly WindowLayoutProfile CustomerPicker = new WindowLayoutProfile("customerPicker", new Size(640, 480), new Size(820, 620));
 

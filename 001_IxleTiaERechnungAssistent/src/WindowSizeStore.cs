@@ -56,6 +56,14 @@ namespace IxleTia.ERechnungAssistent
                 ResponsiveLayout.Apply(form);
                 if (resized != null) resized();
             });
+            // Windows holds every size given in code to MinimumSize; Mono's Form does not, so the
+            // same is done here.
+            form.SizeChanged += delegate
+            {
+                Size minimum = form.MinimumSize;
+                if (form.WindowState == FormWindowState.Normal && (form.Width < minimum.Width || form.Height < minimum.Height))
+                    form.Size = new Size(Math.Max(form.Width, minimum.Width), Math.Max(form.Height, minimum.Height));
+            };
             form.ResizeEnd += delegate { Save(form, registration); };
             form.FormClosing += delegate { Save(form, registration); };
         }

@@ -195,6 +195,32 @@ namespace IxleTia.ERechnungAssistent.Tests
             }
         }
 
+        [Fact]
+        public void LayoutRuntimeDiagnosticsWritesItsReport()
+        {
+            using (var folder = new JournalTestFolder())
+            {
+                string output = Path.Combine(folder.Root, "Layout");
+                string report = null;
+                Exception error = null;
+                // The check insists on a single-threaded apartment, as WinForms on Windows does.
+                var thread = new Thread(() =>
+                {
+                    try { report = LayoutRuntimeDiagnostics.Run(output); }
+                    catch (Exception ex) { error = ex; }
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                thread.Join();
+
+                Assert.Null(error);
+                string text = File.ReadAllText(report);
+                Assert.Contains("OK Info Resize 5", text);
+                Assert.Contains("OK Leerer Freischaltcode", text);
+                Assert.True(File.Exists(Path.Combine(output, "invoice-journal-layout.png")));
+            }
+        }
+
         private static AssistantForm Open(AssistantForm form)
         {
             form.ShowInTaskbar = false;
