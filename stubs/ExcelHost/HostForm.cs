@@ -256,8 +256,9 @@ namespace ExcelHost
                 }
 
                 ExcelStandIn.Range used = sheet.UsedRange;
-                int rows = Math.Max(30, used.Row + used.Rows.Count - 1 + 5);
-                int columns = Math.Max(12, used.Column + used.Columns.Count - 1 + 2);
+                ExcelStandIn.Range active = excel.ActiveCell;
+                int rows = Math.Max(Math.Max(30, active.Row), used.Row + used.Rows.Count - 1 + 5);
+                int columns = Math.Max(Math.Max(12, active.Column), used.Column + used.Columns.Count - 1 + 2);
                 var widths = new List<int>();
                 for (int column = 1; column <= columns; column++)
                 {
@@ -289,12 +290,7 @@ namespace ExcelHost
 
                 if (firstRow >= 0 && firstRow < rows) grid.FirstDisplayedScrollingRowIndex = firstRow;
                 if (firstColumn >= 0 && firstColumn < columns) grid.FirstDisplayedScrollingColumnIndex = firstColumn;
-                ExcelStandIn.Range active = excel.ActiveCell;
-                int activeRow = active.Row, activeColumn = active.Column;
-                if (activeRow <= rows && activeColumn <= columns)
-                {
-                    grid.CurrentCell = grid.Rows[activeRow - 1].Cells[activeColumn - 1];
-                }
+                grid.CurrentCell = grid.Rows[active.Row - 1].Cells[active.Column - 1];
                 ShowActiveCell();
             }
             finally
