@@ -262,7 +262,8 @@ namespace ExcelHost
                 var widths = new List<int>();
                 for (int column = 1; column <= columns; column++)
                 {
-                    string letter = ColumnLetter(column);
+                    // The column's letters: the address of its cell in row 1 without the "1".
+                    string letter = sheet.Cells[1, column].Address[false, false].TrimEnd('1');
                     grid.Columns.Add(letter, letter);
                     grid.Columns[column - 1].SortMode = DataGridViewColumnSortMode.NotSortable;
                     widths.Add(24);
@@ -329,16 +330,6 @@ namespace ExcelHost
         private string ActiveCellAddress()
         {
             return excel.ActiveCell == null ? "" : excel.ActiveCell.Address[false, false];
-        }
-
-        private static string ColumnLetter(int column)
-        {
-            string letters = "";
-            for (; column > 0; column = (column - 1) / 26)
-            {
-                letters = (char)('A' + (column - 1) % 26) + letters;
-            }
-            return letters;
         }
     }
 }

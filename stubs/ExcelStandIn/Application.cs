@@ -52,8 +52,7 @@ namespace ExcelStandIn
 {
     /// <summary>
     /// The Excel application: open workbooks, the active workbook, sheet and cell, and the range
-    /// input box. Tests and the host answer the input box through NextInputBoxAnswer or
-    /// InputBoxHandler.
+    /// input box. Tests and the host answer the input box through InputBoxHandler.
     /// </summary>
     public sealed class Application
     {
@@ -81,38 +80,22 @@ namespace ExcelStandIn
         }
 
         /// <summary>
-        /// The answer the next InputBox call gives, used once: an address such as
-        /// "'Rechnung'!$AC$27:$AC$48" or "B5:B9" (on the active sheet). Null means Cancel unless
-        /// InputBoxHandler gives an answer.
-        /// </summary>
-        public string NextInputBoxAnswer { get; set; }
-
-        /// <summary>
-        /// Asked with prompt and title when NextInputBoxAnswer is null; returns the answer in the
-        /// same form, or null for Cancel.
+        /// Asked with prompt and title; returns an address such as "'Rechnung'!$AC$27:$AC$48" or
+        /// "B5:B9" (on the active sheet), or null for Cancel.
         /// </summary>
         public Func<string, string, string> InputBoxHandler { get; set; }
 
         /// <summary>
-        /// With Type 8 the answer is returned as a Range; any other Type gives the answer text.
-        /// Cancel gives the boolean false, as in Excel.
+        /// Answers as Excel does with Type 8, the only type the add-in asks for: the chosen Range,
+        /// or the boolean false for Cancel.
         /// </summary>
         public object InputBox(string Prompt, object Title = null, object Default = null, object Left = null, object Top = null,
             object HelpFile = null, object HelpContextID = null, object Type = null)
         {
-            string answer = NextInputBoxAnswer;
-            NextInputBoxAnswer = null;
-            if (answer == null && InputBoxHandler != null)
-            {
-                answer = InputBoxHandler(Prompt, Convert.ToString(Title, CultureInfo.InvariantCulture));
-            }
+            string answer = InputBoxHandler == null ? null : InputBoxHandler(Prompt, Convert.ToString(Title, CultureInfo.InvariantCulture));
             if (answer == null)
             {
                 return false;
-            }
-            if (Type == null || Convert.ToInt32(Type, CultureInfo.InvariantCulture) != 8)
-            {
-                return answer;
             }
 
             if (ActiveWorkbook == null)
@@ -169,7 +152,7 @@ namespace ExcelStandIn
             return workbook;
         }
 
-        /// <summary>A new workbook "Mappe1", "Mappe2", … with one sheet; it has no file until SaveAs.</summary>
+        /// <summary>A new workbook "Mappe1", "Mappe2", … with one sheet; it has no file.</summary>
         public Workbook Add(object Template = null)
         {
             newWorkbookNumber++;
@@ -185,15 +168,6 @@ namespace ExcelStandIn
             if (list.Contains(workbook))
             {
                 Active = workbook;
-            }
-        }
-
-        internal void Remove(Workbook workbook)
-        {
-            list.Remove(workbook);
-            if (Active == workbook)
-            {
-                Active = list.LastOrDefault();
             }
         }
     }

@@ -62,31 +62,27 @@ namespace ExcelStandIn
                     .Append(Number(x)).Append(' ').Append(Number(y)).Append(" Tm ").Append(PdfString(text)).Append(" Tj\n");
             }
 
-            // Objects: 1 catalog, 2 page tree, 3 and 4 fonts, 5 document information, then a page
-            // and its content stream for each page.
+            // Objects: 1 catalog, 2 page tree, 3 and 4 fonts, then a page and its content stream
+            // for each page.
             var objects = new List<string>
             {
                 "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [" + string.Join(" ", Enumerable.Range(0, pageCount).Select(page => (6 + 2 * page).ToString(CultureInfo.InvariantCulture) + " 0 R"))
+                "<< /Type /Pages /Kids [" + string.Join(" ", Enumerable.Range(0, pageCount).Select(page => (5 + 2 * page).ToString(CultureInfo.InvariantCulture) + " 0 R"))
                     + "] /Count " + pageCount.ToString(CultureInfo.InvariantCulture) + " >>",
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>",
-                "<< /Title " + PdfString(sheet.Workbook.Name + " - " + sheet.Name) + " /Producer (ExcelStandIn) /CreationDate (D:"
-                    + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ") >>"
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"
             };
             for (int page = 0; page < pageCount; page++)
             {
                 string content = pages[page].Append("ET\n").ToString();
                 objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + Number(PageWidth) + " " + Number(PageHeight) + "]"
-                    + " /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents " + (7 + 2 * page).ToString(CultureInfo.InvariantCulture) + " 0 R >>");
+                    + " /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents " + (6 + 2 * page).ToString(CultureInfo.InvariantCulture) + " 0 R >>");
                 objects.Add("<< /Length " + content.Length.ToString(CultureInfo.InvariantCulture) + " >>\nstream\n" + content + "endstream");
             }
 
             using (var output = new MemoryStream())
             {
                 Write(output, "%PDF-1.4\n");
-                // A comment with bytes above 127 marks the file as binary for transfer programs.
-                output.Write(new byte[] { (byte)'%', 0xE2, 0xE3, 0xCF, 0xD3, (byte)'\n' }, 0, 6);
                 var offsets = new List<long>();
                 for (int i = 0; i < objects.Count; i++)
                 {
@@ -99,7 +95,7 @@ namespace ExcelStandIn
                 {
                     table.Append(offset.ToString("D10", CultureInfo.InvariantCulture)).Append(" 00000 n \n");
                 }
-                table.Append("trailer\n<< /Size ").Append(objects.Count + 1).Append(" /Root 1 0 R /Info 5 0 R >>\nstartxref\n")
+                table.Append("trailer\n<< /Size ").Append(objects.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n")
                     .Append(xref.ToString(CultureInfo.InvariantCulture)).Append("\n%%EOF\n");
                 Write(output, table.ToString());
                 File.WriteAllBytes(path, output.ToArray());

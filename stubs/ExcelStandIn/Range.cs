@@ -90,21 +90,17 @@ namespace ExcelStandIn
             }
         }
 
-        /// <summary>The n-th column of Columns, row of Rows, or cell (row by row) otherwise.</summary>
+        /// <summary>The n-th column of Columns, e.g. Columns[3]; the add-in indexes nothing else with one argument.</summary>
         public Range this[object Index]
         {
             get
             {
-                int index = Convert.ToInt32(Index, CultureInfo.InvariantCulture) - 1;
-                if (mode == RangeMode.Columns)
+                if (mode != RangeMode.Columns)
                 {
-                    return new Range(sheet, new Area(area.Top, area.Left + index, area.Bottom, area.Left + index), RangeMode.Columns);
+                    throw new NotSupportedException("The stand-in offers a single index on Columns only.");
                 }
-                if (mode == RangeMode.Rows)
-                {
-                    return new Range(sheet, new Area(area.Top + index, area.Left, area.Top + index, area.Right), RangeMode.Rows);
-                }
-                return this[index / area.Columns + 1, index % area.Columns + 1];
+                int column = area.Left + Convert.ToInt32(Index, CultureInfo.InvariantCulture) - 1;
+                return new Range(sheet, new Area(area.Top, column, area.Bottom, column), RangeMode.Columns);
             }
         }
 
@@ -182,10 +178,7 @@ namespace ExcelStandIn
             get { return new OffsetProperty(this); }
         }
 
-        /// <summary>
-        /// True when every cell lies in a merged area, false when none does, null when mixed.
-        /// Setting true merges the range, false splits every merged area it touches.
-        /// </summary>
+        /// <summary>True when every cell lies in a merged area, false when none does, null when mixed.</summary>
         public object MergeCells
         {
             get
@@ -193,16 +186,6 @@ namespace ExcelStandIn
                 long covered = sheet.MergeAreas.Where(merge => merge.Intersects(area)).Sum(merge => merge.Intersect(area).CellCount);
                 if (covered == 0) return false;
                 return covered == area.CellCount ? (object)true : null;
-            }
-            set
-            {
-                if (Convert.ToBoolean(value, CultureInfo.InvariantCulture))
-                {
-                    Merge();
-                    return;
-                }
-                sheet.MergeAreas.RemoveAll(merge => merge.Intersects(area));
-                sheet.Changed();
             }
         }
 
@@ -214,27 +197,6 @@ namespace ExcelStandIn
                 Area? merge = sheet.FindMerge(area.Top, area.Left);
                 return merge.HasValue ? new Range(sheet, merge.Value) : this;
             }
-        }
-
-        /// <summary>Merges the range (with any merged area it touches); only the top-left value stays.</summary>
-        public void Merge()
-        {
-            Area merged = area;
-            sheet.MergeAreas.RemoveAll(merge =>
-            {
-                if (!merge.Intersects(area)) return false;
-                merged = merged.Union(merge);
-                return true;
-            });
-            if (merged.IsSingleCell)
-            {
-                return;
-            }
-            Cell first = sheet.FindCell(merged.Top, merged.Left);
-            object firstValue = first == null ? null : first.Value;
-            sheet.ChangeStoredCells(merged, cell => cell.Value = null);
-            sheet.ChangeCells(new Area(merged.Top, merged.Left, merged.Top, merged.Left), cell => cell.Value = firstValue);
-            sheet.MergeAreas.Add(merged);
         }
 
         /// <summary>Empties the values and keeps the formatting, as in Excel.</summary>
@@ -386,14 +348,9 @@ namespace ExcelStandIn
             this.area = area;
         }
 
-        /// <summary>The fill as an OLE colour (0x00BBGGRR) of the first cell; white (16777215) without a fill.</summary>
+        /// <summary>Sets the fill of every cell as an OLE colour (0x00BBGGRR).</summary>
         public object Color
         {
-            get
-            {
-                Cell cell = sheet.FindCell(area.Top, area.Left);
-                return (double)(cell == null || cell.Fill == null ? 16777215 : cell.Fill.Value);
-            }
             set
             {
                 int color = Convert.ToInt32(value, CultureInfo.InvariantCulture);
@@ -404,7 +361,7 @@ namespace ExcelStandIn
 
     /// <summary>
     /// Range.Validation: the data validation rule on the range's first cell. Add puts a new rule
-    /// on the range (which must have none); Delete removes the range from every rule.
+    /// on the range; Delete removes the range from every rule.
     /// </summary>
     public sealed class Validation
     {
@@ -421,11 +378,7 @@ namespace ExcelStandIn
 
         public int AlertStyle => (int)Get("AlertStyle");
 
-        public int Operator => (int)Get("Operator");
-
         public string Formula1 => (string)Get("Formula1");
-
-        public string Formula2 => (string)Get("Formula2");
 
         public bool IgnoreBlank { get { return (bool)Get("IgnoreBlank"); } set { Set("IgnoreBlank", value); } }
 
@@ -446,10 +399,6 @@ namespace ExcelStandIn
         /// <summary>E.g. Add(3, 1, 1, "=Einheiten"): a list (xlValidateList) with stop alert and between operator.</summary>
         public void Add(object Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null)
         {
-            if (sheet.Validations.Any(rule => rule.Area.Intersects(area)))
-            {
-                throw new InvalidOperationException("The range already has a data validation; delete it first.");
-            }
             var added = new ValidationRule(area);
             added.Values["Type"] = Convert.ToInt32(Type, CultureInfo.InvariantCulture);
             if (AlertStyle != null) added.Values["AlertStyle"] = Convert.ToInt32(AlertStyle, CultureInfo.InvariantCulture);

@@ -63,27 +63,10 @@ namespace ExcelStandIn
         {
             if (!System.IO.Path.IsPathRooted(fullName))
             {
-                throw new InvalidOperationException("The workbook '" + fullName + "' has no file yet; use SaveAs.");
+                throw new InvalidOperationException("The workbook '" + fullName + "' has no file.");
             }
             WorkbookFile.Save(this, fullName);
             Saved = true;
-        }
-
-        public void SaveAs(object Filename)
-        {
-            fullName = System.IO.Path.GetFullPath(Convert.ToString(Filename, CultureInfo.InvariantCulture));
-            Save();
-        }
-
-        /// <summary>Closes without asking; changes are kept only when SaveChanges is true.</summary>
-        public void Close(object SaveChanges = null, object Filename = null)
-        {
-            if (SaveChanges != null && Convert.ToBoolean(SaveChanges, CultureInfo.InvariantCulture))
-            {
-                if (Filename != null) SaveAs(Filename);
-                else Save();
-            }
-            application.Workbooks.Remove(this);
         }
 
         public void Activate()
@@ -141,36 +124,19 @@ namespace ExcelStandIn
             }
         }
 
-        /// <summary>
-        /// Adds one sheet after After, before Before, or else before the active sheet, and
-        /// activates it like Excel does. Count and Type are accepted and ignored.
-        /// </summary>
-        public Worksheet Add(object Before = null, object After = null, object Count = null, object Type = null)
+        /// <summary>Adds one sheet after After (the add-in always names After:) and activates it like Excel does.</summary>
+        public Worksheet Add(object After)
         {
-            int index;
-            if (After != null) index = IndexOf(After) + 1;
-            else if (Before != null) index = IndexOf(Before);
-            else index = workbook.SheetList.IndexOf(workbook.Active);
-
+            int index = workbook.SheetList.IndexOf((Worksheet)After) + 1;
             int number = workbook.SheetList.Count + 1;
             while (workbook.SheetList.Any(sheet => string.Equals(sheet.Name, "Tabelle" + number.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)))
             {
                 number++;
             }
-            Worksheet added = workbook.InsertSheet(Math.Max(0, index), "Tabelle" + number.ToString(CultureInfo.InvariantCulture));
+            Worksheet added = workbook.InsertSheet(index, "Tabelle" + number.ToString(CultureInfo.InvariantCulture));
             added.Activate();
             workbook.Saved = false;
             return added;
-        }
-
-        private int IndexOf(object sheet)
-        {
-            int index = workbook.SheetList.IndexOf(sheet as Worksheet);
-            if (index < 0)
-            {
-                throw new ArgumentException("Before and After must be sheets of this workbook.");
-            }
-            return index;
         }
     }
 
@@ -186,24 +152,10 @@ namespace ExcelStandIn
 
         internal List<DefinedName> List { get; } = new List<DefinedName>();
 
-        public int Count
-        {
-            get { return List.Count; }
-        }
-
-        /// <summary>By name or 1-based number; throws when there is no such name.</summary>
+        /// <summary>By name; throws when there is no such name.</summary>
         public DefinedName Item(object Index)
         {
-            DefinedName found = null;
-            if (Index is string)
-            {
-                found = Find((string)Index);
-            }
-            else if (Index is IConvertible && !(Index is bool))
-            {
-                int number = Convert.ToInt32(Index, CultureInfo.InvariantCulture);
-                found = number >= 1 && number <= List.Count ? List[number - 1] : null;
-            }
+            DefinedName found = Find(Convert.ToString(Index, CultureInfo.InvariantCulture));
             if (found == null)
             {
                 throw new ArgumentException("There is no defined name '" + Convert.ToString(Index, CultureInfo.InvariantCulture) + "'.");

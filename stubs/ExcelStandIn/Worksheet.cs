@@ -41,23 +41,14 @@ namespace ExcelStandIn
             get { return name; }
             set
             {
-                string text = value ?? "";
-                if (text.Trim().Length == 0 || text.Length > 31 || text.IndexOfAny(new[] { '[', ']', ':', '*', '?', '/', '\\' }) >= 0)
-                {
-                    throw new ArgumentException("'" + text + "' is not a valid sheet name.");
-                }
-                if (Workbook.SheetList.Any(sheet => sheet != this && string.Equals(sheet.Name, text, StringComparison.OrdinalIgnoreCase)))
-                {
-                    throw new ArgumentException("A sheet named '" + text + "' already exists.");
-                }
-                name = text;
+                name = value;
                 Changed();
             }
         }
 
         /// <summary>
         /// xlSheetVisible (-1), xlSheetHidden (0) or xlSheetVeryHidden (2). Hiding the active sheet
-        /// activates the next visible one; the last visible sheet cannot be hidden.
+        /// activates the next visible one.
         /// </summary>
         public int Visible
         {
@@ -72,14 +63,9 @@ namespace ExcelStandIn
                 {
                     List<Worksheet> sheets = Workbook.SheetList;
                     int index = sheets.IndexOf(this);
-                    Worksheet next = sheets.Skip(index + 1).Concat(sheets.Take(index).Reverse()).FirstOrDefault(sheet => sheet.visible == -1);
-                    if (next == null)
-                    {
-                        throw new InvalidOperationException("The last visible sheet of a workbook cannot be hidden.");
-                    }
                     if (Workbook.Active == this)
                     {
-                        Workbook.Active = next;
+                        Workbook.Active = sheets.Skip(index + 1).Concat(sheets.Take(index).Reverse()).First(sheet => sheet.visible == -1);
                     }
                 }
                 visible = value;

@@ -147,7 +147,7 @@ namespace IxleTia.ERechnungAssistent.Tests
             using (var book = new StandInWorkbook("[sheet Rechnung]\nmerge AC28:AD28\n"))
             {
                 Assert.Throws<InvalidOperationException>(() => book.Reader.ApplyUnitSelectionList(null, new[] { "Stück" }));
-                book.Excel.NextInputBoxAnswer = "'Rechnung'!$AC$27:$AC$29";
+                book.Excel.InputBoxHandler = (prompt, title) => "'Rechnung'!$AC$27:$AC$29";
                 ExcelRangeSelection selection = book.Reader.SelectRange("Einheitenspalte");
                 Assert.Equal(new object[] { "Rechnung", 27, 29 }, new object[] { selection.SheetName, selection.FirstRow, selection.LastRow });
 
