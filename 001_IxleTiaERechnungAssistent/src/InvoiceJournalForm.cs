@@ -72,18 +72,16 @@ namespace IxleTia.ERechnungAssistent
                 Dock = DockStyle.Fill,
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                ColumnCount = 5,
+                ColumnCount = 4,
                 RowCount = 1,
                 Padding = new Padding(28, 16, 28, 16),
                 Margin = Padding.Empty,
                 BackColor = Color.FromArgb(239, 243, 247)
             };
             footer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            for (int i = 0; i < 4; i++) footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            for (int i = 0; i < 3; i++) footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             footer.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             summary = new Label { Name = "JournalSummary", AutoSize = true, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(74, 96, 118), Margin = Padding.Empty };
-            Button reload = CustomerUi.CreateButton("JournalReload", "Aktualisieren", 130, false);
-            reload.Click += delegate { Reload(); };
             openFolder = CustomerUi.CreateButton("JournalOpenFolder", "Ordner öffnen", 140, false);
             openFolder.Click += OpenFolder;
             openFile = CustomerUi.CreateButton("JournalOpenFile", "Datei öffnen", 140, true);
@@ -91,10 +89,9 @@ namespace IxleTia.ERechnungAssistent
             Button close = CustomerUi.CreateButton("JournalClose", "Schließen", 130, false);
             close.Click += delegate { Close(); };
             footer.Controls.Add(summary, 0, 0);
-            footer.Controls.Add(reload, 1, 0);
-            footer.Controls.Add(openFolder, 2, 0);
-            footer.Controls.Add(openFile, 3, 0);
-            footer.Controls.Add(close, 4, 0);
+            footer.Controls.Add(openFolder, 1, 0);
+            footer.Controls.Add(openFile, 2, 0);
+            footer.Controls.Add(close, 3, 0);
             root.Controls.Add(footer, 0, 2);
             CancelButton = close;
 
