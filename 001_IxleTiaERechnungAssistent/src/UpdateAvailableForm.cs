@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Windows.Forms;
 
 namespace IxleTia.ERechnungAssistent
@@ -15,7 +13,6 @@ namespace IxleTia.ERechnungAssistent
     /// </summary>
     internal sealed class UpdateAvailableForm : Form
     {
-        private static readonly Color Navy = Color.FromArgb(27, 52, 82);
         private readonly Uri downloadUri;
         private readonly string version;
         private readonly string expectedSha256;
@@ -55,20 +52,11 @@ namespace IxleTia.ERechnungAssistent
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             Controls.Add(root);
 
-            TableLayoutPanel header = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 1, RowCount = 2, BackColor = Navy, Padding = new Padding(28, 18, 28, 16), Margin = Padding.Empty };
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            header.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            header.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            header.Controls.Add(new Label { Name = "UpdateTitle", Text = required ? "Update erforderlich" : "Update verfügbar", AutoSize = true, Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 20F), ForeColor = Color.White, Margin = new Padding(0, 0, 0, 6) }, 0, 0);
-            header.Controls.Add(new Label
-            {
-                Name = "UpdateSubtitle",
-                Text = (version.Length == 0 ? "Eine neue Version" : "Version " + version) + " von TabellenFaktura steht bereit. Installiert ist Version " + LicenseService.CurrentVersion + ".",
-                AutoSize = true,
-                Dock = DockStyle.Fill,
-                ForeColor = Color.FromArgb(205, 222, 239),
-                Margin = Padding.Empty
-            }, 0, 1);
+            Control header = CustomerUi.CreateHeader(
+                required ? "Update erforderlich" : "Update verfügbar",
+                (version.Length == 0 ? "Eine neue Version" : "Version " + version) + " von TabellenFaktura steht bereit. Installiert ist Version " + LicenseService.CurrentVersion + ".",
+                "UpdateTitle",
+                "UpdateSubtitle");
             root.Controls.Add(header, 0, 0);
 
             TableLayoutPanel body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new Padding(28, 20, 28, 10), Margin = Padding.Empty };
@@ -101,12 +89,12 @@ namespace IxleTia.ERechnungAssistent
             root.Controls.Add(body, 0, 1);
 
             FlowLayoutPanel footer = new FlowLayoutPanel { Name = "UpdateFooter", Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(28, 12, 28, 12), Margin = Padding.Empty, BackColor = Color.FromArgb(245, 248, 251) };
-            install = new Button { Name = "UpdateInstall", Text = "Herunterladen und installieren", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(240, 42), Padding = new Padding(14, 6, 14, 6), Margin = new Padding(8, 0, 0, 0), FlatStyle = FlatStyle.Flat };
-            PrimaryButtonStyle.Configure(install);
+            install = InvoiceManagementSettingsForm.FormButton("UpdateInstall", "Herunterladen und installieren", true, 240);
             install.Click += Install;
             // A required update has nothing to put off: its other button only closes the window,
             // and TabellenFaktura stays locked.
-            later = new Button { Name = "UpdateLater", Text = required ? "Schließen" : "Später", DialogResult = DialogResult.Cancel, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(130, 42), Padding = new Padding(14, 6, 14, 6), Margin = new Padding(8, 0, 0, 0), FlatStyle = FlatStyle.Flat, BackColor = Color.White, UseVisualStyleBackColor = false };
+            later = InvoiceManagementSettingsForm.FormButton("UpdateLater", required ? "Schließen" : "Später", false, 130);
+            later.DialogResult = DialogResult.Cancel;
             footer.Controls.Add(install);
             footer.Controls.Add(later);
             root.Controls.Add(footer, 0, 2);
@@ -132,7 +120,6 @@ namespace IxleTia.ERechnungAssistent
             try
             {
                 Directory.CreateDirectory(folder);
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 using (client = new WebClient())
                 {
                     client.DownloadProgressChanged += (s, e) => progress.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage));
@@ -141,7 +128,7 @@ namespace IxleTia.ERechnungAssistent
                 client = null;
                 // The file is refused when no checksum was published or it does not match; it
                 // is deleted so it cannot be started by hand either.
-                if (expectedSha256.Length == 0 || !string.Equals(Sha256(path), expectedSha256, StringComparison.OrdinalIgnoreCase))
+                if (expectedSha256.Length == 0 || !string.Equals(InvoiceJournalStore.HashFile(path), expectedSha256, StringComparison.OrdinalIgnoreCase))
                 {
                     File.Delete(path);
                     ShowFailure("Die heruntergeladene Datei stimmt nicht mit der veröffentlichten SHA-256-Prüfsumme überein und wurde gelöscht. Das Update wurde nicht gestartet.");
@@ -168,18 +155,6 @@ namespace IxleTia.ERechnungAssistent
             status.Text = message;
             install.Enabled = true;
             later.Enabled = true;
-        }
-
-        private static string Sha256(string path)
-        {
-            using (SHA256 sha = SHA256.Create())
-            using (FileStream stream = File.OpenRead(path))
-            {
-                byte[] hash = sha.ComputeHash(stream);
-                StringBuilder text = new StringBuilder(hash.Length * 2);
-                foreach (byte b in hash) text.Append(b.ToString("x2"));
-                return text.ToString();
-            }
         }
     }
 }
