@@ -81,7 +81,11 @@ namespace IxleTia.ERechnungAssistent
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             Controls.Add(root);
-            root.Controls.Add(Header(), 0, 0);
+            root.Controls.Add(CustomerUi.CreateHeader(
+                settingsOnly ? "E-Mail-Einstellungen" : "Rechnung per E-Mail senden",
+                settingsOnly ? "Konto, Signatur und Textvorlagen für Rechnungs-E-Mails in Outlook festlegen." : "Outlook-Entwurf mit der Rechnung als Anlage vorbereiten.",
+                "EmailTitle",
+                "EmailSubtitle"), 0, 0);
 
             // The sections keep their natural height in a scrolling host, so a larger window adds
             // space below them instead of stretching the text areas.
@@ -416,46 +420,6 @@ namespace IxleTia.ERechnungAssistent
             status.Text = text;
             status.ForeColor = error ? ErrorText : SuccessText;
             status.Visible = true;
-        }
-
-        private Control Header()
-        {
-            TableLayoutPanel header = new TableLayoutPanel
-            {
-                Dock = DockStyle.Fill,
-                AutoSize = true,
-                AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                ColumnCount = 1,
-                RowCount = 2,
-                BackColor = Navy,
-                Padding = new Padding(28, 18, 28, 16),
-                Margin = Padding.Empty
-            };
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            header.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            header.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            header.Controls.Add(new Label
-            {
-                Name = "EmailTitle",
-                Text = settingsOnly ? "E-Mail-Einstellungen" : "Rechnung per E-Mail senden",
-                AutoSize = true,
-                Dock = DockStyle.Fill,
-                Font = new Font("Segoe UI Semibold", 23f),
-                ForeColor = Color.White,
-                Margin = new Padding(-8, 0, 0, 8)
-            }, 0, 0);
-            header.Controls.Add(new Label
-            {
-                Name = "EmailSubtitle",
-                Text = settingsOnly
-                    ? "Konto, Signatur und Textvorlagen für Rechnungs-E-Mails in Outlook festlegen."
-                    : "Outlook-Entwurf mit der Rechnung als Anlage vorbereiten.",
-                AutoSize = true,
-                Dock = DockStyle.Fill,
-                ForeColor = Color.FromArgb(205, 222, 239),
-                Margin = new Padding(4, 0, 0, 0)
-            }, 0, 1);
-            return header;
         }
 
         private Control Footer()
