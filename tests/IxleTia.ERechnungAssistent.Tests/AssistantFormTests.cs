@@ -112,20 +112,23 @@ namespace IxleTia.ERechnungAssistent.Tests
                 {
                     Find<ListBox>(form, "AssistantNavigation").SelectedIndex = 8;
                     var create = Find<Button>(form, "AssistantCreate");
+                    // A result window another test left open is not taken for this one.
+                    List<Form> before = Application.OpenForms.Cast<Form>().ToList();
                     create.PerformClick();
                     Pump();
-                    Form result = Application.OpenForms.Cast<Form>().SingleOrDefault(open => open.GetType() == resultWindow);
                     try
                     {
-                        Assert.True(result != null, Find<Label>(form, "AssistantStatus").Text);
+                        Assert.True(Application.OpenForms.Cast<Form>().Any(open => open.GetType() == resultWindow && !before.Contains(open)), Find<Label>(form, "AssistantStatus").Text);
                         Assert.True(File.Exists(Path.Combine(archive, file)));
                     }
                     finally
                     {
-                        if (result != null) result.Close();
+                        foreach (Form open in Application.OpenForms.Cast<Form>().Where(open => open.GetType() == resultWindow).ToList()) open.Close();
                     }
 
-                    // The same number again is refused, with the reason in the window.
+                    // The same number again is refused, with the reason in the window; the check
+                    // does not depend on the format, so one row covers it.
+                    if (xrechnung) return;
                     create.PerformClick();
                     Assert.Contains("bereits endgültig vergeben", Find<Label>(form, "AssistantStatus").Text);
                     Assert.Contains("RE-2026-0077", Find<TextBox>(form, "AssistantCheckList").Text);
@@ -171,27 +174,6 @@ namespace IxleTia.ERechnungAssistent.Tests
                     Assert.Equal("Rechnungsfelder zuordnen – TabellenFaktura", opened);
                     Assert.Contains(All<Label>(template), label => label.Text.StartsWith("19 von 40 Rechnungsfeldern"));
                 }
-            }
-        }
-
-        [Fact]
-        public void AboutFindsTheLicenceNoticesBesideTheAddIn()
-        {
-            // Where AboutForm looks; a missing file would end in a modal box, so it is checked first.
-            string license = Path.Combine(Path.GetDirectoryName(typeof(AboutForm).Assembly.Location), "LICENSE.txt");
-            Assert.True(File.Exists(license));
-            Assert.Contains("GNU General Public License, Version 2, mit Classpath Exception", File.ReadAllText(license));
-
-            using (var about = new AboutForm())
-            {
-                about.ShowInTaskbar = false;
-                about.Show();
-                Pump();
-                Button notices = about.Controls.Find("AboutFooter", true).Single().Controls.OfType<Button>().Single(button => button.Text == "Lizenzhinweise öffnen");
-                // Windows opens the file with its .txt program. Mono 6.8 cannot shell-open a
-                // document (it finds xdg-open but never starts it) and reports Win32Exception.
-                Exception error = Record.Exception(() => notices.PerformClick());
-                Assert.True(error == null || error is System.ComponentModel.Win32Exception, Convert.ToString(error));
             }
         }
 

@@ -32,11 +32,11 @@ namespace IxleTia.ERechnungAssistent.Tests
             }
             using (var form = Open(new CustomerManagementForm(null)))
             {
-                Assert.Equal(new Size(preferred.Width - 10, preferred.Height - 60), form.Size);
+                AssertSize(new Size(preferred.Width - 10, preferred.Height - 60), form);
                 form.Close();
             }
             WindowSizeStore.ResetAll();
-            using (var form = Open(new CustomerManagementForm(null))) Assert.Equal(preferred, form.Size);
+            using (var form = Open(new CustomerManagementForm(null))) AssertSize(preferred, form);
         }
 
         [Fact]
@@ -234,6 +234,17 @@ namespace IxleTia.ERechnungAssistent.Tests
             form.Show();
             Pump();
             return form;
+        }
+
+        /// <summary>
+        /// Mono may apply a late ConfigureNotify from the X server after Show, so the size is
+        /// awaited (up to 5 s) rather than read once.
+        /// </summary>
+        private static void AssertSize(Size expected, Form form)
+        {
+            var timer = System.Diagnostics.Stopwatch.StartNew();
+            while (form.Size != expected && timer.ElapsedMilliseconds < 5000) Pump();
+            Assert.Equal(expected, form.Size);
         }
 
         internal static void Pump()
