@@ -52,7 +52,7 @@ namespace IxleTia.ERechnungAssistent
 
         public decimal TaxBasisTotal
         {
-            get { return RoundMoney(LineTotal - DocumentAllowance + DocumentCharge); }
+            get { return RoundMoney(LineTotal - RoundMoney(DocumentAllowance) + RoundMoney(DocumentCharge)); }
         }
 
         public decimal TaxTotal
@@ -67,7 +67,7 @@ namespace IxleTia.ERechnungAssistent
 
         public decimal DuePayable
         {
-            get { return RoundMoney(GrandTotal - PrepaidAmount); }
+            get { return RoundMoney(GrandTotal - RoundMoney(PrepaidAmount)); }
         }
 
         /// <summary>
@@ -87,15 +87,18 @@ namespace IxleTia.ERechnungAssistent
                 })
                 .ToList();
             decimal lineTotal = LineTotal;
-            decimal allowanceLeft = DocumentAllowance;
-            decimal chargeLeft = DocumentCharge;
+            // Rounded as the XML states them, so the group shares add up to the stated amounts.
+            decimal allowance = RoundMoney(DocumentAllowance);
+            decimal charge = RoundMoney(DocumentCharge);
+            decimal allowanceLeft = allowance;
+            decimal chargeLeft = charge;
             for (int i = 0; i < groups.Count; i++)
             {
                 TaxGroup group = groups[i];
                 bool last = i == groups.Count - 1;
                 decimal share = lineTotal == 0m ? (last ? 1m : 0m) : group.LineTotal / lineTotal;
-                group.Allowance = last ? allowanceLeft : RoundMoney(DocumentAllowance * share);
-                group.Charge = last ? chargeLeft : RoundMoney(DocumentCharge * share);
+                group.Allowance = last ? allowanceLeft : RoundMoney(allowance * share);
+                group.Charge = last ? chargeLeft : RoundMoney(charge * share);
                 allowanceLeft -= group.Allowance;
                 chargeLeft -= group.Charge;
                 group.Basis = RoundMoney(group.LineTotal - group.Allowance + group.Charge);

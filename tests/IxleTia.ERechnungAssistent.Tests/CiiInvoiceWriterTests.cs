@@ -16,6 +16,9 @@ namespace IxleTia.ERechnungAssistent.Tests
         public void TwoRateInvoiceReadsBackAndCarriesTheInvoiceSums()
         {
             InvoiceData invoice = SampleInvoices.Complete();
+            // Half-cent amounts as Excel may give them; the XML states them rounded.
+            invoice.DocumentAllowance = 10.005m;
+            invoice.PrepaidAmount = 100.005m;
 
             string xml = CiiInvoiceWriter.CreateXml(invoice, InvoiceXmlProfile.ZugferdEn16931);
 
@@ -35,14 +38,15 @@ namespace IxleTia.ERechnungAssistent.Tests
             XElement settlement = root.Descendants(Ram + "ApplicableHeaderTradeSettlement").Single();
             XElement sums = settlement.Element(Ram + "SpecifiedTradeSettlementHeaderMonetarySummation");
             Assert.Equal(invoice.LineTotal, Amount(sums, "LineTotalAmount"));
-            Assert.Equal(invoice.DocumentAllowance, Amount(sums, "AllowanceTotalAmount"));
-            Assert.Equal(invoice.DocumentCharge, Amount(sums, "ChargeTotalAmount"));
+            Assert.Equal(10.01m, Amount(sums, "AllowanceTotalAmount"));
             Assert.Equal(invoice.TaxBasisTotal, Amount(sums, "TaxBasisTotalAmount"));
             Assert.Equal(invoice.TaxTotal, Amount(sums, "TaxTotalAmount"));
             Assert.Equal(invoice.GrandTotal, Amount(sums, "GrandTotalAmount"));
             Assert.Equal(invoice.DuePayable, Amount(sums, "DuePayableAmount"));
 
-            // The parts add up to the totals, as the validators check them.
+            // The parts add up to the totals, as the validators check them (BR-CO-13, BR-CO-16).
+            Assert.Equal(Amount(sums, "LineTotalAmount") - Amount(sums, "AllowanceTotalAmount") + Amount(sums, "ChargeTotalAmount"), Amount(sums, "TaxBasisTotalAmount"));
+            Assert.Equal(Amount(sums, "GrandTotalAmount") - Amount(sums, "TotalPrepaidAmount"), Amount(sums, "DuePayableAmount"));
             Assert.Equal(invoice.LineTotal, Sum(root.Descendants(Ram + "LineTotalAmount").Where(item => item.Parent != sums)));
             List<XElement> taxes = settlement.Elements(Ram + "ApplicableTradeTax").ToList();
             Assert.Equal(new[] { "19", "7" }, taxes.Select(tax => tax.Element(Ram + "RateApplicablePercent").Value));
@@ -50,8 +54,8 @@ namespace IxleTia.ERechnungAssistent.Tests
             Assert.Equal(invoice.TaxBasisTotal, Sum(taxes.Select(tax => tax.Element(Ram + "BasisAmount"))));
             Assert.Equal(invoice.TaxTotal, Sum(taxes.Select(tax => tax.Element(Ram + "CalculatedAmount"))));
             List<XElement> adjustments = settlement.Elements(Ram + "SpecifiedTradeAllowanceCharge").ToList();
-            Assert.Equal(invoice.DocumentAllowance, Sum(adjustments.Where(item => item.Element(Ram + "ChargeIndicator").Value == "false").Select(item => item.Element(Ram + "ActualAmount"))));
-            Assert.Equal(invoice.DocumentCharge, Sum(adjustments.Where(item => item.Element(Ram + "ChargeIndicator").Value == "true").Select(item => item.Element(Ram + "ActualAmount"))));
+            Assert.Equal(Amount(sums, "AllowanceTotalAmount"), Sum(adjustments.Where(item => item.Element(Ram + "ChargeIndicator").Value == "false").Select(item => item.Element(Ram + "ActualAmount"))));
+            Assert.Equal(Amount(sums, "ChargeTotalAmount"), Sum(adjustments.Where(item => item.Element(Ram + "ChargeIndicator").Value == "true").Select(item => item.Element(Ram + "ActualAmount"))));
             Assert.Equal("58", settlement.Element(Ram + "SpecifiedTradeSettlementPaymentMeans").Element(Ram + "TypeCode").Value);
         }
 
