@@ -23,7 +23,7 @@ namespace IxleTia.ERechnungAssistent
         /// unit list, and list indices map one-to-one onto this array. Each entry pairs the text
         /// shown in Excel with the code shown beside it in the list.
         /// </summary>
-        private static readonly TemplateUnit[] AvailableUnits = new[]
+        internal static readonly TemplateUnit[] AvailableUnits = new[]
         {
             new TemplateUnit("Stück", "C62"),
             new TemplateUnit("Stunde", "HUR"),

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -12,16 +11,6 @@ namespace IxleTia.ERechnungAssistent
     /// </summary>
     internal static class TextConversion
     {
-        // The units of TemplatePreparationForm.AvailableUnits, display text to UN/ECE code.
-        private static readonly Dictionary<string, string> Units = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "Stück", "C62" }, { "Stunde", "HUR" }, { "Tag", "DAY" }, { "Monat", "MON" },
-            { "Pauschale", "LS" }, { "Kilogramm", "KGM" }, { "Gramm", "GRM" }, { "Meter", "MTR" },
-            { "Quadratmeter", "MTK" }, { "Kubikmeter", "MTQ" }, { "Kilometer", "KMT" },
-            { "Liter", "LTR" }, { "Minute", "MIN" }, { "Satz / Set", "SET" }, { "Paar", "PR" },
-            { "Tonne", "TNE" }
-        };
-
         // ISO 3166-1 alpha-2, then the alpha-3 code and the German and English names.
         private static readonly string[][] Countries =
         {
@@ -60,18 +49,18 @@ namespace IxleTia.ERechnungAssistent
         };
 
         /// <summary>
-        /// The UN/ECE code of a unit as written in Excel, e.g. "Stunde" gives "HUR". A known code
-        /// stays a code ("hur" gives "HUR"); a blank unit counts as one piece (C62); any other
-        /// text is passed on trimmed, so the validation can name it.
+        /// The UN/ECE code of a unit of TemplatePreparationForm.AvailableUnits as written in Excel,
+        /// e.g. "Stunde" gives "HUR". A known code stays a code ("hur" gives "HUR"); a blank unit
+        /// counts as one piece (C62); any other text is passed on trimmed, so the validation can
+        /// name it.
         /// </summary>
         public static string UnitCode(string unit)
         {
             string text = (unit ?? "").Trim();
             if (text.Length == 0) return "C62";
-            string code;
-            if (Units.TryGetValue(text, out code)) return code;
-            code = Units.Values.FirstOrDefault(value => string.Equals(value, text, StringComparison.OrdinalIgnoreCase));
-            return code ?? text;
+            TemplateUnit match = TemplatePreparationForm.AvailableUnits.FirstOrDefault(item =>
+                string.Equals(item.Display, text, StringComparison.OrdinalIgnoreCase) || string.Equals(item.Code, text, StringComparison.OrdinalIgnoreCase));
+            return match == null ? text : match.Code;
         }
 
         /// <summary>
