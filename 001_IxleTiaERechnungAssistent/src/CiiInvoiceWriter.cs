@@ -78,7 +78,7 @@ namespace IxleTia.ERechnungAssistent
                 new XElement(Ram + "SpecifiedLineTradeAgreement",
                     new XElement(Ram + "NetPriceProductTradePrice", new XElement(Ram + "ChargeAmount", Price(line.UnitPrice)))),
                 new XElement(Ram + "SpecifiedLineTradeDelivery",
-                    new XElement(Ram + "BilledQuantity", new XAttribute("unitCode", string.IsNullOrWhiteSpace(line.UnitCode) ? "C62" : line.UnitCode.Trim()), Quantity(line.Quantity))),
+                    new XElement(Ram + "BilledQuantity", new XAttribute("unitCode", Text(line.UnitCode)), Quantity(line.Quantity))),
                 new XElement(Ram + "SpecifiedLineTradeSettlement",
                     Tax(Ram + "ApplicableTradeTax", line.TaxCategory, line.TaxRate),
                     new XElement(Ram + "SpecifiedTradeSettlementLineMonetarySummation", new XElement(Ram + "LineTotalAmount", Money(line.NetAmount)))));

@@ -51,8 +51,8 @@ namespace IxleTia.ERechnungAssistent
         /// <summary>
         /// The UN/ECE code of a unit of TemplatePreparationForm.AvailableUnits as written in Excel,
         /// e.g. "Stunde" gives "HUR". A known code stays a code ("hur" gives "HUR"); a blank unit
-        /// counts as one piece (C62); any other text is passed on trimmed, so the validation can
-        /// name it.
+        /// counts as one piece (C62); any other text gives "", which the validation reports as a
+        /// missing or unknown unit.
         /// </summary>
         public static string UnitCode(string unit)
         {
@@ -60,7 +60,7 @@ namespace IxleTia.ERechnungAssistent
             if (text.Length == 0) return "C62";
             TemplateUnit match = TemplatePreparationForm.AvailableUnits.FirstOrDefault(item =>
                 string.Equals(item.Display, text, StringComparison.OrdinalIgnoreCase) || string.Equals(item.Code, text, StringComparison.OrdinalIgnoreCase));
-            return match == null ? text : match.Code;
+            return match == null ? "" : match.Code;
         }
 
         /// <summary>

@@ -97,6 +97,7 @@ namespace IxleTia.ERechnungAssistent.Tests
         [InlineData("vatformat", "USt-IdNr. des Käufers muss mit dem Ländercode beginnen")]
         [InlineData("nolines", "keine Position")]
         [InlineData("line", "In Position 2 fehlt die Menge")]
+        [InlineData("unit", "In Position 1 fehlt die Einheit oder sie ist unbekannt")]
         [InlineData("price", "In Position 1 ist der Einzelpreis negativ")]
         [InlineData("category", "Steuerkategorie „X“ (Position 1) ist unbekannt")]
         [InlineData("standardrate", "S (Regelsatz) braucht einen Steuersatz über 0 % (Position 3)")]
@@ -125,6 +126,7 @@ namespace IxleTia.ERechnungAssistent.Tests
                 case "vatformat": invoice.Buyer.VatId = "123456789"; break;
                 case "nolines": invoice.Lines.Clear(); break;
                 case "line": invoice.Lines[1].Quantity = 0m; break;
+                case "unit": invoice.Lines[0].UnitCode = TextConversion.UnitCode("Stk."); break;
                 case "price": invoice.Lines[0].UnitPrice = -120m; break;
                 case "category": invoice.Lines[0].TaxCategory = "X"; break;
                 case "standardrate": invoice.Lines[2].TaxRate = 0m; break;
