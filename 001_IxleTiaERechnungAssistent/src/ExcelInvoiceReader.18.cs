@@ -443,7 +443,7 @@ namespace IxleTia.ERechnungAssistent
             return full;
         }
 
-        private static string SafeSegment(string value)
+        internal static string SafeSegment(string value)
         {
             string result = value ?? "";
             // Every invalid file-name character becomes an underscore, so A/B becomes A_B. A blank

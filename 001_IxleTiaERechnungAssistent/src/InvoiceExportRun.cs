@@ -38,7 +38,7 @@ namespace IxleTia.ERechnungAssistent
             dynamic workbook = reader.ActiveWorkbook;
             string archiveRoot = InvoiceManagementPreferences.Get("archive.root", InvoiceJournalStore.DefaultArchiveDirectory, workbook);
             if (string.IsNullOrWhiteSpace(archiveRoot)) archiveRoot = InvoiceJournalStore.DefaultArchiveDirectory;
-            string archiveBase = Path.Combine(Path.GetFullPath(archiveRoot), SafeFileName(invoiceNumber));
+            string archiveBase = Path.Combine(Path.GetFullPath(archiveRoot), InvoiceBackupService.SafeSegment(invoiceNumber));
 
             bool zugferd = profile == InvoiceXmlProfile.ZugferdEn16931;
             string xml = CiiInvoiceWriter.CreateXml(invoice, profile);
@@ -89,14 +89,6 @@ namespace IxleTia.ERechnungAssistent
             {
                 try { Directory.Delete(workDirectory, true); } catch { }
             }
-        }
-
-        /// <summary>Invalid file-name characters become underscores, so "RE/2025/7" gives "RE_2025_7".</summary>
-        private static string SafeFileName(string value)
-        {
-            string result = value;
-            foreach (char character in Path.GetInvalidFileNameChars()) result = result.Replace(character, '_');
-            return result;
         }
     }
 }
