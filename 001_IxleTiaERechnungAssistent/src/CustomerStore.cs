@@ -63,7 +63,7 @@ namespace IxleTia.ERechnungAssistent
             if (record.PaymentTermsDays < 0 || record.PaymentTermsDays > 3650)
                 throw new InvalidOperationException("Das Zahlungsziel muss eine ganze Zahl zwischen 0 und 3650 sein.");
 
-            lock (InvoiceJournalStore.DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = Open())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
@@ -98,7 +98,7 @@ namespace IxleTia.ERechnungAssistent
 
         internal static void SetArchived(string id, bool archived)
         {
-            lock (InvoiceJournalStore.DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = Open())
                     InvoiceJournalStore.Execute(connection, null, "UPDATE customers SET archived=@archived, updated_utc=@updated WHERE id=@id",
@@ -154,7 +154,7 @@ namespace IxleTia.ERechnungAssistent
 
         private static List<CustomerRecord> ReadAll()
         {
-            lock (InvoiceJournalStore.DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = Open()) return Read(connection, null);
             }

@@ -16,29 +16,14 @@ namespace IxleTia.ERechnungAssistent
     {
         internal const string StatusReserved = "reserved";
         internal const string StatusFinal = "final";
-        private const string DatabaseFileName = "tabellenfaktura.db";
-        // Shared with CustomerStore, which uses the same file.
-        internal static readonly object DatabaseLock = new object();
 
         private const string SelectColumns = "SELECT id, seller_key, series_key, invoice_number, buyer_name, invoice_date, total, currency, format, status, "
             + "output_path, source_workbook_path, file_sha256, structured_data_sha256, validation_status, created_utc, finalized_utc, "
             + "document_kind, previous_invoice_number, app_version, rules_version FROM invoices";
 
-        internal static string DataDirectory
-        {
-            get
-            {
-                // Same location and override as ScopedSettingsStore.
-                string configured = Environment.GetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY");
-                if (!string.IsNullOrWhiteSpace(configured)) return Path.GetFullPath(configured);
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "IxleTia GmbH", "TabellenFaktura", "Daten");
-            }
-        }
-
         internal static string DatabasePath
         {
-            get { return Path.Combine(DataDirectory, DatabaseFileName); }
+            get { return Path.Combine(ScopedSettingsStore.DataDirectory, ScopedSettingsStore.DatabaseFileName); }
         }
 
         /// <summary>
@@ -50,22 +35,21 @@ namespace IxleTia.ERechnungAssistent
             get
             {
                 if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY")))
-                    return Path.Combine(DataDirectory, "Rechnungsarchiv");
+                    return Path.Combine(ScopedSettingsStore.DataDirectory, "Rechnungsarchiv");
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TabellenFaktura", "Rechnungsarchiv");
             }
         }
 
         /// <summary>
-        /// Opens the live database, creating the folder, the file and every journal table first.
-        /// Callers hold DatabaseLock.
+        /// Opens the live database of ScopedSettingsStore, creating the folder, the file, the
+        /// settings table and every journal table first. Callers hold ScopedSettingsStore.DatabaseLock.
         /// </summary>
         internal static SQLiteConnection OpenConnection()
         {
-            Directory.CreateDirectory(DataDirectory);
-            SQLiteConnection connection = new SQLiteConnection("Data Source=" + DatabasePath + ";Version=3;Pooling=False;Journal Mode=WAL;Synchronous=Full;");
+            ScopedSettingsStore.EnsureCentralStore();
+            SQLiteConnection connection = new SQLiteConnection(ScopedSettingsStore.ConnectionString);
             connection.Open();
             Execute(connection, null,
-                "CREATE TABLE IF NOT EXISTS app_settings (setting_key TEXT PRIMARY KEY NOT NULL, setting_value TEXT NOT NULL);" +
                 "CREATE TABLE IF NOT EXISTS invoices (id TEXT PRIMARY KEY NOT NULL, seller_key TEXT NOT NULL, series_key TEXT NOT NULL, " +
                 "invoice_number TEXT NOT NULL, buyer_name TEXT NOT NULL, invoice_date TEXT NOT NULL, total TEXT NOT NULL, currency TEXT NOT NULL, " +
                 "format TEXT NOT NULL, status TEXT NOT NULL, output_path TEXT NOT NULL, source_workbook_path TEXT NOT NULL, file_sha256 TEXT NOT NULL, " +
@@ -81,19 +65,12 @@ namespace IxleTia.ERechnungAssistent
 
         internal static string GetSetting(string key, string fallback)
         {
-            lock (DatabaseLock)
-            {
-                using (SQLiteConnection connection = OpenConnection())
-                {
-                    object value = Scalar(connection, null, "SELECT setting_value FROM app_settings WHERE setting_key=@key", "@key", key ?? "");
-                    return value == null || value == DBNull.Value ? fallback : Convert.ToString(value, CultureInfo.InvariantCulture);
-                }
-            }
+            return ScopedSettingsStore.GetCentral(key, fallback);
         }
 
         internal static string PreviewNextNumber(InvoiceData invoice, string prefix, int digits, int start)
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 {
@@ -110,7 +87,7 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         internal static NumberReservation ReserveNextNumber(InvoiceData invoice, string prefix, int digits, int start, string expectedNumber)
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
@@ -155,7 +132,7 @@ namespace IxleTia.ERechnungAssistent
         {
             string invoiceNumber = (reservation != null && !string.IsNullOrWhiteSpace(reservation.InvoiceNumber) ? reservation.InvoiceNumber : invoice.InvoiceNumber ?? "").Trim();
             if (invoiceNumber.Length == 0) throw new InvalidOperationException("Die Rechnung hat noch keine Rechnungsnummer.");
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
@@ -204,7 +181,7 @@ namespace IxleTia.ERechnungAssistent
 
         internal static List<InvoiceJournalRecord> ListInvoices()
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                     return Read(connection, null, " ORDER BY created_utc DESC, invoice_number DESC");
@@ -213,7 +190,7 @@ namespace IxleTia.ERechnungAssistent
 
         internal static void UpdateOutputPath(string invoiceId, string outputPath)
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
@@ -239,7 +216,7 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         internal static void CreateSnapshot(string targetPath)
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 string directory = Path.GetDirectoryName(Path.GetFullPath(targetPath));
                 Directory.CreateDirectory(directory);
@@ -282,7 +259,7 @@ namespace IxleTia.ERechnungAssistent
             string check = DatabaseIntegrityCheck(backupDatabasePath);
             if (!string.Equals(check, "ok", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Die Datenbank der Sicherung ist beschädigt: " + check);
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 string live = DatabasePath;
                 string safetyCopy = "";
@@ -291,7 +268,7 @@ namespace IxleTia.ERechnungAssistent
                     safetyCopy = BackupFilePath("vor-Wiederherstellung");
                     CreateSnapshot(safetyCopy);
                 }
-                Directory.CreateDirectory(DataDirectory);
+                Directory.CreateDirectory(ScopedSettingsStore.DataDirectory);
                 foreach (string suffix in new[] { "-wal", "-shm" })
                     if (File.Exists(live + suffix)) File.Delete(live + suffix);
                 File.Copy(backupDatabasePath, live, true);
@@ -303,7 +280,7 @@ namespace IxleTia.ERechnungAssistent
 
         internal static JournalResetSummary GetTestJournalResetSummary()
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                     return CountJournal(connection, null);
@@ -316,7 +293,7 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         internal static JournalResetSummary ResetTestJournal()
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 string backupPath = BackupFilePath("vor-Testjournal-Reset");
                 CreateSnapshot(backupPath);
@@ -343,7 +320,7 @@ namespace IxleTia.ERechnungAssistent
 
         private static string BackupFilePath(string reason)
         {
-            string directory = Path.Combine(DataDirectory, "Sicherungen");
+            string directory = Path.Combine(ScopedSettingsStore.DataDirectory, "Sicherungen");
             Directory.CreateDirectory(directory);
             string name = reason + "_" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss", CultureInfo.InvariantCulture);
             string path = Path.Combine(directory, name + ".db");

@@ -11,8 +11,8 @@ namespace IxleTia.ERechnungAssistent
     internal static class ScopedSettingsStore
     {
         internal const string WorkbookNamespace = "urn:ixletia:tabellenfaktura:settings:v1";
-        private const string DatabaseFileName = "tabellenfaktura.db";
-        private static readonly object DatabaseLock = new object();
+        internal const string DatabaseFileName = "tabellenfaktura.db";
+        internal static readonly object DatabaseLock = new object();
 
         internal static string WorkbookCaption(dynamic workbook)
         {
@@ -78,7 +78,7 @@ namespace IxleTia.ERechnungAssistent
                 StringComparison.Ordinal);
         }
 
-        private static string DataDirectory
+        internal static string DataDirectory
         {
             get
             {
@@ -90,13 +90,13 @@ namespace IxleTia.ERechnungAssistent
             }
         }
 
-        private static string ConnectionString
+        internal static string ConnectionString
         {
             // WAL journaling with full sync trades write speed for durability across crashes.
             get { return "Data Source=" + Path.Combine(DataDirectory, DatabaseFileName) + ";Version=3;Pooling=False;Journal Mode=WAL;Synchronous=Full;"; }
         }
 
-        private static void EnsureCentralStore()
+        internal static void EnsureCentralStore()
         {
             Directory.CreateDirectory(DataDirectory);
             string database = Path.Combine(DataDirectory, DatabaseFileName);
@@ -112,7 +112,7 @@ namespace IxleTia.ERechnungAssistent
             }
         }
 
-        private static string GetCentral(string key, string fallback)
+        internal static string GetCentral(string key, string fallback)
         {
             // Serializes database access within this process. With pooling off, each call opens
             // and closes its own connection.
