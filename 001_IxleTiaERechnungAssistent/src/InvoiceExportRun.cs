@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace IxleTia.ERechnungAssistent
@@ -30,9 +28,7 @@ namespace IxleTia.ERechnungAssistent
 
             // The same match RecordFinishedInvoice uses, checked before any file is written.
             string invoiceNumber = invoice.InvoiceNumber.Trim();
-            string sellerKey = InvoiceJournalStore.SellerKey(invoice);
-            InvoiceJournalRecord existing = InvoiceJournalStore.ListInvoices()
-                .FirstOrDefault(record => record.Status == InvoiceJournalStore.StatusFinal && record.SellerKey == sellerKey && record.InvoiceNumber == invoiceNumber);
+            InvoiceJournalRecord existing = InvoiceJournalStore.FindFinal(InvoiceJournalStore.SellerKey(invoice), invoiceNumber);
             if (existing != null) throw new DuplicateInvoiceException(existing);
 
             dynamic workbook = reader.ActiveWorkbook;

@@ -141,12 +141,9 @@ namespace IxleTia.ERechnungAssistent
                     if (reservation != null && !string.IsNullOrWhiteSpace(reservation.InvoiceId))
                         record = ReadOne(connection, transaction, " WHERE id=@id", "@id", reservation.InvoiceId);
                     string sellerKey = record == null ? SellerKey(invoice) : record.SellerKey;
-                    if (record == null)
-                        record = ReadOne(connection, transaction, " WHERE seller_key=@seller AND invoice_number=@number AND status=@status",
-                            "@seller", sellerKey, "@number", invoiceNumber, "@status", StatusReserved);
+                    if (record == null) record = Find(connection, transaction, sellerKey, invoiceNumber, StatusReserved);
 
-                    InvoiceJournalRecord existing = ReadOne(connection, transaction, " WHERE seller_key=@seller AND invoice_number=@number AND status=@status",
-                        "@seller", sellerKey, "@number", invoiceNumber, "@status", StatusFinal);
+                    InvoiceJournalRecord existing = Find(connection, transaction, sellerKey, invoiceNumber, StatusFinal);
                     if (existing != null) throw new DuplicateInvoiceException(existing);
 
                     DateTime utc = DateTime.UtcNow;
@@ -176,6 +173,16 @@ namespace IxleTia.ERechnungAssistent
                     transaction.Commit();
                     return ReadOne(connection, null, " WHERE id=@id", "@id", record.Id);
                 }
+            }
+        }
+
+        /// <summary>The entry that already made this number final for the seller, or null.</summary>
+        internal static InvoiceJournalRecord FindFinal(string sellerKey, string invoiceNumber)
+        {
+            lock (ScopedSettingsStore.DatabaseLock)
+            {
+                using (SQLiteConnection connection = OpenConnection())
+                    return Find(connection, null, sellerKey, invoiceNumber, StatusFinal);
             }
         }
 
@@ -397,6 +404,12 @@ namespace IxleTia.ERechnungAssistent
         {
             Execute(connection, transaction, "INSERT INTO invoice_events(invoice_id, event_type, detail, created_utc) VALUES(@invoice, @type, @detail, @now)",
                 "@invoice", invoiceId, "@type", eventType, "@detail", detail ?? "", "@now", now);
+        }
+
+        private static InvoiceJournalRecord Find(SQLiteConnection connection, SQLiteTransaction transaction, string sellerKey, string invoiceNumber, string status)
+        {
+            return ReadOne(connection, transaction, " WHERE seller_key=@seller AND invoice_number=@number AND status=@status",
+                "@seller", sellerKey, "@number", invoiceNumber, "@status", status);
         }
 
         private static InvoiceJournalRecord ReadOne(SQLiteConnection connection, SQLiteTransaction transaction, string where, params object[] parameters)
