@@ -77,7 +77,7 @@ namespace IxleTia.ERechnungAssistent
                 }
                 result.ValidationLog = log;
 
-                InvoiceJournalStore.RecordFinishedInvoice(null, invoice, zugferd ? "ZUGFeRD" : "XRechnung", zugferd ? result.PdfPath : result.XmlPath,
+                InvoiceJournalStore.RecordFinishedInvoice(invoice, zugferd ? "ZUGFeRD" : "XRechnung", zugferd ? result.PdfPath : result.XmlPath,
                     xml, "valid", reader.ActiveWorkbookFullName, typeof(InvoiceExportRun).Assembly.GetName().Version.ToString(), RulesVersion);
                 return result;
             }

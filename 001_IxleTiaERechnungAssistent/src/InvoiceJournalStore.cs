@@ -122,27 +122,21 @@ namespace IxleTia.ERechnungAssistent
         }
 
         /// <summary>
-        /// Records a finished invoice and turns its reservation final. Without a reservation the
-        /// reserved entry of the same seller and number is used, or a new entry is written. A
-        /// number that is already final for the seller raises DuplicateInvoiceException. The
-        /// structured data is hashed as UTF-8 text.
+        /// Records a finished invoice as final: the reserved entry of the same seller and number
+        /// turns final, or a new entry is written. A number that is already final for the seller
+        /// raises DuplicateInvoiceException. The structured data is hashed as UTF-8 text.
         /// </summary>
-        internal static InvoiceJournalRecord RecordFinishedInvoice(NumberReservation reservation, InvoiceData invoice, string format, string outputPath,
+        internal static void RecordFinishedInvoice(InvoiceData invoice, string format, string outputPath,
             string structuredData, string validationStatus, string sourceWorkbookPath, string appVersion, string rulesVersion)
         {
-            string invoiceNumber = (reservation != null && !string.IsNullOrWhiteSpace(reservation.InvoiceNumber) ? reservation.InvoiceNumber : invoice.InvoiceNumber ?? "").Trim();
-            if (invoiceNumber.Length == 0) throw new InvalidOperationException("Die Rechnung hat noch keine Rechnungsnummer.");
+            string invoiceNumber = invoice.InvoiceNumber.Trim();
+            string sellerKey = SellerKey(invoice);
             lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
                 {
-                    InvoiceJournalRecord record = null;
-                    if (reservation != null && !string.IsNullOrWhiteSpace(reservation.InvoiceId))
-                        record = ReadOne(connection, transaction, " WHERE id=@id", "@id", reservation.InvoiceId);
-                    string sellerKey = record == null ? SellerKey(invoice) : record.SellerKey;
-                    if (record == null) record = Find(connection, transaction, sellerKey, invoiceNumber, StatusReserved);
-
+                    InvoiceJournalRecord record = Find(connection, transaction, sellerKey, invoiceNumber, StatusReserved);
                     InvoiceJournalRecord existing = Find(connection, transaction, sellerKey, invoiceNumber, StatusFinal);
                     if (existing != null) throw new DuplicateInvoiceException(existing);
 
@@ -152,9 +146,8 @@ namespace IxleTia.ERechnungAssistent
                     if (isNew)
                     {
                         record = new InvoiceJournalRecord();
-                        record.Id = reservation != null && !string.IsNullOrWhiteSpace(reservation.InvoiceId) ? reservation.InvoiceId : Guid.NewGuid().ToString("N");
+                        record.Id = Guid.NewGuid().ToString("N");
                         record.SellerKey = sellerKey;
-                        record.SeriesKey = reservation == null ? "" : reservation.SeriesKey ?? "";
                     }
                     record.InvoiceNumber = invoiceNumber;
                     CopyInvoice(record, invoice);
@@ -171,7 +164,6 @@ namespace IxleTia.ERechnungAssistent
                     Insert(connection, transaction, record, isNew ? now : Iso(record.CreatedUtc));
                     AddEvent(connection, transaction, record.Id, "finalized", record.Format + " " + record.OutputPath, now);
                     transaction.Commit();
-                    return ReadOne(connection, null, " WHERE id=@id", "@id", record.Id);
                 }
             }
         }

@@ -28,15 +28,20 @@ namespace IxleTia.ERechnungAssistent.Tests
             return invoice;
         }
 
-        /// <summary>Reserves the next RE-{JJJJ}- number and records it as a finished PDF.</summary>
+        /// <summary>
+        /// Reserves the next RE-{JJJJ}- number for the invoice, records it as a finished PDF and
+        /// returns the reserved entry, now final.
+        /// </summary>
         internal InvoiceJournalRecord Finish(InvoiceData invoice)
         {
             string preview = InvoiceJournalStore.PreviewNextNumber(invoice, "RE-{JJJJ}-", 4, 1);
             NumberReservation reservation = InvoiceJournalStore.ReserveNextNumber(invoice, "RE-{JJJJ}-", 4, 1, preview);
+            invoice.InvoiceNumber = reservation.InvoiceNumber;
             string output = Path.Combine(Root, "Ausgabe", reservation.InvoiceNumber + ".pdf");
             Directory.CreateDirectory(Path.GetDirectoryName(output));
             File.WriteAllText(output, "%PDF " + reservation.InvoiceNumber);
-            return InvoiceJournalStore.RecordFinishedInvoice(reservation, invoice, "ZUGFeRD", output, "<xml/>", "valid", "Rechnung.xlsx", "1.6.0", "EN16931");
+            InvoiceJournalStore.RecordFinishedInvoice(invoice, "ZUGFeRD", output, "<xml/>", "valid", "Rechnung.xlsx", "1.6.0", "EN16931");
+            return InvoiceJournalStore.ListInvoices().Single(record => record.Id == reservation.InvoiceId);
         }
 
         internal static int Count(string databasePath, string table)
@@ -120,10 +125,8 @@ namespace IxleTia.ERechnungAssistent.Tests
                 Assert.Equal("6eb820e0f9762c611c2a77189f686afeca64dfb212e023017e0346e7ab826c39", record.StructuredDataSha256);
                 Assert.Single(InvoiceJournalStore.ListInvoices());
 
-                // The creation run passes no reservation when the number comes from the workbook.
-                invoice.InvoiceNumber = record.InvoiceNumber;
                 DuplicateInvoiceException duplicate = Assert.Throws<DuplicateInvoiceException>(() =>
-                    InvoiceJournalStore.RecordFinishedInvoice(null, invoice, "XRechnung", record.OutputPath, "<xml/>", "valid", "", "1.6.0", ""));
+                    InvoiceJournalStore.RecordFinishedInvoice(invoice, "XRechnung", record.OutputPath, "<xml/>", "valid", "", "1.6.0", ""));
                 Assert.Equal(record.Id, duplicate.ExistingRecord.Id);
             }
         }
