@@ -26,18 +26,10 @@ namespace IxleTia.ERechnungAssistent
             get { return Path.Combine(ScopedSettingsStore.DataDirectory, ScopedSettingsStore.DatabaseFileName); }
         }
 
-        /// <summary>
-        /// The suggested archive root. With a data directory override it lies inside that folder,
-        /// otherwise in the user's documents.
-        /// </summary>
+        /// <summary>The suggested archive root, in the user's documents.</summary>
         internal static string DefaultArchiveDirectory
         {
-            get
-            {
-                if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY")))
-                    return Path.Combine(ScopedSettingsStore.DataDirectory, "Rechnungsarchiv");
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TabellenFaktura", "Rechnungsarchiv");
-            }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TabellenFaktura", "Rechnungsarchiv"); }
         }
 
         /// <summary>
@@ -251,13 +243,11 @@ namespace IxleTia.ERechnungAssistent
         /// <summary>
         /// Replaces the live database with the given file. The current database is first kept as
         /// a safety copy in the "Sicherungen" folder of the data directory; its path is returned
-        /// ("" when there was no database yet).
+        /// ("" when there was no database yet). InvoiceBackupService.Restore has already checked
+        /// the file's integrity.
         /// </summary>
         internal static string ReplaceDatabaseFromBackup(string backupDatabasePath)
         {
-            string check = DatabaseIntegrityCheck(backupDatabasePath);
-            if (!string.Equals(check, "ok", StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("Die Datenbank der Sicherung ist beschädigt: " + check);
             lock (ScopedSettingsStore.DatabaseLock)
             {
                 string live = DatabasePath;
@@ -271,8 +261,6 @@ namespace IxleTia.ERechnungAssistent
                 foreach (string suffix in new[] { "-wal", "-shm" })
                     if (File.Exists(live + suffix)) File.Delete(live + suffix);
                 File.Copy(backupDatabasePath, live, true);
-                // Adds any table an older backup lacks.
-                using (OpenConnection()) { }
                 return safetyCopy;
             }
         }

@@ -32,14 +32,15 @@ namespace IxleTia.ERechnungAssistent.Tests
                 Assert.Equal(new[] { 2, 2 }, new[] { verified.InvoiceCount, verified.IncludedFileCount });
 
                 Directory.Delete(DataDirectory(folder), true);
-                BackupResult restored = InvoiceBackupService.Restore(backup, "");
+                string archive = Path.Combine(folder.Root, "Archiv");
+                BackupResult restored = InvoiceBackupService.Restore(backup, archive);
 
                 Assert.Equal(2, restored.InvoiceCount);
                 Assert.Equal(2, InvoiceJournalStore.ListInvoices().Count);
                 foreach (InvoiceJournalRecord original in new[] { first, second })
                 {
                     InvoiceJournalRecord record = InvoiceJournalStore.ListInvoices().Single(item => item.Id == original.Id);
-                    Assert.Equal(Path.Combine(InvoiceJournalStore.DefaultArchiveDirectory, original.InvoiceNumber, original.InvoiceNumber + ".pdf"), record.OutputPath);
+                    Assert.Equal(Path.Combine(archive, original.InvoiceNumber, original.InvoiceNumber + ".pdf"), record.OutputPath);
                     Assert.Equal(original.FileSha256, InvoiceJournalStore.HashFile(record.OutputPath));
                 }
                 Assert.Equal("RE-2025-0003", InvoiceJournalStore.PreviewNextNumber(Invoice, "RE-{JJJJ}-", 4, 1));
