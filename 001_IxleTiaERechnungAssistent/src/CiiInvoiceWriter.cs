@@ -29,7 +29,6 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         public static string CreateXml(InvoiceData invoice, InvoiceXmlProfile profile)
         {
-            if (invoice == null) throw new ArgumentNullException("invoice");
             bool xrechnung = profile == InvoiceXmlProfile.XRechnung;
 
             var context = new XElement(Rsm + "ExchangedDocumentContext");

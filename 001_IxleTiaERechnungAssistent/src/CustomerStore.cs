@@ -39,7 +39,6 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         internal static CustomerRecord Save(CustomerRecord customer)
         {
-            if (customer == null) throw new ArgumentNullException("customer");
             CustomerRecord record = customer.Copy();
             record.Id = (record.Id ?? "").Trim();
             record.CustomerNumber = (record.CustomerNumber ?? "").Trim();

@@ -41,12 +41,6 @@ namespace IxleTia.ERechnungAssistent
         {
             var result = new InvoiceValidationResult();
             List<string> errors = result.Errors;
-            if (invoice == null)
-            {
-                errors.Add("Es wurden keine Rechnungsdaten gelesen.");
-                return result;
-            }
-
             CheckDocument(invoice, errors);
             CheckParties(invoice, errors);
             CheckLines(invoice, errors);
