@@ -33,7 +33,6 @@ namespace IxleTia.ERechnungAssistent
         internal static void Configure(Form form, WindowLayoutProfile profile, Action shown, Action resized)
         {
             Registration registration = new Registration { Profile = profile, Resized = resized };
-            registrations.Remove(form);
             registrations.Add(form, registration);
 
             // Logical sizes until the window is shown; the form's DPI scaling may still change
@@ -97,7 +96,6 @@ namespace IxleTia.ERechnungAssistent
 
         private static void ApplySize(Form form, Size minimumLogicalSize, Size preferredLogicalSize, Size storedLogicalSize)
         {
-            if (form.IsDisposed) return;
             // Sets the preferred size scaled to the DPI, capped by the working area and centred.
             ResponsiveLayout.FitToWorkingArea(form, false, preferredLogicalSize);
             Rectangle area = Screen.FromControl(form).WorkingArea;
@@ -125,26 +123,17 @@ namespace IxleTia.ERechnungAssistent
             float scale = Math.Max(1f, ResponsiveLayout.DeviceDpi(form) / 96f);
             string value = ((int)Math.Round(size.Width / scale)).ToString(CultureInfo.InvariantCulture) + "," +
                 ((int)Math.Round(size.Height / scale)).ToString(CultureInfo.InvariantCulture);
-            try
-            {
-                ScopedSettingsStore.Set(Category, registration.Profile.Key, value, null, SettingsStorageScope.Central);
-                registration.AppliedSize = size;
-            }
-            catch
-            {
-                // A size that cannot be stored must not keep the window from closing.
-            }
+            ScopedSettingsStore.Set(Category, registration.Profile.Key, value, null, SettingsStorageScope.Central);
+            registration.AppliedSize = size;
         }
 
         /// <summary>
-        /// Size.Empty when nothing (or "" after ResetAll) is stored or the store cannot be read;
-        /// the window then opens at its profile size.
+        /// Size.Empty when nothing (or "" after ResetAll) is stored; the window then opens at its
+        /// profile size.
         /// </summary>
         private static Size ReadStoredSize(WindowLayoutProfile profile)
         {
-            string value;
-            try { value = ScopedSettingsStore.Get(Category, profile.Key, "", null, SettingsStorageScope.Central); }
-            catch { return Size.Empty; }
+            string value = ScopedSettingsStore.Get(Category, profile.Key, "", null, SettingsStorageScope.Central);
             string[] parts = (value ?? "").Split(',');
             int width, height;
             if (parts.Length != 2
