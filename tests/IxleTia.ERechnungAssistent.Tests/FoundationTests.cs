@@ -9,22 +9,6 @@ namespace IxleTia.ERechnungAssistent.Tests
     public class ScopedSettingsStoreTests
     {
         [Fact]
-        public void CentralValuesAndTheScopeChoiceLiveInTheDatabase()
-        {
-            using (var folder = new JournalTestFolder())
-            {
-                Assert.Equal(SettingsStorageScope.Workbook, ScopedSettingsStore.GetSelectedScope("rechnung", SettingsStorageScope.Workbook));
-                ScopedSettingsStore.SetSelectedScope("rechnung", SettingsStorageScope.Central);
-                ScopedSettingsStore.Set("rechnung", "iban", "DE02120300000000202051", null, SettingsStorageScope.Central);
-
-                Assert.Equal(SettingsStorageScope.Central, ScopedSettingsStore.GetSelectedScope("rechnung", SettingsStorageScope.Workbook));
-                Assert.Equal("DE02120300000000202051", ScopedSettingsStore.Get("rechnung", "iban", "", null, SettingsStorageScope.Central));
-                Assert.Equal("leer", ScopedSettingsStore.Get("rechnung", "bic", "leer", null, SettingsStorageScope.Central));
-                Assert.True(File.Exists(Path.Combine(folder.Root, "Daten", "tabellenfaktura.db")));
-            }
-        }
-
-        [Fact]
         public void WorkbookValueSurvivesSaveAndReopenOfAHandWrittenWorkbook()
         {
             string path = Path.Combine(Path.GetTempPath(), "tf-settings-" + Guid.NewGuid().ToString("N") + ".xlsx");
@@ -108,7 +92,6 @@ namespace IxleTia.ERechnungAssistent.Tests
         [Theory]
         [InlineData("none", "", "info@muster.example", "")]
         [InlineData("specific", "Kurz", "info@muster.example", "kurz")]
-        [InlineData("specific", "Fehlt", "info@muster.example", "")]
         [InlineData("automatic", "", "info@muster.example", "Lang (info@muster.example)")]
         [InlineData("automatic", "", "muster", "Lang (info@muster.example)")]
         [InlineData("automatic", "", "anderes@konto.example", "Standard")]

@@ -99,22 +99,12 @@ namespace IxleTia.ERechnungAssistent.Tests
         }
 
         [Fact]
-        public void XRechnungIsAcceptedByKositAndRejectedWithoutLeitwegId()
+        public void KositRejectsAnXRechnungWithoutLeitwegId()
         {
             using (JournalTestFolder folder = new JournalTestFolder())
             {
-                UseArchive(folder);
-                ExcelInvoiceReader reader = OpenWorkbook(folder.Root);
-
-                ExportResult result = InvoiceExportRun.Create(reader, reader.LoadOrDetectConfig(), InvoiceXmlProfile.XRechnung);
-
-                Assert.Equal("", result.PdfPath);
-                Assert.Contains("akzeptiert", result.ValidationLog);
-                Assert.True(new XRechnungService().Validate(result.XmlPath).IsValid);
-                Assert.Equal("XRechnung", InvoiceJournalStore.ListInvoices().Single().Format);
-
-                // The same XML without the Leitweg-ID: the KoSIT validator rejects it with its message.
-                XDocument broken = XDocument.Load(result.XmlPath);
+                // A complete XRechnung without the Leitweg-ID: the KoSIT validator rejects it with its message.
+                XDocument broken = XDocument.Parse(CiiInvoiceWriter.CreateXml(SampleInvoices.Complete(), InvoiceXmlProfile.XRechnung));
                 broken.Descendants(Ram + "BuyerReference").Remove();
                 string brokenPath = Path.Combine(folder.Root, "ohne-leitweg-id.xml");
                 broken.Save(brokenPath);

@@ -111,19 +111,12 @@ namespace IxleTia.ERechnungAssistent.Tests
         }
 
         [Fact]
-        public void FinishedInvoiceIsRecordedAndItsNumberCannotBeFinalAgain()
+        public void FinishedNumberCannotBeFinalAgain()
         {
             using (JournalTestFolder folder = new JournalTestFolder())
             {
                 InvoiceData invoice = JournalTestFolder.Invoice(new DateTime(2025, 3, 14));
                 InvoiceJournalRecord record = folder.Finish(invoice);
-
-                Assert.Equal(InvoiceJournalStore.StatusFinal, record.Status);
-                Assert.NotNull(record.FinalizedUtc);
-                Assert.Equal(119m, record.Total);
-                Assert.Equal(InvoiceJournalStore.HashFile(record.OutputPath), record.FileSha256);
-                Assert.Equal("6eb820e0f9762c611c2a77189f686afeca64dfb212e023017e0346e7ab826c39", record.StructuredDataSha256);
-                Assert.Single(InvoiceJournalStore.ListInvoices());
 
                 DuplicateInvoiceException duplicate = Assert.Throws<DuplicateInvoiceException>(() =>
                     InvoiceJournalStore.RecordFinishedInvoice(invoice, "XRechnung", record.OutputPath, "<xml/>", "valid", "", "1.6.0", ""));

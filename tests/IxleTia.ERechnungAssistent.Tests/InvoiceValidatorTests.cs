@@ -74,18 +74,6 @@ namespace IxleTia.ERechnungAssistent.Tests
             Assert.True(InvoiceValidator.Validate(invoice, InvoiceXmlProfile.XRechnung).IsValid);
         }
 
-        [Fact]
-        public void MissingBuyerReferenceFailsOnlyTheXRechnungCheck()
-        {
-            InvoiceData invoice = SampleInvoices.Complete();
-            invoice.BuyerReference = "";
-
-            Assert.True(InvoiceValidator.Validate(invoice).IsValid);
-            InvoiceValidationResult xrechnung = InvoiceValidator.Validate(invoice, InvoiceXmlProfile.XRechnung);
-            Assert.False(xrechnung.IsValid);
-            Assert.Contains("Leitweg-ID", Assert.Single(xrechnung.Errors));
-        }
-
         [Theory]
         [InlineData("number", "Rechnungsnummer fehlt")]
         [InlineData("date", "Rechnungsdatum fehlt")]
@@ -149,6 +137,7 @@ namespace IxleTia.ERechnungAssistent.Tests
         }
 
         [Theory]
+        [InlineData("buyerreference", "Leitweg-ID")]
         [InlineData("contact", "Name eines Ansprechpartners")]
         [InlineData("phone", "Telefonnummer des Ansprechpartners")]
         [InlineData("email", "E-Mail-Adresse des Ansprechpartners")]
@@ -161,6 +150,7 @@ namespace IxleTia.ERechnungAssistent.Tests
             InvoiceData invoice = SampleInvoices.Complete();
             switch (breach)
             {
+                case "buyerreference": invoice.BuyerReference = ""; break;
                 case "contact": invoice.Seller.ContactName = ""; break;
                 case "phone": invoice.Seller.Phone = ""; break;
                 case "email": invoice.Seller.Email = ""; break;
