@@ -39,7 +39,6 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         internal static CustomerRecord Save(CustomerRecord customer)
         {
-            if (customer == null) throw new ArgumentNullException("customer");
             CustomerRecord record = customer.Copy();
             record.Id = (record.Id ?? "").Trim();
             record.CustomerNumber = (record.CustomerNumber ?? "").Trim();
@@ -63,7 +62,7 @@ namespace IxleTia.ERechnungAssistent
             if (record.PaymentTermsDays < 0 || record.PaymentTermsDays > 3650)
                 throw new InvalidOperationException("Das Zahlungsziel muss eine ganze Zahl zwischen 0 und 3650 sein.");
 
-            lock (InvoiceJournalStore.DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = Open())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
@@ -98,7 +97,7 @@ namespace IxleTia.ERechnungAssistent
 
         internal static void SetArchived(string id, bool archived)
         {
-            lock (InvoiceJournalStore.DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = Open())
                     InvoiceJournalStore.Execute(connection, null, "UPDATE customers SET archived=@archived, updated_utc=@updated WHERE id=@id",
@@ -154,7 +153,7 @@ namespace IxleTia.ERechnungAssistent
 
         private static List<CustomerRecord> ReadAll()
         {
-            lock (InvoiceJournalStore.DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = Open()) return Read(connection, null);
             }

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace IxleTia.ERechnungAssistent
@@ -30,15 +28,13 @@ namespace IxleTia.ERechnungAssistent
 
             // The same match RecordFinishedInvoice uses, checked before any file is written.
             string invoiceNumber = invoice.InvoiceNumber.Trim();
-            string sellerKey = InvoiceJournalStore.SellerKey(invoice);
-            InvoiceJournalRecord existing = InvoiceJournalStore.ListInvoices()
-                .FirstOrDefault(record => record.Status == InvoiceJournalStore.StatusFinal && record.SellerKey == sellerKey && record.InvoiceNumber == invoiceNumber);
+            InvoiceJournalRecord existing = InvoiceJournalStore.FindFinal(InvoiceJournalStore.SellerKey(invoice), invoiceNumber);
             if (existing != null) throw new DuplicateInvoiceException(existing);
 
             dynamic workbook = reader.ActiveWorkbook;
             string archiveRoot = InvoiceManagementPreferences.Get("archive.root", InvoiceJournalStore.DefaultArchiveDirectory, workbook);
             if (string.IsNullOrWhiteSpace(archiveRoot)) archiveRoot = InvoiceJournalStore.DefaultArchiveDirectory;
-            string archiveBase = Path.Combine(Path.GetFullPath(archiveRoot), SafeFileName(invoiceNumber));
+            string archiveBase = Path.Combine(Path.GetFullPath(archiveRoot), InvoiceBackupService.SafeSegment(invoiceNumber));
 
             bool zugferd = profile == InvoiceXmlProfile.ZugferdEn16931;
             string xml = CiiInvoiceWriter.CreateXml(invoice, profile);
@@ -81,7 +77,7 @@ namespace IxleTia.ERechnungAssistent
                 }
                 result.ValidationLog = log;
 
-                InvoiceJournalStore.RecordFinishedInvoice(null, invoice, zugferd ? "ZUGFeRD" : "XRechnung", zugferd ? result.PdfPath : result.XmlPath,
+                InvoiceJournalStore.RecordFinishedInvoice(invoice, zugferd ? "ZUGFeRD" : "XRechnung", zugferd ? result.PdfPath : result.XmlPath,
                     xml, "valid", reader.ActiveWorkbookFullName, typeof(InvoiceExportRun).Assembly.GetName().Version.ToString(), RulesVersion);
                 return result;
             }
@@ -89,14 +85,6 @@ namespace IxleTia.ERechnungAssistent
             {
                 try { Directory.Delete(workDirectory, true); } catch { }
             }
-        }
-
-        /// <summary>Invalid file-name characters become underscores, so "RE/2025/7" gives "RE_2025_7".</summary>
-        private static string SafeFileName(string value)
-        {
-            string result = value;
-            foreach (char character in Path.GetInvalidFileNameChars()) result = result.Replace(character, '_');
-            return result;
         }
     }
 }

@@ -16,56 +16,32 @@ namespace IxleTia.ERechnungAssistent
     {
         internal const string StatusReserved = "reserved";
         internal const string StatusFinal = "final";
-        private const string DatabaseFileName = "tabellenfaktura.db";
-        // Shared with CustomerStore, which uses the same file.
-        internal static readonly object DatabaseLock = new object();
 
         private const string SelectColumns = "SELECT id, seller_key, series_key, invoice_number, buyer_name, invoice_date, total, currency, format, status, "
             + "output_path, source_workbook_path, file_sha256, structured_data_sha256, validation_status, created_utc, finalized_utc, "
             + "document_kind, previous_invoice_number, app_version, rules_version FROM invoices";
 
-        internal static string DataDirectory
-        {
-            get
-            {
-                // Same location and override as ScopedSettingsStore.
-                string configured = Environment.GetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY");
-                if (!string.IsNullOrWhiteSpace(configured)) return Path.GetFullPath(configured);
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "IxleTia GmbH", "TabellenFaktura", "Daten");
-            }
-        }
-
         internal static string DatabasePath
         {
-            get { return Path.Combine(DataDirectory, DatabaseFileName); }
+            get { return Path.Combine(ScopedSettingsStore.DataDirectory, ScopedSettingsStore.DatabaseFileName); }
         }
 
-        /// <summary>
-        /// The suggested archive root. With a data directory override it lies inside that folder,
-        /// otherwise in the user's documents.
-        /// </summary>
+        /// <summary>The suggested archive root, in the user's documents.</summary>
         internal static string DefaultArchiveDirectory
         {
-            get
-            {
-                if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("TABELLENFAKTURA_DATA_DIRECTORY")))
-                    return Path.Combine(DataDirectory, "Rechnungsarchiv");
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TabellenFaktura", "Rechnungsarchiv");
-            }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TabellenFaktura", "Rechnungsarchiv"); }
         }
 
         /// <summary>
-        /// Opens the live database, creating the folder, the file and every journal table first.
-        /// Callers hold DatabaseLock.
+        /// Opens the live database of ScopedSettingsStore, creating the folder, the file, the
+        /// settings table and every journal table first. Callers hold ScopedSettingsStore.DatabaseLock.
         /// </summary>
         internal static SQLiteConnection OpenConnection()
         {
-            Directory.CreateDirectory(DataDirectory);
-            SQLiteConnection connection = new SQLiteConnection("Data Source=" + DatabasePath + ";Version=3;Pooling=False;Journal Mode=WAL;Synchronous=Full;");
+            ScopedSettingsStore.EnsureCentralStore();
+            SQLiteConnection connection = new SQLiteConnection(ScopedSettingsStore.ConnectionString);
             connection.Open();
             Execute(connection, null,
-                "CREATE TABLE IF NOT EXISTS app_settings (setting_key TEXT PRIMARY KEY NOT NULL, setting_value TEXT NOT NULL);" +
                 "CREATE TABLE IF NOT EXISTS invoices (id TEXT PRIMARY KEY NOT NULL, seller_key TEXT NOT NULL, series_key TEXT NOT NULL, " +
                 "invoice_number TEXT NOT NULL, buyer_name TEXT NOT NULL, invoice_date TEXT NOT NULL, total TEXT NOT NULL, currency TEXT NOT NULL, " +
                 "format TEXT NOT NULL, status TEXT NOT NULL, output_path TEXT NOT NULL, source_workbook_path TEXT NOT NULL, file_sha256 TEXT NOT NULL, " +
@@ -81,19 +57,12 @@ namespace IxleTia.ERechnungAssistent
 
         internal static string GetSetting(string key, string fallback)
         {
-            lock (DatabaseLock)
-            {
-                using (SQLiteConnection connection = OpenConnection())
-                {
-                    object value = Scalar(connection, null, "SELECT setting_value FROM app_settings WHERE setting_key=@key", "@key", key ?? "");
-                    return value == null || value == DBNull.Value ? fallback : Convert.ToString(value, CultureInfo.InvariantCulture);
-                }
-            }
+            return ScopedSettingsStore.GetCentral(key, fallback);
         }
 
         internal static string PreviewNextNumber(InvoiceData invoice, string prefix, int digits, int start)
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 {
@@ -110,7 +79,7 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         internal static NumberReservation ReserveNextNumber(InvoiceData invoice, string prefix, int digits, int start, string expectedNumber)
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
@@ -145,31 +114,22 @@ namespace IxleTia.ERechnungAssistent
         }
 
         /// <summary>
-        /// Records a finished invoice and turns its reservation final. Without a reservation the
-        /// reserved entry of the same seller and number is used, or a new entry is written. A
-        /// number that is already final for the seller raises DuplicateInvoiceException. The
-        /// structured data is hashed as UTF-8 text.
+        /// Records a finished invoice as final: the reserved entry of the same seller and number
+        /// turns final, or a new entry is written. A number that is already final for the seller
+        /// raises DuplicateInvoiceException. The structured data is hashed as UTF-8 text.
         /// </summary>
-        internal static InvoiceJournalRecord RecordFinishedInvoice(NumberReservation reservation, InvoiceData invoice, string format, string outputPath,
+        internal static void RecordFinishedInvoice(InvoiceData invoice, string format, string outputPath,
             string structuredData, string validationStatus, string sourceWorkbookPath, string appVersion, string rulesVersion)
         {
-            string invoiceNumber = (reservation != null && !string.IsNullOrWhiteSpace(reservation.InvoiceNumber) ? reservation.InvoiceNumber : invoice.InvoiceNumber ?? "").Trim();
-            if (invoiceNumber.Length == 0) throw new InvalidOperationException("Die Rechnung hat noch keine Rechnungsnummer.");
-            lock (DatabaseLock)
+            string invoiceNumber = invoice.InvoiceNumber.Trim();
+            string sellerKey = SellerKey(invoice);
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
                 {
-                    InvoiceJournalRecord record = null;
-                    if (reservation != null && !string.IsNullOrWhiteSpace(reservation.InvoiceId))
-                        record = ReadOne(connection, transaction, " WHERE id=@id", "@id", reservation.InvoiceId);
-                    string sellerKey = record == null ? SellerKey(invoice) : record.SellerKey;
-                    if (record == null)
-                        record = ReadOne(connection, transaction, " WHERE seller_key=@seller AND invoice_number=@number AND status=@status",
-                            "@seller", sellerKey, "@number", invoiceNumber, "@status", StatusReserved);
-
-                    InvoiceJournalRecord existing = ReadOne(connection, transaction, " WHERE seller_key=@seller AND invoice_number=@number AND status=@status",
-                        "@seller", sellerKey, "@number", invoiceNumber, "@status", StatusFinal);
+                    InvoiceJournalRecord record = Find(connection, transaction, sellerKey, invoiceNumber, StatusReserved);
+                    InvoiceJournalRecord existing = Find(connection, transaction, sellerKey, invoiceNumber, StatusFinal);
                     if (existing != null) throw new DuplicateInvoiceException(existing);
 
                     DateTime utc = DateTime.UtcNow;
@@ -178,9 +138,8 @@ namespace IxleTia.ERechnungAssistent
                     if (isNew)
                     {
                         record = new InvoiceJournalRecord();
-                        record.Id = reservation != null && !string.IsNullOrWhiteSpace(reservation.InvoiceId) ? reservation.InvoiceId : Guid.NewGuid().ToString("N");
+                        record.Id = Guid.NewGuid().ToString("N");
                         record.SellerKey = sellerKey;
-                        record.SeriesKey = reservation == null ? "" : reservation.SeriesKey ?? "";
                     }
                     record.InvoiceNumber = invoiceNumber;
                     CopyInvoice(record, invoice);
@@ -197,14 +156,23 @@ namespace IxleTia.ERechnungAssistent
                     Insert(connection, transaction, record, isNew ? now : Iso(record.CreatedUtc));
                     AddEvent(connection, transaction, record.Id, "finalized", record.Format + " " + record.OutputPath, now);
                     transaction.Commit();
-                    return ReadOne(connection, null, " WHERE id=@id", "@id", record.Id);
                 }
+            }
+        }
+
+        /// <summary>The entry that already made this number final for the seller, or null.</summary>
+        internal static InvoiceJournalRecord FindFinal(string sellerKey, string invoiceNumber)
+        {
+            lock (ScopedSettingsStore.DatabaseLock)
+            {
+                using (SQLiteConnection connection = OpenConnection())
+                    return Find(connection, null, sellerKey, invoiceNumber, StatusFinal);
             }
         }
 
         internal static List<InvoiceJournalRecord> ListInvoices()
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                     return Read(connection, null, " ORDER BY created_utc DESC, invoice_number DESC");
@@ -213,7 +181,7 @@ namespace IxleTia.ERechnungAssistent
 
         internal static void UpdateOutputPath(string invoiceId, string outputPath)
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                 using (SQLiteTransaction transaction = connection.BeginTransaction())
@@ -239,7 +207,7 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         internal static void CreateSnapshot(string targetPath)
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 string directory = Path.GetDirectoryName(Path.GetFullPath(targetPath));
                 Directory.CreateDirectory(directory);
@@ -275,14 +243,12 @@ namespace IxleTia.ERechnungAssistent
         /// <summary>
         /// Replaces the live database with the given file. The current database is first kept as
         /// a safety copy in the "Sicherungen" folder of the data directory; its path is returned
-        /// ("" when there was no database yet).
+        /// ("" when there was no database yet). InvoiceBackupService.Restore has already checked
+        /// the file's integrity.
         /// </summary>
         internal static string ReplaceDatabaseFromBackup(string backupDatabasePath)
         {
-            string check = DatabaseIntegrityCheck(backupDatabasePath);
-            if (!string.Equals(check, "ok", StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("Die Datenbank der Sicherung ist beschädigt: " + check);
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 string live = DatabasePath;
                 string safetyCopy = "";
@@ -291,19 +257,17 @@ namespace IxleTia.ERechnungAssistent
                     safetyCopy = BackupFilePath("vor-Wiederherstellung");
                     CreateSnapshot(safetyCopy);
                 }
-                Directory.CreateDirectory(DataDirectory);
+                Directory.CreateDirectory(ScopedSettingsStore.DataDirectory);
                 foreach (string suffix in new[] { "-wal", "-shm" })
                     if (File.Exists(live + suffix)) File.Delete(live + suffix);
                 File.Copy(backupDatabasePath, live, true);
-                // Adds any table an older backup lacks.
-                using (OpenConnection()) { }
                 return safetyCopy;
             }
         }
 
         internal static JournalResetSummary GetTestJournalResetSummary()
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 using (SQLiteConnection connection = OpenConnection())
                     return CountJournal(connection, null);
@@ -316,7 +280,7 @@ namespace IxleTia.ERechnungAssistent
         /// </summary>
         internal static JournalResetSummary ResetTestJournal()
         {
-            lock (DatabaseLock)
+            lock (ScopedSettingsStore.DatabaseLock)
             {
                 string backupPath = BackupFilePath("vor-Testjournal-Reset");
                 CreateSnapshot(backupPath);
@@ -343,7 +307,7 @@ namespace IxleTia.ERechnungAssistent
 
         private static string BackupFilePath(string reason)
         {
-            string directory = Path.Combine(DataDirectory, "Sicherungen");
+            string directory = Path.Combine(ScopedSettingsStore.DataDirectory, "Sicherungen");
             Directory.CreateDirectory(directory);
             string name = reason + "_" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss", CultureInfo.InvariantCulture);
             string path = Path.Combine(directory, name + ".db");
@@ -420,6 +384,12 @@ namespace IxleTia.ERechnungAssistent
         {
             Execute(connection, transaction, "INSERT INTO invoice_events(invoice_id, event_type, detail, created_utc) VALUES(@invoice, @type, @detail, @now)",
                 "@invoice", invoiceId, "@type", eventType, "@detail", detail ?? "", "@now", now);
+        }
+
+        private static InvoiceJournalRecord Find(SQLiteConnection connection, SQLiteTransaction transaction, string sellerKey, string invoiceNumber, string status)
+        {
+            return ReadOne(connection, transaction, " WHERE seller_key=@seller AND invoice_number=@number AND status=@status",
+                "@seller", sellerKey, "@number", invoiceNumber, "@status", status);
         }
 
         private static InvoiceJournalRecord ReadOne(SQLiteConnection connection, SQLiteTransaction transaction, string where, params object[] parameters)

@@ -74,18 +74,6 @@ namespace IxleTia.ERechnungAssistent.Tests
             Assert.True(InvoiceValidator.Validate(invoice, InvoiceXmlProfile.XRechnung).IsValid);
         }
 
-        [Fact]
-        public void MissingBuyerReferenceFailsOnlyTheXRechnungCheck()
-        {
-            InvoiceData invoice = SampleInvoices.Complete();
-            invoice.BuyerReference = "";
-
-            Assert.True(InvoiceValidator.Validate(invoice).IsValid);
-            InvoiceValidationResult xrechnung = InvoiceValidator.Validate(invoice, InvoiceXmlProfile.XRechnung);
-            Assert.False(xrechnung.IsValid);
-            Assert.Contains("Leitweg-ID", Assert.Single(xrechnung.Errors));
-        }
-
         [Theory]
         [InlineData("number", "Rechnungsnummer fehlt")]
         [InlineData("date", "Rechnungsdatum fehlt")]
@@ -97,6 +85,7 @@ namespace IxleTia.ERechnungAssistent.Tests
         [InlineData("vatformat", "USt-IdNr. des Käufers muss mit dem Ländercode beginnen")]
         [InlineData("nolines", "keine Position")]
         [InlineData("line", "In Position 2 fehlt die Menge")]
+        [InlineData("unit", "In Position 1 fehlt die Einheit oder sie ist unbekannt")]
         [InlineData("price", "In Position 1 ist der Einzelpreis negativ")]
         [InlineData("category", "Steuerkategorie „X“ (Position 1) ist unbekannt")]
         [InlineData("standardrate", "S (Regelsatz) braucht einen Steuersatz über 0 % (Position 3)")]
@@ -125,6 +114,7 @@ namespace IxleTia.ERechnungAssistent.Tests
                 case "vatformat": invoice.Buyer.VatId = "123456789"; break;
                 case "nolines": invoice.Lines.Clear(); break;
                 case "line": invoice.Lines[1].Quantity = 0m; break;
+                case "unit": invoice.Lines[0].UnitCode = TextConversion.UnitCode("Stk."); break;
                 case "price": invoice.Lines[0].UnitPrice = -120m; break;
                 case "category": invoice.Lines[0].TaxCategory = "X"; break;
                 case "standardrate": invoice.Lines[2].TaxRate = 0m; break;
@@ -147,6 +137,7 @@ namespace IxleTia.ERechnungAssistent.Tests
         }
 
         [Theory]
+        [InlineData("buyerreference", "Leitweg-ID")]
         [InlineData("contact", "Name eines Ansprechpartners")]
         [InlineData("phone", "Telefonnummer des Ansprechpartners")]
         [InlineData("email", "E-Mail-Adresse des Ansprechpartners")]
@@ -159,6 +150,7 @@ namespace IxleTia.ERechnungAssistent.Tests
             InvoiceData invoice = SampleInvoices.Complete();
             switch (breach)
             {
+                case "buyerreference": invoice.BuyerReference = ""; break;
                 case "contact": invoice.Seller.ContactName = ""; break;
                 case "phone": invoice.Seller.Phone = ""; break;
                 case "email": invoice.Seller.Email = ""; break;
