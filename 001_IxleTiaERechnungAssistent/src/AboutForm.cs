@@ -325,8 +325,9 @@ namespace IxleTia.ERechnungAssistent
                 return;
             }
             // Shell execution opens the file with whatever application Windows associates with
-            // .txt.
-            Process.Start(new ProcessStartInfo(license) { UseShellExecute = true });
+            // .txt. Where that fails (Mono refuses shell execution of a .txt), the path is shown.
+            try { Process.Start(new ProcessStartInfo(license) { UseShellExecute = true }); }
+            catch (Exception exception) { MessageBox.Show(this, "Die Lizenzhinweise konnten nicht geöffnet werden:" + Environment.NewLine + license + Environment.NewLine + Environment.NewLine + exception.Message, "Lizenzhinweise", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
     }
 }

@@ -124,11 +124,11 @@ namespace IxleTia.ERechnungAssistent
                 string name = record.Archived ? record.Name + " (archiviert)" : record.Name;
                 int row = grid.Rows.Add(record.CustomerNumber, name, record.Postcode, record.City);
                 grid.Rows[row].Tag = record;
-                if (record.Id == selectedId) grid.Rows[row].Selected = true;
+                if (record.Id == selectedId) grid.CurrentCell = grid.Rows[row].Cells[0];
             }
             loading = false;
             // If the previous customer is no longer listed, fall back to the first row.
-            if (grid.SelectedRows.Count == 0 && grid.Rows.Count > 0) grid.Rows[0].Selected = true;
+            if (grid.SelectedRows.Count == 0 && grid.Rows.Count > 0) grid.CurrentCell = grid.Rows[0].Cells[0];
             // With an empty list and nothing in the editor, open a blank customer. If the list is
             // empty but "current" is set, LoadSelected returns without changes, so the editor
             // keeps its values while a search filters everything out.

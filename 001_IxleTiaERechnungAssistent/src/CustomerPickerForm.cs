@@ -113,7 +113,7 @@ namespace IxleTia.ERechnungAssistent
                 int row = grid.Rows.Add(record.CustomerNumber, record.Name, record.Postcode, record.City);
                 grid.Rows[row].Tag = record;
             }
-            if (grid.Rows.Count > 0) grid.Rows[0].Selected = true;
+            if (grid.Rows.Count > 0) grid.CurrentCell = grid.Rows[0].Cells[0];
             if (records.Count > 0) hint.Text = "";
             else if (string.IsNullOrWhiteSpace(search.Text)) hint.Text = "Noch keine Kunden gespeichert. Kunden legen Sie unter „Kunden verwalten“ an.";
             else hint.Text = "Kein aktiver Kunde passt zur Suche „" + search.Text.Trim() + "“.";

@@ -124,9 +124,9 @@ namespace IxleTia.ERechnungAssistent
                 grid.Rows[row].Tag = record;
                 grid.Rows[row].Cells["File"].ToolTipText = record.OutputPath;
                 if (!final) grid.Rows[row].DefaultCellStyle.ForeColor = Color.FromArgb(122, 96, 40);
-                if (selected != null && record.Id == selected.Id) grid.Rows[row].Selected = true;
+                if (selected != null && record.Id == selected.Id) grid.CurrentCell = grid.Rows[row].Cells[0];
             }
-            if (grid.SelectedRows.Count == 0 && grid.Rows.Count > 0) grid.Rows[0].Selected = true;
+            if (grid.SelectedRows.Count == 0 && grid.Rows.Count > 0) grid.CurrentCell = grid.Rows[0].Cells[0];
             summary.Text = records.Count == 0
                 ? "Noch keine Einträge im Journal."
                 : records.Count.ToString(CultureInfo.CurrentCulture) + " Einträge, davon " + (records.Count - reserved).ToString(CultureInfo.CurrentCulture)

@@ -572,7 +572,15 @@ namespace IxleTia.ERechnungAssistent
             // covers the whole window, including the frame.
             using (var bitmap = new Bitmap(Math.Max(1, form.Width), Math.Max(1, form.Height)))
             {
-                form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+                // Mono's DrawToBitmap paints only the form's background, so there the window is
+                // copied from the screen, the part of it that lies on the screen (X refuses more).
+                if (Type.GetType("Mono.Runtime") == null) form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+                else
+                {
+                    Rectangle visible = Rectangle.Intersect(form.Bounds, Screen.FromControl(form).Bounds);
+                    using (Graphics graphics = Graphics.FromImage(bitmap))
+                        graphics.CopyFromScreen(visible.Location, new Point(visible.X - form.Left, visible.Y - form.Top), visible.Size);
+                }
                 bitmap.Save(path, ImageFormat.Png);
             }
         }

@@ -199,7 +199,9 @@ namespace IxleTia.ERechnungAssistent.Tests
                 string text = File.ReadAllText(report);
                 Assert.Contains("OK Info Resize 5", text);
                 Assert.Contains("OK Leerer Freischaltcode", text);
-                Assert.True(File.Exists(Path.Combine(output, "invoice-journal-layout.png")));
+                // A screenshot shows the window's controls, not one flat colour.
+                using (var shot = new System.Drawing.Bitmap(Path.Combine(output, "invoice-journal-layout.png")))
+                    Assert.True(Enumerable.Range(0, shot.Width * shot.Height / 25).Select(i => shot.GetPixel(i * 25 % shot.Width, i * 25 / shot.Width)).Distinct().Count() > 1);
             }
         }
 

@@ -59,16 +59,16 @@ namespace IxleTia.ERechnungAssistent.Tests
                     Assert.Equal(new object[] { "Reserviert", "" }, new[] { reservedRow.Cells["Status"].Value, reservedRow.Cells["File"].Value });
                     Assert.Contains("2 Einträge", Find<Label>(journal, "JournalSummary").Text);
 
-                    // Only an entry with a file can be opened.
-                    reservedRow.Selected = true;
+                    // Only an entry with a file can be opened. A click makes the row current.
+                    grid.CurrentCell = reservedRow.Cells[0];
                     Assert.False(Find<Button>(journal, "JournalOpenFile").Enabled);
-                    finalRow.Selected = true;
+                    grid.CurrentCell = finalRow.Cells[0];
                     Assert.True(Find<Button>(journal, "JournalOpenFile").Enabled);
 
                     InvoiceJournalStore.ReserveNextNumber(invoice, "RE-{JJJJ}-", 4, 1, "RE-2025-0003");
                     journal.Reload();
                     Assert.Equal(3, grid.Rows.Count);
-                    Assert.Equal("RE-2025-0001", grid.SelectedRows[0].Cells["Number"].Value);
+                    Assert.Equal(new object[] { "RE-2025-0001" }, grid.SelectedRows.Cast<DataGridViewRow>().Select(row => row.Cells["Number"].Value));
                 }
             }
         }
@@ -137,9 +137,15 @@ namespace IxleTia.ERechnungAssistent.Tests
                 Assert.Equal(1, Find<ComboBox>(form, "ManagementStorageScope").SelectedIndex);
         }
 
+        /// <summary>
+        /// With customers already stored, the import shows the workbook's buyer (not a listed
+        /// customer), saving stores it, and "Neuer Kunde" starts blank, so saving adds a customer
+        /// and leaves the others as they were.
+        /// </summary>
         [Fact]
         public void CustomerManagementImportsSavesAndArchivesACustomer()
         {
+            var others = new[] { CustomerStore.Save(Customer("Meyer OHG", "10115", "Berlin")), CustomerStore.Save(Customer("Müller GmbH", "01067", "Dresden")) };
             var config = new MappingConfig { SheetName = "Rechnung" };
             string[] keys = { "BuyerName", "BuyerStreet", "BuyerPostcode", "BuyerCity", "BuyerCountry", "InvoiceDate", "DueDate" };
             for (int i = 0; i < keys.Length; i++) config.Get(keys[i]).Address = "B" + (i + 1);
@@ -152,24 +158,49 @@ namespace IxleTia.ERechnungAssistent.Tests
             using (var form = Open(new CustomerManagementForm(excel)))
             {
                 Find<Button>(form, "CustomerImport").PerformClick();
-                Assert.Equal(new[] { "Schulz KG", "Marktplatz 3", "80331", "München", "DE", "30" },
-                    new[] { "name", "street", "postcode", "city", "country", "paymentDays" }.Select(key => Find<TextBox>(form, "CustomerField_" + key).Text));
+                Assert.Equal(new[] { "Schulz KG", "Marktplatz 3", "80331", "München", "DE", "30", "" },
+                    new[] { "name", "street", "postcode", "city", "country", "paymentDays", "number" }.Select(key => Find<TextBox>(form, "CustomerField_" + key).Text));
                 // An imported customer is only stored by saving it.
-                Assert.Empty(CustomerStore.Search("", true));
+                Assert.Empty(CustomerStore.Search("Schulz", true));
                 Find<TextBox>(form, "CustomerField_email").Text = "rechnung@schulz.example";
                 Assert.Equal(new[] { "Kundenverwaltung" }, AnswerMessageBoxes(() => Find<Button>(form, "CustomerSave").PerformClick()));
 
-                CustomerRecord stored = CustomerStore.Search("", true).Single();
+                CustomerRecord stored = CustomerStore.Search("Schulz", true).Single();
                 Assert.Equal(new object[] { "Schulz KG", "rechnung@schulz.example", 30, false }, new object[] { stored.Name, stored.Email, stored.PaymentTermsDays, stored.Archived });
                 var grid = Find<DataGridView>(form, "CustomerGrid");
-                Assert.Equal(new[] { "Schulz KG" }, Names(grid));
+                Assert.Equal(new[] { "Meyer OHG", "Müller GmbH", "Schulz KG" }, Names(grid));
                 Assert.Equal(stored.CustomerNumber, Find<TextBox>(form, "CustomerField_number").Text);
 
+                Find<Button>(form, "CustomerNew").PerformClick();
+                Assert.Equal(new[] { "", "" }, new[] { "name", "number" }.Select(key => Find<TextBox>(form, "CustomerField_" + key).Text));
+                foreach (var field in new[] { new[] { "name", "Weber AG" }, new[] { "street", "Ring 9" }, new[] { "postcode", "04109" }, new[] { "city", "Leipzig" } })
+                    Find<TextBox>(form, "CustomerField_" + field[0]).Text = field[1];
+                Assert.Equal(new[] { "Kundenverwaltung" }, AnswerMessageBoxes(() => Find<Button>(form, "CustomerSave").PerformClick()));
+                List<CustomerRecord> all = CustomerStore.Search("", true);
+                Assert.Equal(new[] { "Meyer OHG", "Müller GmbH", "Schulz KG", "Weber AG" }, all.Select(customer => customer.Name));
+                Assert.Equal(others.Concat(new[] { stored }).Select(customer => customer.Id + " " + customer.City),
+                    all.Take(3).Select(customer => customer.Id + " " + customer.City));
+
                 AnswerMessageBoxes(() => Find<Button>(form, "CustomerArchive").PerformClick());
-                Assert.True(CustomerStore.Search("", true).Single().Archived);
-                Assert.Empty(Names(grid));
+                Assert.True(CustomerStore.Search("Weber", true).Single().Archived);
+                Assert.Equal(new[] { "Meyer OHG", "Müller GmbH", "Schulz KG" }, Names(grid));
                 FindAll<CheckBox>(form).Single().Checked = true;
-                Assert.Equal(new[] { "Schulz KG (archiviert)" }, Names(grid));
+                Assert.Equal("Weber AG (archiviert)", Names(grid).Last());
+            }
+        }
+
+        /// <summary>
+        /// Mono refuses to hand the licence notices (present beside the dll) to a viewer: the
+        /// failure is reported and the About window stays open.
+        /// </summary>
+        [Fact]
+        public void AboutReportsLicenceNoticesItCannotOpen()
+        {
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(AboutForm).Assembly.Location), "LICENSE.txt")));
+            using (var about = Open(new AboutForm()))
+            {
+                Assert.Equal(new[] { "Lizenzhinweise" }, AnswerMessageBoxes(() => FindAll<Button>(about).Single(button => button.Text == "Lizenzhinweise öffnen").PerformClick()));
+                Assert.True(about.Visible);
             }
         }
 
