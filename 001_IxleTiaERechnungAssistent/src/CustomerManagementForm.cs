@@ -127,8 +127,10 @@ namespace IxleTia.ERechnungAssistent
                 if (record.Id == selectedId) grid.CurrentCell = grid.Rows[row].Cells[0];
             }
             loading = false;
-            // If the previous customer is no longer listed, fall back to the first row.
-            if (grid.SelectedRows.Count == 0 && grid.Rows.Count > 0) grid.CurrentCell = grid.Rows[0].Cells[0];
+            // If the previous customer is no longer listed, fall back to the first row. An unsaved
+            // customer stays in the editor with no row selected.
+            if (current != null && selectedId == "") grid.ClearSelection();
+            else if (grid.SelectedRows.Count == 0 && grid.Rows.Count > 0) grid.CurrentCell = grid.Rows[0].Cells[0];
             // With an empty list and nothing in the editor, open a blank customer. If the list is
             // empty but "current" is set, LoadSelected returns without changes, so the editor
             // keeps its values while a search filters everything out.

@@ -34,7 +34,8 @@ internal sealed partial class ExcelInvoiceReader {
         foreach (KeyValuePair<string, string[]> kvp in labels)
         {
             bool assigned = false;
-            // Matching is by substring, so "datum" also hits "lieferdatum"; the first hit scanning
+            // Matching is by substring, but a cell holding another field's label that contains the
+            // match belongs to that field, so "datum" skips "lieferdatum"; the first hit scanning
             // rows top to bottom, then columns left to right, wins, and each field is mapped at
             // most once.
             for (int r = 1; r <= rows && !assigned; r++)
@@ -42,7 +43,8 @@ internal sealed partial class ExcelInvoiceReader {
                 for (int c = 1; c <= columns && !assigned; c++)
                 {
                     string cell = Normalize(values [r, c]).TrimEnd(':');
-                    if (!kvp.Value.Any(label => cell.Contains(label)))
+                    string? matched = kvp.Value.FirstOrDefault(label => cell.Contains(label));
+                    if (matched == null || labels.Any(other => other.Key != kvp.Key && other.Value.Any(label => label.Contains(matched) && cell.Contains(label))))
                     {
                         continue;
                     }

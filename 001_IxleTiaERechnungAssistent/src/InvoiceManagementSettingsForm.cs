@@ -280,8 +280,13 @@ namespace IxleTia.ERechnungAssistent
                 return;
             }
             // The folder is created before anything is written, so if creation throws, no setting
-            // and no scope choice is saved.
-            Directory.CreateDirectory(archive.Text.Trim());
+            // and no scope choice is saved; the failure is reported and the window stays open.
+            try { Directory.CreateDirectory(archive.Text.Trim()); }
+            catch (Exception exception)
+            {
+                MessageBox.Show(this, "Der Archivordner konnte nicht angelegt werden.\r\n\r\n" + exception.Message, "Rechnungsarchiv", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             // The chosen scope is saved for "invoiceManagement" so the next opening preselects it,
             // the same key the constructor reads.
             ScopedSettingsStore.SetSelectedScope("invoiceManagement", SelectedScope);

@@ -503,8 +503,8 @@ namespace IxleTia.ERechnungAssistent
         private void AlignFooterToInput()
         {
             if (IsDisposed || codeFrame == null || footer == null || codeFrame.Width <= 0 || footer.Width <= 0) return;
-            // The footer's right padding is set to the input frame's right margin so the buttons
-            // end flush with the input.
+            // The footer's right padding is set to the scroll host's right padding plus the input
+            // frame's right margin so the buttons end flush with the input.
             int rightBoundary = Math.Max(0, scrollHost.Padding.Right + codeFrame.Margin.Right);
             var padding = footer.Padding;
             if (padding.Right != rightBoundary) footer.Padding = new Padding(padding.Left, padding.Top, rightBoundary, padding.Bottom);

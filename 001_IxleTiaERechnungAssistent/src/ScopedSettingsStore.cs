@@ -206,9 +206,13 @@ namespace IxleTia.ERechnungAssistent
                         return XDocument.Parse(Convert.ToString(part.XML, CultureInfo.InvariantCulture));
                 }
             }
-            catch { }
-            // A missing, unreadable or unparsable part reads as an empty settings document. The
-            // next write then replaces the old part, and its entries are lost.
+            catch (Exception exception)
+            {
+                // An unreadable or unparsable part throws, so no write replaces it and loses its
+                // entries; GetWorkbook falls back instead.
+                throw new InvalidOperationException("Die Einstellungen dieser Excel-Datei konnten nicht gelesen werden: " + exception.Message, exception);
+            }
+            // A missing part reads as an empty settings document.
             return new XDocument(new XDeclaration("1.0", "utf-8", "yes"), new XElement(ns + "Settings", new XAttribute("version", "1.0")));
         }
 

@@ -420,12 +420,12 @@ namespace IxleTia.ERechnungAssistent
                 // shows and activates it again whether the selection succeeds, returns null or
                 // throws.
                 Hide();
-                // The result replaces the current selection even when it is null. Settings are
-                // saved only for a non-null result, so a null result leaves the stored range
-                // untouched.
-                selection = reader.SelectRange("Markieren Sie alle Zellen der Einheitenspalte, die eine Auswahlliste erhalten sollen, und bestätigen Sie mit OK.");
-                if (selection != null)
+                // Only a non-null result replaces the current selection and is saved, so a
+                // cancelled pick leaves the chosen and the stored range untouched.
+                var picked = reader.SelectRange("Markieren Sie alle Zellen der Einheitenspalte, die eine Auswahlliste erhalten sollen, und bestätigen Sie mit OK.");
+                if (picked != null)
                 {
+                    selection = picked;
                     selectionLabel.Text = "Ausgewählt: " + selection.QualifiedAddress;
                     selectionLabel.ForeColor = Green;
                     resultLabel.Text = "Excel-Zellen ausgewählt. Jetzt die gewünschten Einheiten anhaken und die Auswahlliste einrichten.";

@@ -152,7 +152,8 @@ namespace IxleTia.ERechnungAssistent
             var open = ActionButton("XML-Datei öffnen", true);
             open.Click += (sender, e) => OpenXml();
             var copy = ActionButton("XML kopieren", false);
-            copy.Click += (sender, e) => Clipboard.SetText(xmlText);
+            // Clipboard.SetText refuses an empty string, which a form made without XML holds.
+            copy.Click += (sender, e) => { if (xmlText.Length > 0) Clipboard.SetText(xmlText); };
 
             buttons.Controls.Add(close);
             buttons.Controls.Add(email);

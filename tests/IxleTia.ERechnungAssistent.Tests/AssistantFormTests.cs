@@ -173,6 +173,15 @@ namespace IxleTia.ERechnungAssistent.Tests
                     }
                     Assert.Equal("Rechnungsfelder zuordnen – TabellenFaktura", opened);
                     Assert.Contains(All<Label>(template), label => label.Text.StartsWith("19 von 40 Rechnungsfeldern"));
+
+                    // Cancelling a second pick in Excel keeps the cells chosen before.
+                    string answer = "'Rechnung'!$C$30:$C$40";
+                    excel.InputBoxHandler = (prompt, title) => answer;
+                    Button select = All<Button>(template).Single(button => button.Text == "Zellen in Excel auswählen");
+                    select.PerformClick();
+                    answer = null;
+                    select.PerformClick();
+                    Assert.Equal(new[] { "Excel-Vorlage vorbereitet" }, WindowTests.AnswerMessageBoxes(() => All<Button>(template).Single(button => button.Text == "Auswahlliste einrichten").PerformClick()));
                 }
             }
         }

@@ -42,6 +42,36 @@ namespace IxleTia.ERechnungAssistent.Tests
             Assert.Equal("vorgabe", ScopedSettingsStore.Get("email", "x", "vorgabe", null, SettingsStorageScope.Workbook));
             Assert.Throws<InvalidOperationException>(() => ScopedSettingsStore.Set("email", "x", "y", null, SettingsStorageScope.Workbook));
         }
+
+        [Fact]
+        public void AWriteThatCannotReadTheWorkbookKeepsItsOtherSettings()
+        {
+            var workbook = new WindowTests.Workbook();
+            ScopedSettingsStore.Set("invoiceManagement", "number.prefix", "WB-", workbook, SettingsStorageScope.Workbook);
+            Assert.Throws<InvalidOperationException>(() => ScopedSettingsStore.Set("email", "profile.xml", "<EmailSettings/>", new BusyWorkbook(workbook), SettingsStorageScope.Workbook));
+            Assert.Equal("WB-", ScopedSettingsStore.Get("invoiceManagement", "number.prefix", "", workbook, SettingsStorageScope.Workbook));
+        }
+
+        /// <summary>A workbook whose first read of its parts fails because Excel is busy.</summary>
+        public sealed class BusyWorkbook
+        {
+            private readonly WindowTests.Workbook workbook;
+            private bool busy = true;
+
+            public BusyWorkbook(WindowTests.Workbook workbook) { this.workbook = workbook; }
+
+            public WindowTests.XmlParts CustomXMLParts
+            {
+                get
+                {
+                    if (!busy) return workbook.CustomXMLParts;
+                    busy = false;
+                    throw new System.Runtime.InteropServices.COMException("Die Anwendung ist beschäftigt.", unchecked((int)0x8001010A));
+                }
+            }
+
+            public bool Saved { set { workbook.Saved = value; } }
+        }
     }
 
     public class EmailTemplateTests

@@ -123,6 +123,10 @@ namespace IxleTia.ERechnungAssistent.Tests
                 Find<ComboBox>(form, "ManagementStorageScope").SelectedIndex = 1;
                 Assert.Equal("RE-{JJJJ}-", FindAll<PaddedTextBox>(form)[0].Text);
                 Assert.Equal(4m, FindAll<PaddedNumericUpDown>(form)[0].Value);
+                // A folder that cannot be created is reported, and the window stays open.
+                File.WriteAllText(Path.Combine(folder.Root, "Datei"), "");
+                Assert.Equal(new[] { "Rechnungsarchiv" }, AnswerMessageBoxes(() => SaveSettings(form, "XX-", 3, 7, Path.Combine(folder.Root, "Datei", "Archiv"))));
+                Assert.False(form.IsDisposed);
                 SaveSettings(form, "WB-", 3, 7, workbookArchive);
             }
 
@@ -162,6 +166,10 @@ namespace IxleTia.ERechnungAssistent.Tests
                     new[] { "name", "street", "postcode", "city", "country", "paymentDays", "number" }.Select(key => Find<TextBox>(form, "CustomerField_" + key).Text));
                 // An imported customer is only stored by saving it.
                 Assert.Empty(CustomerStore.Search("Schulz", true));
+                // Filtering the list keeps the unsaved customer in the editor.
+                Find<TextBox>(form, "CustomerSearch").Text = "M";
+                Find<TextBox>(form, "CustomerSearch").Text = "";
+                Assert.Equal("Schulz KG", Find<TextBox>(form, "CustomerField_name").Text);
                 Find<TextBox>(form, "CustomerField_email").Text = "rechnung@schulz.example";
                 Assert.Equal(new[] { "Kundenverwaltung" }, AnswerMessageBoxes(() => Find<Button>(form, "CustomerSave").PerformClick()));
 
@@ -235,7 +243,7 @@ namespace IxleTia.ERechnungAssistent.Tests
         /// Runs the action and confirms every message box it shows (Mono's own message box form),
         /// returning their captions.
         /// </summary>
-        private static List<string> AnswerMessageBoxes(Action action)
+        internal static List<string> AnswerMessageBoxes(Action action)
         {
             var captions = new List<string>();
             using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
