@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Runtime.InteropServices;
 
 namespace IxleTia.ERechnungAssistent
 {

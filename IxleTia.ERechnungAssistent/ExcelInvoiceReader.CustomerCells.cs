@@ -1,10 +1,4 @@
 using System;
-using System.Data.SQLite;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace IxleTia.ERechnungAssistent
 {

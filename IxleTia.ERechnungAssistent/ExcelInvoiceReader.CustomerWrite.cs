@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices.ComTypes;
-using System.Windows.Forms;
-using System.Xml.XPath;
 
 namespace IxleTia.ERechnungAssistent
 {

@@ -1,11 +1,5 @@
 using System;
-using System.Data.SQLite;
 using System.Globalization;
-using System.IO.Compression;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
-using System.Security.Cryptography;
 
 namespace IxleTia.ERechnungAssistent
 {

@@ -1,7 +1,5 @@
 using System;
-using System.Data.SQLite;
 using System.Globalization;
-using System.Windows.Forms;
 
 namespace IxleTia.ERechnungAssistent
 {

@@ -1,11 +1,5 @@
 using System;
-using System.Data.SQLite;
 using System.Globalization;
-using System.IO.Compression;
-using System.Linq;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace IxleTia.ERechnungAssistent
 {

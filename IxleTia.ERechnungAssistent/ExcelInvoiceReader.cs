@@ -1,11 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Data.SQLite;
 
 namespace IxleTia.ERechnungAssistent
 {

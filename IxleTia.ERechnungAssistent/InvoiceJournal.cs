@@ -1,7 +1,4 @@
 using System;
-using System.Data.SQLite;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace IxleTia.ERechnungAssistent
 {

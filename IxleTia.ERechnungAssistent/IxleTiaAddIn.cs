@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
