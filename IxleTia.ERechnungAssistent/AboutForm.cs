@@ -77,7 +77,7 @@ namespace IxleTia.ERechnungAssistent
             header.Controls.Add(headline, 0, 0);
             Label version = new Label
             {
-                Text = "Version 1.6.0",
+                Text = "Version " + LicenseService.CurrentVersion,
                 Dock = DockStyle.Fill,
                 AutoSize = true,
                 Font = new Font("Segoe UI Semibold", 11F, FontStyle.Bold),

@@ -18,7 +18,7 @@ namespace IxleTia.ERechnungAssistent
                     // The first part with this exact namespace wins.
                     if (string.Equals(
                             namespaceUri,
-                            "urn:ixletia:erechnung-assistent:config:v1",
+                            MappingConfig.XmlNamespace,
                             StringComparison.Ordinal))
                         return MappingConfig.FromXml(Convert.ToString(((dynamic)part).XML, CultureInfo.InvariantCulture));
                 }
@@ -41,7 +41,7 @@ namespace IxleTia.ERechnungAssistent
                 string namespaceUri = Convert.ToString(((dynamic)part).NamespaceURI, CultureInfo.InvariantCulture);
                 if (string.Equals(
                         namespaceUri,
-                        "urn:ixletia:erechnung-assistent:config:v1",
+                        MappingConfig.XmlNamespace,
                         StringComparison.Ordinal))
                 {
                     ((dynamic)part).Delete();

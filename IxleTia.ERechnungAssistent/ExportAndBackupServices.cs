@@ -214,7 +214,7 @@ namespace IxleTia.ERechnungAssistent
             string temporaryDirectory = Path.Combine(Path.GetTempPath(),
                 "TabellenFaktura-Backup-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(temporaryDirectory);
-            string temporaryDatabase = Path.Combine(temporaryDirectory, "tabellenfaktura.db");
+            string temporaryDatabase = Path.Combine(temporaryDirectory, ScopedSettingsStore.DatabaseFileName);
             string temporaryBackup = Path.Combine(temporaryDirectory, "backup.tfbackup");
 
             try

@@ -533,12 +533,12 @@ namespace IxleTia.ERechnungAssistent
                 // are open; fields for closed windows are passed as null.
                 WindowSizeStore.ResetAll();
                 // Each call passes a default size followed by a second, smaller size.
-                WindowSizeStore.ApplyDefaultSize(form, new Size(1750, 1200), new Size(980, 680));
-                WindowSizeStore.ApplyDefaultSize(xrechnungForm, new Size(1750, 1200), new Size(980, 680));
-                WindowSizeStore.ApplyDefaultSize(previewForm, new Size(1750, 1200), new Size(980, 680));
-                WindowSizeStore.ApplyDefaultSize(templateForm, new Size(1080, 1080), new Size(900, 900));
-                WindowSizeStore.ApplyDefaultSize(emailSettingsForm, new Size(1120, 900), new Size(900, 680));
-                WindowSizeStore.ApplyDefaultSize(customerManagementForm, new Size(1380, 900), new Size(1160, 780));
+                WindowSizeStore.ApplyDefaultSize(form, WindowLayoutProfiles.Assistant.PreferredLogicalSize, WindowLayoutProfiles.Assistant.MinimumLogicalSize);
+                WindowSizeStore.ApplyDefaultSize(xrechnungForm, WindowLayoutProfiles.XRechnungAssistant.PreferredLogicalSize, WindowLayoutProfiles.XRechnungAssistant.MinimumLogicalSize);
+                WindowSizeStore.ApplyDefaultSize(previewForm, WindowLayoutProfiles.InvoicePreview.PreferredLogicalSize, WindowLayoutProfiles.InvoicePreview.MinimumLogicalSize);
+                WindowSizeStore.ApplyDefaultSize(templateForm, WindowLayoutProfiles.TemplatePreparation.PreferredLogicalSize, WindowLayoutProfiles.TemplatePreparation.MinimumLogicalSize);
+                WindowSizeStore.ApplyDefaultSize(emailSettingsForm, WindowLayoutProfiles.EmailDraft.PreferredLogicalSize, WindowLayoutProfiles.EmailDraft.MinimumLogicalSize);
+                WindowSizeStore.ApplyDefaultSize(customerManagementForm, WindowLayoutProfiles.CustomerManagement.PreferredLogicalSize, WindowLayoutProfiles.CustomerManagement.MinimumLogicalSize);
                 MessageBox.Show("Die gespeicherten Fenstergrößen wurden zurückgesetzt. Bereits geöffnete Fenster wurden auf die empfohlenen Standardgrößen angepasst.",
                     "Fenstergrößen zurückgesetzt", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

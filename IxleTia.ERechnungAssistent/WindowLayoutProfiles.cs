@@ -20,8 +20,8 @@ namespace IxleTia.ERechnungAssistent
     }
 
     /// <summary>
-    /// One profile per window that remembers its size. The defaults match the sizes that
-    /// IxleTiaAddIn.ResetWindowSizes applies to open windows.
+    /// One profile per window that remembers its size. IxleTiaAddIn.ResetWindowSizes applies
+    /// these defaults to open windows.
     /// </summary>
     internal static class WindowLayoutProfiles
     {

@@ -16,7 +16,7 @@ namespace IxleTia.ERechnungAssistent
     {
         private static readonly Color Navy = Color.FromArgb(28, 45, 68);
         private static readonly Color Blue = Color.FromArgb(32, 111, 173);
-        private static readonly Color Green = Color.FromArgb(31, 111, 78);
+        private static readonly Color Green = PrimaryButtonStyle.Green;
 
         private readonly string xmlPath;
         private readonly string xmlText;
@@ -188,7 +188,7 @@ namespace IxleTia.ERechnungAssistent
             panel.ColumnCount = 1;
             panel.RowCount = 4;
             panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            for (int index = 0; index < 4; index++)
+            for (int index = 0; index < panel.RowCount; index++)
             {
                 panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             }

@@ -15,7 +15,7 @@ internal static class InstallerPayload
 
 internal static class InstallerLauncher
 {
-    const string FileName = "TabellenFaktura-1.6.0-x64.msi";
+    const string FileName = "TabellenFaktura-" + InstallerPayload.Version + "-x64.msi";
     [DllImport("msi.dll", CharSet=CharSet.Unicode)] static extern uint MsiInstallProduct(string package, string properties);
     [DllImport("msi.dll")] static extern uint MsiSetInternalUI(uint level, ref IntPtr owner);
     [DllImport("msi.dll", CharSet=CharSet.Unicode)] static extern uint MsiEnableLog(uint mode, string path, uint attributes);
