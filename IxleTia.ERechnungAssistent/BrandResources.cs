@@ -18,8 +18,7 @@ namespace IxleTia.ERechnungAssistent
                 if (cachedIcon != null) return cachedIcon;
                 try
                 {
-                    string locationPath = Assembly.GetExecutingAssembly().Location;
-                    string folder = Path.GetDirectoryName(locationPath);
+                    string folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     string iconPath = Path.Combine(folder, "tabellenfaktura.ico");
                     if (File.Exists(iconPath)) cachedIcon = new Icon(iconPath);
                 }

@@ -343,7 +343,7 @@ namespace IxleTia.ERechnungAssistent
             if (string.IsNullOrWhiteSpace(paymentDays.Text)) paymentTermsDays = 0;
             else if (!int.TryParse(paymentDays.Text.Trim(), out paymentTermsDays)
                      || paymentTermsDays < 0 || paymentTermsDays > 3650)
-                throw new System.InvalidOperationException("Das Zahlungsziel muss eine ganze Zahl zwischen 0 und 3650 sein.");
+                throw new InvalidOperationException("Das Zahlungsziel muss eine ganze Zahl zwischen 0 und 3650 sein.");
             record.PaymentTermsDays = paymentTermsDays;
             return record;
         }

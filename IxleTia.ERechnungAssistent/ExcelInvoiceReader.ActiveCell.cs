@@ -7,8 +7,7 @@ internal sealed partial class ExcelInvoiceReader
     public string ActiveCellAddress()
     {
         RequireWorkbook();
-        dynamic dynamicApplication = application;
-        dynamic activeCell = dynamicApplication.ActiveCell;
+        dynamic activeCell = application.ActiveCell;
         dynamic worksheet = activeCell.Worksheet;
         string sheet = System.Convert.ToString(worksheet.Name, CultureInfo.CurrentCulture);
         // Relative address without dollar signs, e.g. B7.

@@ -39,8 +39,7 @@ namespace IxleTia.ERechnungAssistent
             for (int i = 0; i < customerHeaders.Length; i++)
             {
                 active.Worksheet.Cells[row + i, col].Value2 = customerHeaders[i];
-                dynamic valueCell = active.Worksheet.Cells[row + i, col + 1];
-                valueCell.Value2 = customerValues[i];
+                active.Worksheet.Cells[row + i, col + 1].Value2 = customerValues[i];
             }
             // Header formatieren: fett, helles Blau, Spaltenbreite anpassen
             dynamic headerRange = active.Worksheet.Range[active.Worksheet.Cells[row, col], active.Worksheet.Cells[row + customerHeaders.Length - 1, col]];

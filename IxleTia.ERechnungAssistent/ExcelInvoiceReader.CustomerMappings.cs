@@ -6,7 +6,7 @@ namespace IxleTia.ERechnungAssistent
 {
     internal sealed partial class ExcelInvoiceReader
     {
-        private void WriteCustomerMappings(object workbook, MappingConfig config, Dictionary<string, object> values, CustomerExcelTransferResult result)
+        private void WriteCustomerMappings(dynamic workbook, MappingConfig config, Dictionary<string, object> values, CustomerExcelTransferResult result)
         {
             // Case-insensitive, so "a1" and "A1" group as one cell.
             var grouped = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
@@ -33,7 +33,7 @@ namespace IxleTia.ERechnungAssistent
                     value = (Convert.ToString(values["BuyerPostcode"], CultureInfo.CurrentCulture) + " " + Convert.ToString(values["BuyerCity"], CultureInfo.CurrentCulture)).Trim();
                 else
                     value = values[cell.Value[0]];
-                WriteQualifiedValue((dynamic)workbook, cell.Key, value);
+                WriteQualifiedValue(workbook, cell.Key, value);
                 // Counts cells written, not fields, so a shared cell counts once.
                 result.WrittenFieldCount++;
             }

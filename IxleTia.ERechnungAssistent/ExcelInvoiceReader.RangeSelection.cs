@@ -23,9 +23,9 @@ namespace IxleTia.ERechnungAssistent
                 }
 
                 dynamic range = reference;
-                var sheetName = (string)Convert.ToString(range.Worksheet.Name, CultureInfo.CurrentCulture);
-                var rangeAddress = (string)Convert.ToString(range.Address[true, true], CultureInfo.InvariantCulture);
-                var firstCellAddress = (string)Convert.ToString(range.Cells[1, 1].Address[true, true], CultureInfo.InvariantCulture);
+                string sheetName = Convert.ToString(range.Worksheet.Name, CultureInfo.CurrentCulture);
+                string rangeAddress = Convert.ToString(range.Address[true, true], CultureInfo.InvariantCulture);
+                string firstCellAddress = Convert.ToString(range.Cells[1, 1].Address[true, true], CultureInfo.InvariantCulture);
                 // Only the top-left cell's letters, e.g. "B" from "$B$4"; empty without a match.
                 var match = Regex.Match(firstCellAddress, @"\$([A-Z]{1,3})\$");
                 // Apostrophes in the sheet name are doubled inside the quotes, so Q'1 becomes

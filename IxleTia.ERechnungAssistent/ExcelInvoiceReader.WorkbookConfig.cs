@@ -10,17 +10,17 @@ namespace IxleTia.ERechnungAssistent
             // Any COM or parse failure yields null, just like a workbook without settings.
             try
             {
-                object parts = workbook.CustomXMLParts;
-                for (int i = 1; i <= ((dynamic)parts).Count; i++)
+                dynamic parts = workbook.CustomXMLParts;
+                for (int i = 1; i <= parts.Count; i++)
                 {
-                    object part = ((dynamic)parts).Item(i);
-                    string namespaceUri = Convert.ToString(((dynamic)part).NamespaceURI, CultureInfo.InvariantCulture);
+                    dynamic part = parts.Item(i);
+                    string namespaceUri = Convert.ToString(part.NamespaceURI, CultureInfo.InvariantCulture);
                     // The first part with this exact namespace wins.
                     if (string.Equals(
                             namespaceUri,
                             MappingConfig.XmlNamespace,
                             StringComparison.Ordinal))
-                        return MappingConfig.FromXml(Convert.ToString(((dynamic)part).XML, CultureInfo.InvariantCulture));
+                        return MappingConfig.FromXml(Convert.ToString(part.XML, CultureInfo.InvariantCulture));
                 }
             }
             catch
@@ -32,23 +32,23 @@ namespace IxleTia.ERechnungAssistent
 
         private static void SaveConfig(dynamic workbook, MappingConfig config)
         {
-            object parts = workbook.CustomXMLParts;
+            dynamic parts = workbook.CustomXMLParts;
             // Walks backwards because deleting an item renumbers the later items in this 1-based
             // collection, so a forward loop would skip parts.
-            for (int i = Convert.ToInt32(((dynamic)parts).Count); i >= 1; i--)
+            for (int i = Convert.ToInt32(parts.Count); i >= 1; i--)
             {
-                object part = ((dynamic)parts).Item(i);
-                string namespaceUri = Convert.ToString(((dynamic)part).NamespaceURI, CultureInfo.InvariantCulture);
+                dynamic part = parts.Item(i);
+                string namespaceUri = Convert.ToString(part.NamespaceURI, CultureInfo.InvariantCulture);
                 if (string.Equals(
                         namespaceUri,
                         MappingConfig.XmlNamespace,
                         StringComparison.Ordinal))
                 {
-                    ((dynamic)part).Delete();
+                    part.Delete();
                 }
             }
 
-            ((dynamic)parts).Add(config.ToXml());
+            parts.Add(config.ToXml());
             // Marks the workbook as changed so Excel offers to save the new settings part.
             workbook.Saved = false;
         }

@@ -23,24 +23,23 @@ namespace IxleTia.ERechnungAssistent
             {
                 return result;
             }
-            object word = null;
-            object options = null;
-            object signatures = null;
+            dynamic word = null;
+            dynamic options = null;
+            dynamic signatures = null;
             try
             {
                 word = Activator.CreateInstance(wordType);
-                try { dynamic w = word; w.Visible = false; } catch { }
-                dynamic app = word;
-                options = app.EmailOptions.EmailSignature;
-                signatures = ((dynamic)options).EmailSignatureEntries;
-                int count = Convert.ToInt32(((dynamic)signatures).Count, System.Globalization.CultureInfo.InvariantCulture);
+                try { word.Visible = false; } catch { }
+                options = word.EmailOptions.EmailSignature;
+                signatures = options.EmailSignatureEntries;
+                int count = Convert.ToInt32(signatures.Count, System.Globalization.CultureInfo.InvariantCulture);
                 for (int i = 1; i <= count; i++)
                 {
-                    object entry = null;
+                    dynamic entry = null;
                     try
                     {
-                        entry = ((dynamic)signatures).Item(i);
-                        string name = Convert.ToString(((dynamic)entry).Name, System.Globalization.CultureInfo.CurrentCulture) ?? "";
+                        entry = signatures.Item(i);
+                        string name = Convert.ToString(entry.Name, System.Globalization.CultureInfo.CurrentCulture) ?? "";
                         if (!string.IsNullOrWhiteSpace(name))
                         {
                             result.Add(new OutlookSignatureInfo { Name = name });
@@ -59,7 +58,7 @@ namespace IxleTia.ERechnungAssistent
             {
                 // Word is quit without saving before the collection objects and the application
                 // reference are released.
-                try { if (word != null) ((dynamic)word).Quit(false); } catch { }
+                try { if (word != null) word.Quit(false); } catch { }
                 Release(signatures);
                 Release(options);
                 Release(word);
@@ -115,26 +114,25 @@ namespace IxleTia.ERechnungAssistent
             {
                 return result;
             }
-            object outlook = null;
-            object namespaceObject = null;
-            object accounts = null;
+            dynamic outlook = null;
+            dynamic namespaceObject = null;
+            dynamic accounts = null;
             try
             {
                 outlook = Activator.CreateInstance(outlookType);
-                dynamic app = outlook;
-                namespaceObject = app.Session;
-                accounts = ((dynamic)namespaceObject).Accounts;
+                namespaceObject = outlook.Session;
+                accounts = namespaceObject.Accounts;
                 // Outlook COM collections are indexed from 1 up to Count.
-                int count = Convert.ToInt32(((dynamic)accounts).Count, System.Globalization.CultureInfo.InvariantCulture);
+                int count = Convert.ToInt32(accounts.Count, System.Globalization.CultureInfo.InvariantCulture);
                 for (int i = 1; i <= count; i++)
                 {
-                    object account = null;
+                    dynamic account = null;
                     try
                     {
-                        account = ((dynamic)accounts).Item(i);
-                        string caption = Convert.ToString(((dynamic)account).DisplayName, System.Globalization.CultureInfo.CurrentCulture) ?? "";
+                        account = accounts.Item(i);
+                        string caption = Convert.ToString(account.DisplayName, System.Globalization.CultureInfo.CurrentCulture) ?? "";
                         string smtp = "";
-                        try { smtp = Convert.ToString(((dynamic)account).SmtpAddress, System.Globalization.CultureInfo.InvariantCulture) ?? ""; } catch { }
+                        try { smtp = Convert.ToString(account.SmtpAddress, System.Globalization.CultureInfo.InvariantCulture) ?? ""; } catch { }
                         string key = string.IsNullOrWhiteSpace(smtp) ? caption : smtp;
                         string display = string.IsNullOrWhiteSpace(smtp) || string.Equals(caption, smtp, StringComparison.OrdinalIgnoreCase)
                             ? key
@@ -205,7 +203,7 @@ namespace IxleTia.ERechnungAssistent
                         "Bitte wählen Sie es in den E-Mail-Einstellungen erneut aus.");
                 }
             }
-            object mail = null;
+            dynamic mail = null;
             if (selectedAccount != null)
             {
                 try
@@ -226,49 +224,48 @@ namespace IxleTia.ERechnungAssistent
             {
                 mail = app.CreateItem(0);
             }
-            dynamic mailItem = mail;
 
             if (selectedAccount != null)
             {
                 // Bind the sending account before assigning To/body/attachments
                 // and before display.
-                mailItem.SendUsingAccount = selectedAccount;
-                SetRepresentedSender(mailItem, selectedAccount, accountKey);
+                mail.SendUsingAccount = selectedAccount;
+                SetRepresentedSender(mail, selectedAccount, accountKey);
             }
 
-            mailItem.To = recipients.Trim();
-            mailItem.Subject = subject ?? "";
+            mail.To = recipients.Trim();
+            mail.Subject = subject ?? "";
             // Any other messageFormat leaves BodyFormat at Outlook's default.
             if (string.Equals(messageFormat, "html", StringComparison.OrdinalIgnoreCase))
             {
-                mailItem.BodyFormat = 2; // olFormatHTML
+                mail.BodyFormat = 2; // olFormatHTML
             }
             else if (string.Equals(messageFormat, "text", StringComparison.OrdinalIgnoreCase))
             {
-                mailItem.BodyFormat = 1; // olFormatPlain
+                mail.BodyFormat = 1; // olFormatPlain
             }
             // Outlook needs an absolute path, so a relative path is resolved against the current
             // directory.
-            mailItem.Attachments.Add(Path.GetFullPath(attachmentPath));
-            mailItem.Display(false);
+            mail.Attachments.Add(Path.GetFullPath(attachmentPath));
+            mail.Display(false);
             // The sending account is applied again after Display, so the open draft carries the
             // selected account.
             if (selectedAccount != null)
             {
-                mailItem.SendUsingAccount = selectedAccount;
-                SetRepresentedSender(mailItem, selectedAccount, accountKey);
+                mail.SendUsingAccount = selectedAccount;
+                SetRepresentedSender(mail, selectedAccount, accountKey);
             }
             InsertTextAndSelectedSignature(mail, plainBody, messageFormat, signatureMode, signatureName, accountKey);
         }
 
-        private static void InsertTextAndSelectedSignature(object mail, string plainBody, string messageFormat,
+        private static void InsertTextAndSelectedSignature(dynamic mail, string plainBody, string messageFormat,
             string signatureMode, string signatureName, string accountKey)
         {
             // Pauses 350 ms after Display before the inspector's Word editor is accessed.
-            System.Threading.Thread.Sleep(350);
+            Thread.Sleep(350);
             try
             {
-                dynamic inspector = ((dynamic)mail).GetInspector;
+                dynamic inspector = mail.GetInspector;
                 dynamic editor = inspector.WordEditor;
                 dynamic app = editor.Application;
                 dynamic emailSignature = app.EmailOptions.EmailSignature;
@@ -277,8 +274,8 @@ namespace IxleTia.ERechnungAssistent
                 int count = Convert.ToInt32(signatures.Count, System.Globalization.CultureInfo.InvariantCulture);
                 for (int i = 1; i <= count; i++)
                 {
-                    object entry = signatures.Item(i);
-                    available.Add(Convert.ToString(((dynamic)entry).Name, System.Globalization.CultureInfo.CurrentCulture) ?? "");
+                    dynamic entry = signatures.Item(i);
+                    available.Add(Convert.ToString(entry.Name, System.Globalization.CultureInfo.CurrentCulture) ?? "");
                 }
                 string outlookDefault = "";
                 try { outlookDefault = Convert.ToString(emailSignature.NewMessageSignature, System.Globalization.CultureInfo.CurrentCulture) ?? ""; } catch { }
@@ -307,11 +304,11 @@ namespace IxleTia.ERechnungAssistent
                 // Any format other than "text", including unknown values, falls back to HTML.
                 if (string.Equals(messageFormat, "text", StringComparison.OrdinalIgnoreCase))
                 {
-                    ((dynamic)mail).Body = plainBody ?? "";
+                    mail.Body = plainBody ?? "";
                 }
                 else
                 {
-                    ((dynamic)mail).HTMLBody = PlainTextToHtml(plainBody);
+                    mail.HTMLBody = PlainTextToHtml(plainBody);
                 }
             }
         }
@@ -319,7 +316,7 @@ namespace IxleTia.ERechnungAssistent
         // Inserts the signature file at the end of the compose editor.
         // Formatted .rtf signatures are opened in Word and pasted with their
         // original formatting; plain .txt signatures remain plain text.
-        private static void InsertSignatureFile(object editor, string signatureName, string messageFormat)
+        private static void InsertSignatureFile(dynamic editor, string signatureName, string messageFormat)
         {
             // The name must be a bare file name with no directory part, so the path built below
             // always stays inside the Signatures folder.
@@ -342,17 +339,17 @@ namespace IxleTia.ERechnungAssistent
             }
             // Content.End minus one places the anchor before the document's final paragraph mark.
             // Math.Max keeps it at 0 when the editor is empty.
-            int end = Math.Max(0, Convert.ToInt32(((dynamic)editor).Content.End, System.Globalization.CultureInfo.InvariantCulture) - 1);
-            dynamic anchor = ((dynamic)editor).Range(end, end);
+            int end = Math.Max(0, Convert.ToInt32(editor.Content.End, System.Globalization.CultureInfo.InvariantCulture) - 1);
+            dynamic anchor = editor.Range(end, end);
             if (string.Equals(Path.GetExtension(path), ".txt", StringComparison.OrdinalIgnoreCase))
             {
                 // Encoding.Default is the system ANSI code page on .NET Framework, not UTF-8.
-                anchor.InsertAfter(File.ReadAllText(path, System.Text.Encoding.Default));
+                anchor.InsertAfter(File.ReadAllText(path, Encoding.Default));
                 return;
             }
-            object word = null;
-            object wordDoc = null;
-            object wordRange = null;
+            dynamic word = null;
+            dynamic wordDoc = null;
+            dynamic wordRange = null;
             try
             {
                 Type wordType = Type.GetTypeFromProgID("Word.Application");
@@ -361,12 +358,12 @@ namespace IxleTia.ERechnungAssistent
                     throw new InvalidOperationException("Microsoft Word wurde für die formatierte Outlook-Signatur nicht gefunden.");
                 }
                 word = Activator.CreateInstance(wordType);
-                try { ((dynamic)word).Visible = false; } catch { }
+                try { word.Visible = false; } catch { }
                 // Positional arguments are ConfirmConversions false, ReadOnly true and
                 // AddToRecentFiles false, so the signature file is never modified.
-                wordDoc = ((dynamic)word).Documents.Open(path, false, true, false);
-                wordRange = ((dynamic)wordDoc).Content;
-                ((dynamic)wordRange).Copy();
+                wordDoc = word.Documents.Open(path, false, true, false);
+                wordRange = wordDoc.Content;
+                wordRange.Copy();
                 // 16 = wdFormatOriginalFormatting
                 anchor.PasteAndFormat(16);
             }
@@ -374,8 +371,8 @@ namespace IxleTia.ERechnungAssistent
             {
                 // The document is closed without saving, and the private Word instance is quit
                 // before the COM references are released.
-                try { if (wordDoc != null) { ((dynamic)wordDoc).Close(false); } } catch { }
-                try { if (word != null) { ((dynamic)word).Quit(); } } catch { }
+                try { if (wordDoc != null) { wordDoc.Close(false); } } catch { }
+                try { if (word != null) { word.Quit(); } } catch { }
                 Release(wordRange);
                 Release(wordDoc);
                 Release(word);
@@ -385,24 +382,23 @@ namespace IxleTia.ERechnungAssistent
 
         // An account matches when the key equals its SMTP address or its
         // display name.
-        private static bool AccountMatches(object account, string key)
+        private static bool AccountMatches(dynamic account, string key)
         {
-            dynamic acct = account;
-            if (acct == null) return false;
+            if (account == null) return false;
             string caption = "";
             string smtp = "";
-            try { caption = Convert.ToString(acct.DisplayName, System.Globalization.CultureInfo.CurrentCulture) ?? ""; } catch { }
-            try { smtp = Convert.ToString(acct.SmtpAddress, System.Globalization.CultureInfo.InvariantCulture) ?? ""; } catch { }
+            try { caption = Convert.ToString(account.DisplayName, System.Globalization.CultureInfo.CurrentCulture) ?? ""; } catch { }
+            try { smtp = Convert.ToString(account.SmtpAddress, System.Globalization.CultureInfo.InvariantCulture) ?? ""; } catch { }
             return string.Equals(key, smtp, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(key, caption, StringComparison.OrdinalIgnoreCase);
         }
 
         // Makes the sender follow the selected account: sets SentOnBehalfOfName
         // to its SMTP address and rebinds SendUsingAccount if it does not match.
-        private static void SetRepresentedSender(object mail, object selectedAccount, string accountKey)
+        private static void SetRepresentedSender(dynamic mail, dynamic selectedAccount, string accountKey)
         {
             string sender = "";
-            try { sender = Convert.ToString(((dynamic)selectedAccount).SmtpAddress, System.Globalization.CultureInfo.InvariantCulture) ?? ""; } catch { }
+            try { sender = Convert.ToString(selectedAccount.SmtpAddress, System.Globalization.CultureInfo.InvariantCulture) ?? ""; } catch { }
             if (string.IsNullOrWhiteSpace(sender))
             {
                 // Without an SMTP address on the account, the stored key is used as the
@@ -411,17 +407,16 @@ namespace IxleTia.ERechnungAssistent
             }
             if (!string.IsNullOrWhiteSpace(sender))
             {
-                try { ((dynamic)mail).SentOnBehalfOfName = sender; } catch { }
+                try { mail.SentOnBehalfOfName = sender; } catch { }
             }
             try
             {
-                dynamic draft = mail;
-                object boundAccount = draft.SendUsingAccount;
+                object boundAccount = mail.SendUsingAccount;
                 // Rebinds only when the bound account is missing or matches neither the key's SMTP
                 // address nor its display name. Errors are ignored.
                 if (boundAccount == null || !AccountMatches(boundAccount, accountKey))
                 {
-                    draft.SendUsingAccount = selectedAccount;
+                    mail.SendUsingAccount = selectedAccount;
                 }
             }
             catch

@@ -151,8 +151,7 @@ namespace ExcelHost
                     left += ButtonSize.Width + 4;
                     string tip = string.IsNullOrEmpty(button.ScreenTip) ? button.Label : button.ScreenTip;
                     tips.SetToolTip(control, string.IsNullOrEmpty(button.SuperTip) ? tip : tip + "\n" + button.SuperTip);
-                    RibbonButton clicked = button;
-                    control.Click += delegate { RunCallback(clicked); };
+                    control.Click += delegate { RunCallback(button); };
                     box.Controls.Add(control);
                 }
                 ribbon.Controls.Add(box);
