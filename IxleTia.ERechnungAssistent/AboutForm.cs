@@ -9,7 +9,7 @@ namespace IxleTia.ERechnungAssistent
     internal sealed class AboutForm : Form
     {
         private static readonly Color Navy = Color.FromArgb(19, 43, 69);
-        private static readonly Color Blue = Color.FromArgb(18, 153, 106);
+        private static readonly Color Accent = Color.FromArgb(18, 153, 106);
         private static readonly Color Green = Color.FromArgb(18, 153, 106);
         private static readonly Color Border = Color.FromArgb(210, 218, 226);
         private static readonly Color PaleBlue = Color.FromArgb(242, 247, 251);
@@ -128,7 +128,7 @@ namespace IxleTia.ERechnungAssistent
             contentViewport.Controls.Add(table);
             table.Controls.Add(Card("ZUGFeRD und XRechnung · EN 16931",
                 "ZUGFeRD-Hybridrechnungen mit PDF/A-3 sowie reine XRechnung-XML für Behörden.\r\nGeprüfte Ausgaben können als kontrollierter Outlook-Entwurf mit Anlage vorbereitet werden.",
-                0, Blue), 0, 0);
+                0, Accent), 0, 0);
             table.Controls.Add(Card("Lokale Verarbeitung",
                 "Rechnungsinhalte werden ausschließlich auf diesem Computer verarbeitet.\r\nEs findet keine Übertragung der Rechnungsdaten an einen Cloud-Dienst statt.",
                 1, Green), 0, 1);
@@ -157,7 +157,7 @@ namespace IxleTia.ERechnungAssistent
             footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             footer.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             Button close = FooterButton("Schließen", delegate { Close(); }, true);
-            Button notices = FooterButton("Lizenzhinweise öffnen", OpenLicense, false);
+            Button notices = FooterButton("Lizenzhinweise öffnen", OpenLicenseNotices, false);
             // Only the left button keeps a 10 px gap. The close button sits flush against the
             // footer padding.
             notices.Margin = new Padding(0, 0, 10, 0);
@@ -301,11 +301,11 @@ namespace IxleTia.ERechnungAssistent
                 Margin = new Padding(10, 0, 0, 0),
                 Font = new Font("Segoe UI Semibold", 9.5F, FontStyle.Bold),
                 FlatStyle = FlatStyle.Flat,
-                BackColor = primary ? Blue : Color.White,
+                BackColor = primary ? Accent : Color.White,
                 ForeColor = primary ? Color.White : Navy
             };
-            button.FlatAppearance.BorderColor = primary ? Blue : Color.FromArgb(140, 157, 173);
-            button.Image = AssistantForm.CreateButtonIcon(text, primary ? Color.White : Blue);
+            button.FlatAppearance.BorderColor = primary ? Accent : Color.FromArgb(140, 157, 173);
+            button.Image = AssistantForm.CreateButtonIcon(text, primary ? Color.White : Accent);
             button.ImageAlign = ContentAlignment.MiddleLeft;
             button.TextAlign = ContentAlignment.MiddleCenter;
             button.TextImageRelation = TextImageRelation.ImageBeforeText;
@@ -313,7 +313,7 @@ namespace IxleTia.ERechnungAssistent
             return button;
         }
 
-        private void OpenLicense(object sender, EventArgs args)
+        private void OpenLicenseNotices(object sender, EventArgs args)
         {
             // The licence file is looked up in the folder of this assembly. If it is missing, a
             // warning is shown and nothing is opened.

@@ -202,7 +202,7 @@ namespace IxleTia.ERechnungAssistent
                 AutoScroll = true,
                 BackColor = Color.White
             };
-            TableLayoutPanel form = new TableLayoutPanel
+            TableLayoutPanel fieldTable = new TableLayoutPanel
             {
                 Name = "CustomerEditorFields",
                 ColumnCount = 2,
@@ -213,27 +213,27 @@ namespace IxleTia.ERechnungAssistent
                 Padding = new Padding(0, 0, 8, 0),
                 BackColor = Color.White
             };
-            form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 210));
-            form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            for (int row = 0; row < 10; row++) form.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            AddField(form, 0, "Kundennummer", "number");
-            AddField(form, 1, "Name *", "name");
-            AddField(form, 2, "Straße / Hausnummer *", "street");
-            AddField(form, 3, "PLZ *", "postcode");
-            AddField(form, 4, "Ort *", "city");
-            AddField(form, 5, "Land (z. B. DE) *", "country");
-            AddField(form, 6, "USt-IdNr.", "vat");
-            AddField(form, 7, "E-Mail", "email");
-            AddField(form, 8, "Leitweg-ID / Referenz", "reference");
+            fieldTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 210));
+            fieldTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+            for (int row = 0; row < 10; row++) fieldTable.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            AddField(fieldTable, 0, "Kundennummer", "number");
+            AddField(fieldTable, 1, "Name *", "name");
+            AddField(fieldTable, 2, "Straße / Hausnummer *", "street");
+            AddField(fieldTable, 3, "PLZ *", "postcode");
+            AddField(fieldTable, 4, "Ort *", "city");
+            AddField(fieldTable, 5, "Land (z. B. DE) *", "country");
+            AddField(fieldTable, 6, "USt-IdNr.", "vat");
+            AddField(fieldTable, 7, "E-Mail", "email");
+            AddField(fieldTable, 8, "Leitweg-ID / Referenz", "reference");
             paymentDays.Name = "CustomerField_paymentDays";
             paymentDays.Font = new Font(Font.FontFamily, 11F);
             // Four digits allow up to 9999. ReadFields therefore still checks the 0–3650 range.
             paymentDays.MaxLength = 4;
             // The key filter does not cover pasted text. ReadFields parses the value again.
             paymentDays.KeyPress += PaymentDaysKeyPress;
-            form.Controls.Add(CustomerUi.CreateFieldLabel("Zahlungsziel (Tage)"), 0, 9);
-            form.Controls.Add(CustomerUi.CreateInputFrame(paymentDays, "CustomerFieldFrame_paymentDays"), 1, 9);
-            editorScroll.Controls.Add(form);
+            fieldTable.Controls.Add(CustomerUi.CreateFieldLabel("Zahlungsziel (Tage)"), 0, 9);
+            fieldTable.Controls.Add(CustomerUi.CreateInputFrame(paymentDays, "CustomerFieldFrame_paymentDays"), 1, 9);
+            editorScroll.Controls.Add(fieldTable);
             editorSurface.Controls.Add(editorScroll, 0, 0);
 
             // Buttons flow right to left, so the first one added sits on the far right. From left
@@ -276,7 +276,7 @@ namespace IxleTia.ERechnungAssistent
             editorSurface.Controls.Add(actions, 0, 1);
         }
 
-        private void AddField(TableLayoutPanel form, int row, string caption, string key)
+        private void AddField(TableLayoutPanel fieldTable, int row, string caption, string key)
         {
             PaddedTextBox input = new PaddedTextBox
             {
@@ -286,8 +286,8 @@ namespace IxleTia.ERechnungAssistent
             // SetFields and ReadFields look up boxes by these keys. A key added here needs
             // matching lines in both.
             fields[key] = input;
-            form.Controls.Add(CustomerUi.CreateFieldLabel(caption), 0, row);
-            form.Controls.Add(CustomerUi.CreateInputFrame(input, "CustomerFieldFrame_" + key), 1, row);
+            fieldTable.Controls.Add(CustomerUi.CreateFieldLabel(caption), 0, row);
+            fieldTable.Controls.Add(CustomerUi.CreateInputFrame(input, "CustomerFieldFrame_" + key), 1, row);
         }
 
         private void LoadSelected()

@@ -15,7 +15,7 @@ namespace IxleTia.ERechnungAssistent
         private readonly PaddedTextBox search = new PaddedTextBox();
         private readonly DataGridView grid = new DataGridView();
         private readonly Label hint;
-        private readonly Button insert;
+        private readonly Button insertButton;
 
         internal CustomerPickerForm(object application)
         {
@@ -62,7 +62,7 @@ namespace IxleTia.ERechnungAssistent
             grid.Columns[1].FillWeight = 170;
             grid.Columns[2].FillWeight = 55;
             grid.Columns[3].FillWeight = 95;
-            grid.SelectionChanged += delegate { insert.Enabled = SelectedCustomer != null; };
+            grid.SelectionChanged += delegate { insertButton.Enabled = SelectedCustomer != null; };
             grid.CellDoubleClick += (sender, args) => { if (args.RowIndex >= 0) Insert(sender, args); };
             body.Controls.Add(grid, 0, 1);
             hint = new Label { Name = "PickerHint", AutoSize = true, Dock = DockStyle.Fill, ForeColor = Color.FromArgb(74, 96, 118), Margin = new Padding(0, 8, 0, 0) };
@@ -87,10 +87,10 @@ namespace IxleTia.ERechnungAssistent
             footer.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             Button cancel = CustomerUi.CreateButton("PickerCancel", "Abbrechen", 130, false);
             cancel.DialogResult = DialogResult.Cancel;
-            insert = CustomerUi.CreateButton("PickerInsert", "In Excel einfügen", 180, true);
-            insert.Click += Insert;
+            insertButton = CustomerUi.CreateButton("PickerInsert", "In Excel einfügen", 180, true);
+            insertButton.Click += Insert;
             footer.Controls.Add(cancel, 1, 0);
-            footer.Controls.Add(insert, 2, 0);
+            footer.Controls.Add(insertButton, 2, 0);
             root.Controls.Add(footer, 0, 2);
             CancelButton = cancel;
 
@@ -117,7 +117,7 @@ namespace IxleTia.ERechnungAssistent
             if (records.Count > 0) hint.Text = "";
             else if (string.IsNullOrWhiteSpace(search.Text)) hint.Text = "Noch keine Kunden gespeichert. Kunden legen Sie unter „Kunden verwalten“ an.";
             else hint.Text = "Kein aktiver Kunde passt zur Suche „" + search.Text.Trim() + "“.";
-            insert.Enabled = SelectedCustomer != null;
+            insertButton.Enabled = SelectedCustomer != null;
         }
 
         private void Insert(object sender, EventArgs args)

@@ -113,17 +113,17 @@ namespace IxleTia.ERechnungAssistent
             scrollHost.Controls.Add(content);
             root.Controls.Add(scrollHost, 0, 1);
 
-            storageScope = ComboBox("EmailStorageScope");
+            storageScope = NewComboBox("EmailStorageScope");
             foreach (SettingsStorageOption option in ScopedSettingsStore.Options(workbook))
                 storageScope.Items.Add(option);
             // Options lists the central scope first and the workbook second.
             storageScope.SelectedIndex = ScopedSettingsStore.GetSelectedScope("email", SettingsStorageScope.Central) == SettingsStorageScope.Workbook ? 1 : 0;
-            account = ComboBox("EmailAccount");
-            signatureMode = ComboBox("EmailSignatureMode");
+            account = NewComboBox("EmailAccount");
+            signatureMode = NewComboBox("EmailSignatureMode");
             signatureMode.Items.Add(new Choice("automatic", "Automatisch passend zum Konto"));
             signatureMode.Items.Add(new Choice("specific", "Bestimmte Signatur"));
             signatureMode.Items.Add(new Choice("none", "Keine Signatur"));
-            signatureName = ComboBox("EmailSignatureName");
+            signatureName = NewComboBox("EmailSignatureName");
             outlookHint = new Label
             {
                 Name = "EmailOutlookHint",
@@ -144,7 +144,7 @@ namespace IxleTia.ERechnungAssistent
             sender.SizeChanged += delegate { outlookHint.MaximumSize = new Size(Math.Max(200, sender.GetColumnWidths()[1]), 0); };
             content.Controls.Add(sender, 0, 0);
 
-            messageFormat = ComboBox("EmailFormat");
+            messageFormat = NewComboBox("EmailFormat");
             messageFormat.Items.Add(new Choice("outlook", "Wie in Outlook eingestellt"));
             messageFormat.Items.Add(new Choice("html", "HTML"));
             messageFormat.Items.Add(new Choice("text", "Nur Text"));
@@ -252,8 +252,8 @@ namespace IxleTia.ERechnungAssistent
         private void LoadSettings()
         {
             loaded = EmailTemplateSettings.Load(workbook, SelectedScope);
-            Select(messageFormat, loaded.MessageFormat);
-            Select(signatureMode, loaded.SignatureMode);
+            SelectChoice(messageFormat, loaded.MessageFormat);
+            SelectChoice(signatureMode, loaded.SignatureMode);
             signatureName.Enabled = SelectedValue(signatureMode) == "specific";
             subjectTemplate.Text = loaded.SubjectTemplate ?? "";
             bodyTemplate.Text = loaded.BodyTemplate ?? "";
@@ -578,7 +578,7 @@ namespace IxleTia.ERechnungAssistent
             grip.Margin = new Padding(0, 0, 0, 8);
         }
 
-        private static PaddedComboBox ComboBox(string name)
+        private static PaddedComboBox NewComboBox(string name)
         {
             return new PaddedComboBox
             {
@@ -608,7 +608,7 @@ namespace IxleTia.ERechnungAssistent
             };
         }
 
-        private static void Select(ComboBox box, string value)
+        private static void SelectChoice(ComboBox box, string value)
         {
             // An unknown stored value selects the first choice, which is the default.
             int index = 0;

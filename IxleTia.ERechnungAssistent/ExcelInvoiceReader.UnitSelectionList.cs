@@ -17,8 +17,8 @@ namespace IxleTia.ERechnungAssistent
                 throw new InvalidOperationException("Bitte aktivieren Sie mindestens eine Einheit.");
             }
 
-            dynamic application = RequireWorkbook();
-            dynamic worksheet = GetSheet(application, selection.SheetName);
+            dynamic workbook = RequireWorkbook();
+            dynamic worksheet = GetSheet(workbook, selection.SheetName);
             string cellAddress = selection.QualifiedAddress ?? "";
             // A sheet prefix is stripped, so "Rechnung!B5:B20" becomes "B5:B20".
             int sheetSeparatorIndex = cellAddress.LastIndexOf('!');
@@ -36,11 +36,11 @@ namespace IxleTia.ERechnungAssistent
                 dynamic listSheet = null;
                 try
                 {
-                    listSheet = application.Worksheets["_AZ_ERechnung_Listen"];
+                    listSheet = workbook.Worksheets["_AZ_ERechnung_Listen"];
                 }
                 catch
                 {
-                    listSheet = application.Worksheets.Add(After: application.Worksheets[application.Worksheets.Count]);
+                    listSheet = workbook.Worksheets.Add(After: workbook.Worksheets[workbook.Worksheets.Count]);
                     listSheet.Name = "_AZ_ERechnung_Listen";
                 }
 
@@ -65,7 +65,7 @@ namespace IxleTia.ERechnungAssistent
                 {
                     // The old name is removed before Add so that the name points at the current
                     // row count.
-                    application.Names.Item("_AZ_ERechnung_Einheiten").Delete();
+                    workbook.Names.Item("_AZ_ERechnung_Einheiten").Delete();
                 }
                 catch
                 {
@@ -76,13 +76,13 @@ namespace IxleTia.ERechnungAssistent
                 // Row 1 holds the headers, so three units give A2:A4. Only column A feeds the
                 // dropdown.
                 string rangeFormula = "='_AZ_ERechnung_Listen'!$A$2:$A$" + (displayValues.Count + 1).ToString(CultureInfo.InvariantCulture);
-                application.Names.Add("_AZ_ERechnung_Einheiten", rangeFormula);
+                workbook.Names.Add("_AZ_ERechnung_Einheiten", rangeFormula);
 
                 string listFormula = "=_AZ_ERechnung_Einheiten";
                 // Only rows are counted, so validation goes to the first column of the selection
                 // only.
-                int cellCount = Convert.ToInt32(target.Rows.Count, CultureInfo.InvariantCulture);
-                for (int i = 1; i <= cellCount; i++)
+                int rowCount = Convert.ToInt32(target.Rows.Count, CultureInfo.InvariantCulture);
+                for (int i = 1; i <= rowCount; i++)
                 {
                     step = "Auswahlliste in Zeile " + (selection.FirstRow + i - 1).ToString(CultureInfo.CurrentCulture) + " einrichten";
                     dynamic cell = target.Cells[i, 1];

@@ -161,29 +161,29 @@ namespace IxleTia.ERechnungAssistent
             tabs.Font = new Font("Segoe UI Semibold", 10F, FontStyle.Bold);
             right.Controls.Add(tabs, 0, 1);
 
-            var tree = new TabPage("XML-Daten");
-            tree.Padding = new Padding(8);
+            var treePage = new TabPage("XML-Daten");
+            treePage.Padding = new Padding(8);
             var xmlTree = new TreeView();
             xmlTree.Dock = DockStyle.Fill;
             xmlTree.Font = new Font("Segoe UI", 9.5F);
             xmlTree.BorderStyle = BorderStyle.FixedSingle;
             xmlTree.HideSelection = false;
             PopulateTree(xmlTree, xmlText);
-            tree.Controls.Add(xmlTree);
-            tabs.TabPages.Add(tree);
+            treePage.Controls.Add(xmlTree);
+            tabs.TabPages.Add(treePage);
 
-            var raw = new TabPage("XML-Quelltext");
-            raw.Padding = new Padding(8);
-            var xml = new RichTextBox();
-            xml.Dock = DockStyle.Fill;
-            xml.ReadOnly = true;
-            xml.WordWrap = false;
-            xml.DetectUrls = false;
-            xml.BackColor = Color.White;
-            xml.Font = new Font("Consolas", 9.5F);
-            xml.Text = xmlText;
-            raw.Controls.Add(xml);
-            tabs.TabPages.Add(raw);
+            var sourcePage = new TabPage("XML-Quelltext");
+            sourcePage.Padding = new Padding(8);
+            var sourceBox = new RichTextBox();
+            sourceBox.Dock = DockStyle.Fill;
+            sourceBox.ReadOnly = true;
+            sourceBox.WordWrap = false;
+            sourceBox.DetectUrls = false;
+            sourceBox.BackColor = Color.White;
+            sourceBox.Font = new Font("Consolas", 9.5F);
+            sourceBox.Text = xmlText;
+            sourcePage.Controls.Add(sourceBox);
+            tabs.TabPages.Add(sourcePage);
 
             var buttons = new FlowLayoutPanel();
             buttons.Dock = DockStyle.Top;
@@ -229,10 +229,10 @@ namespace IxleTia.ERechnungAssistent
                 if (!File.Exists(pdfPath)) throw new FileNotFoundException("Die erzeugte PDF wurde nicht gefunden.", pdfPath);
                 // A fixed user data folder under LocalApplicationData. CreateDirectory does
                 // nothing if it already exists.
-                var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Muster Medien GmbH", "TabellenFaktura", "WebView2");
-                Directory.CreateDirectory(profile);
+                var userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Muster Medien GmbH", "TabellenFaktura", "WebView2");
+                Directory.CreateDirectory(userDataFolder);
                 // A null browser folder means the installed WebView2 runtime is used.
-                var environment = await CoreWebView2Environment.CreateAsync(null, profile);
+                var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
                 await pdfView.EnsureCoreWebView2Async(environment);
                 pdfView.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 pdfView.CoreWebView2.Settings.IsStatusBarEnabled = false;
@@ -249,7 +249,7 @@ namespace IxleTia.ERechnungAssistent
                 pdfView.Visible = false;
                 pdfStatus.Visible = true;
                 // The message ends with the innermost exception's message.
-                pdfStatus.Text = "Die eingebettete Vorschau konnte nicht geladen werden.\r\n\r\nMit „PDF extern öffnen“ können Sie die Rechnung trotzdem anzeigen.\r\n\r\n" + Friendly(exception);
+                pdfStatus.Text = "Die eingebettete Vorschau konnte nicht geladen werden.\r\n\r\nMit „PDF extern öffnen“ können Sie die Rechnung trotzdem anzeigen.\r\n\r\n" + InnermostMessage(exception);
             }
         }
 
@@ -366,7 +366,7 @@ namespace IxleTia.ERechnungAssistent
             }
             catch (Exception ex)
             {
-                tree.Nodes.Add("XML konnte nicht strukturiert angezeigt werden: " + Friendly(ex));
+                tree.Nodes.Add("XML konnte nicht strukturiert angezeigt werden: " + InnermostMessage(ex));
             }
         }
 
@@ -391,7 +391,7 @@ namespace IxleTia.ERechnungAssistent
             return node;
         }
 
-        private static string Friendly(Exception exception)
+        private static string InnermostMessage(Exception exception)
         {
             // Walks to the innermost exception, which usually carries the most specific message.
             // The exception must not be null.

@@ -16,8 +16,8 @@ namespace IxleTia.ERechnungAssistent
     {
         private readonly DataGridView grid = new DataGridView();
         private readonly Label summary;
-        private readonly Button openFile;
-        private readonly Button openFolder;
+        private readonly Button openFileButton;
+        private readonly Button openFolderButton;
 
         internal InvoiceJournalForm()
         {
@@ -82,15 +82,15 @@ namespace IxleTia.ERechnungAssistent
             for (int i = 0; i < 3; i++) footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             footer.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             summary = new Label { Name = "JournalSummary", AutoSize = true, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(74, 96, 118), Margin = Padding.Empty };
-            openFolder = CustomerUi.CreateButton("JournalOpenFolder", "Ordner öffnen", 140, false);
-            openFolder.Click += OpenFolder;
-            openFile = CustomerUi.CreateButton("JournalOpenFile", "Datei öffnen", 140, true);
-            openFile.Click += OpenFile;
+            openFolderButton = CustomerUi.CreateButton("JournalOpenFolder", "Ordner öffnen", 140, false);
+            openFolderButton.Click += OpenFolder;
+            openFileButton = CustomerUi.CreateButton("JournalOpenFile", "Datei öffnen", 140, true);
+            openFileButton.Click += OpenFile;
             Button close = CustomerUi.CreateButton("JournalClose", "Schließen", 130, false);
             close.Click += delegate { Close(); };
             footer.Controls.Add(summary, 0, 0);
-            footer.Controls.Add(openFolder, 1, 0);
-            footer.Controls.Add(openFile, 2, 0);
+            footer.Controls.Add(openFolderButton, 1, 0);
+            footer.Controls.Add(openFileButton, 2, 0);
             footer.Controls.Add(close, 3, 0);
             root.Controls.Add(footer, 0, 2);
             CancelButton = close;
@@ -144,8 +144,8 @@ namespace IxleTia.ERechnungAssistent
             // Reserved entries have no file yet.
             InvoiceJournalRecord record = SelectedRecord;
             bool hasFile = record != null && !string.IsNullOrWhiteSpace(record.OutputPath);
-            openFile.Enabled = hasFile;
-            openFolder.Enabled = hasFile;
+            openFileButton.Enabled = hasFile;
+            openFolderButton.Enabled = hasFile;
         }
 
         private void OpenFile(object sender, EventArgs args)

@@ -98,8 +98,8 @@ namespace IxleTia.ERechnungAssistent
             var footer = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, Padding = new Padding(20, 13, 20, 11), BackColor = Color.FromArgb(247, 249, 251) };
             // Because the flow runs right to left, the first button added ("Schließen") ends up
             // rightmost.
-            footer.Controls.Add(Button("Schließen", (_, __) => Close()));
-            footer.Controls.Add(Button("Neu laden", (_, __) => Reload()));
+            footer.Controls.Add(FooterButton("Schließen", (_, __) => Close()));
+            footer.Controls.Add(FooterButton("Neu laden", (_, __) => Reload()));
             root.Controls.Add(footer, 0, 2);
             // Data is read when the form is shown, not in the constructor, so the grid and labels
             // already exist.
@@ -119,7 +119,7 @@ namespace IxleTia.ERechnungAssistent
                 var config = reader.LoadOrDetectConfig();
                 invoice = reader.ReadInvoice(config);
                 var validation = InvoiceValidator.Validate(invoice);
-                workbookLabel.Text = "Aktive Arbeitsmappe: " + reader.ActiveWorkbookName + " · Rechnung " + Empty(invoice.InvoiceNumber);
+                workbookLabel.Text = "Aktive Arbeitsmappe: " + reader.ActiveWorkbookName + " · Rechnung " + ValueOrNotSpecified(invoice.InvoiceNumber);
                 validationLabel.Text = validation.IsValid ? "✓ vollständig" : "Angaben fehlen";
                 validationLabel.ForeColor = validation.IsValid ? Color.FromArgb(125, 225, 165) : Color.FromArgb(255, 205, 115);
                 // Setting SelectedIndex from -1 raises SelectedIndexChanged, which already calls
@@ -197,7 +197,7 @@ namespace IxleTia.ERechnungAssistent
             details.Columns[0].HeaderText = "Angabe"; details.Columns[1].HeaderText = "Wert";
         }
 
-        private void Add(string field, string value) { details.Rows.Add(field, Empty(value)); }
+        private void Add(string field, string value) { details.Rows.Add(field, ValueOrNotSpecified(value)); }
         /// <summary>
         /// With no invoice loaded, the amount is shown without a currency.
         /// </summary>
@@ -211,9 +211,9 @@ namespace IxleTia.ERechnungAssistent
         /// <summary>
         /// Null, empty and whitespace-only values all count as missing.
         /// </summary>
-        private static string Empty(string value) { return string.IsNullOrWhiteSpace(value) ? "Nicht angegeben" : value; }
+        private static string ValueOrNotSpecified(string value) { return string.IsNullOrWhiteSpace(value) ? "Nicht angegeben" : value; }
 
-        private static Button Button(string text, EventHandler handler)
+        private static Button FooterButton(string text, EventHandler handler)
         {
             var button = new Button
             {

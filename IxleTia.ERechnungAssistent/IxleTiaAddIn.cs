@@ -23,7 +23,7 @@ namespace IxleTia.ERechnungAssistent
     public sealed class IxleTiaAddIn : IDTExtensibility2, IRibbonExtensibility, IRibbonCallbacks
     {
         private object excelApplication;
-        private AssistantForm form;
+        private AssistantForm assistantForm;
         private AssistantForm xrechnungForm;
         private InvoicePreviewForm previewForm;
         private TemplatePreparationForm templateForm;
@@ -58,7 +58,7 @@ namespace IxleTia.ERechnungAssistent
             // andernfalls kann Excel.exe im Hintergrund offen bleiben.
             try
             {
-                if (form != null && !form.IsDisposed) form.Close();
+                if (assistantForm != null && !assistantForm.IsDisposed) assistantForm.Close();
                 if (xrechnungForm != null && !xrechnungForm.IsDisposed) xrechnungForm.Close();
                 if (previewForm != null && !previewForm.IsDisposed) previewForm.Close();
                 if (templateForm != null && !templateForm.IsDisposed) templateForm.Close();
@@ -71,7 +71,7 @@ namespace IxleTia.ERechnungAssistent
 
             // The fields are cleared even if a Close above threw. Later ribbon clicks then build
             // new windows instead of touching dead ones.
-            form = null;
+            assistantForm = null;
             xrechnungForm = null;
             previewForm = null;
             templateForm = null;
@@ -158,29 +158,29 @@ namespace IxleTia.ERechnungAssistent
                 if (!LicenseService.EnsureAuthorized()) return;
                 EnsureApplication();
 
-                if (form == null || form.IsDisposed)
+                if (assistantForm == null || assistantForm.IsDisposed)
                 {
-                    form = new AssistantForm(excelApplication);
+                    assistantForm = new AssistantForm(excelApplication);
                     // Clearing the field on close means the next click creates a fresh form. The
                     // IsDisposed check covers a form that was disposed without this handler
                     // running.
-                    form.FormClosed += delegate { form = null; };
+                    assistantForm.FormClosed += delegate { assistantForm = null; };
 
-                    form.Show();
-                    form.Activate();
+                    assistantForm.Show();
+                    assistantForm.Activate();
                 }
                 else
                 {
                     // Always refresh from the currently active workbook when pressing the button.
-                    form.Reload();
+                    assistantForm.Reload();
 
                     // Re-show hidden/lost windows and bring the existing window to front.
-                    if (!form.Visible) form.Show();
+                    if (!assistantForm.Visible) assistantForm.Show();
                     // A minimized window is restored, because Activate alone would leave it
                     // minimized.
-                    if (form.WindowState == FormWindowState.Minimized)
-                        form.WindowState = FormWindowState.Normal;
-                    form.Activate();
+                    if (assistantForm.WindowState == FormWindowState.Minimized)
+                        assistantForm.WindowState = FormWindowState.Normal;
+                    assistantForm.Activate();
                 }
             }
             catch (Exception ex)
@@ -198,7 +198,7 @@ namespace IxleTia.ERechnungAssistent
                 // The null check keeps validation from running without a window. Authorization is
                 // checked a second time inside OpenAssistant.
                 OpenAssistant(control);
-                if (form != null) { form.RunValidationFromRibbon(); form.Activate(); }
+                if (assistantForm != null) { assistantForm.RunValidationFromRibbon(); assistantForm.Activate(); }
             }
             catch (Exception ex) { HandleException(ex); }
         }
@@ -533,7 +533,7 @@ namespace IxleTia.ERechnungAssistent
                 // are open; fields for closed windows are passed as null.
                 WindowSizeStore.ResetAll();
                 // Each call passes a default size followed by a second, smaller size.
-                WindowSizeStore.ApplyDefaultSize(form, WindowLayoutProfiles.Assistant.PreferredLogicalSize, WindowLayoutProfiles.Assistant.MinimumLogicalSize);
+                WindowSizeStore.ApplyDefaultSize(assistantForm, WindowLayoutProfiles.Assistant.PreferredLogicalSize, WindowLayoutProfiles.Assistant.MinimumLogicalSize);
                 WindowSizeStore.ApplyDefaultSize(xrechnungForm, WindowLayoutProfiles.XRechnungAssistant.PreferredLogicalSize, WindowLayoutProfiles.XRechnungAssistant.MinimumLogicalSize);
                 WindowSizeStore.ApplyDefaultSize(previewForm, WindowLayoutProfiles.InvoicePreview.PreferredLogicalSize, WindowLayoutProfiles.InvoicePreview.MinimumLogicalSize);
                 WindowSizeStore.ApplyDefaultSize(templateForm, WindowLayoutProfiles.TemplatePreparation.PreferredLogicalSize, WindowLayoutProfiles.TemplatePreparation.MinimumLogicalSize);

@@ -454,7 +454,7 @@ namespace IxleTia.ERechnungAssistent
 
                 // Every required control must lie fully inside the client area at the simulated
                 // scale.
-                Rectangle form200Screen = form.RectangleToScreen(form.ClientRectangle);
+                Rectangle formScreen = form.RectangleToScreen(form.ClientRectangle);
                 string[] required = { "LicenseTitle", "LicenseCodeFrame", "LicenseCode", "LicenseFooter", "LicenseActivate", "LicenseCancel" };
                 foreach (string name in required)
                 {
@@ -462,9 +462,9 @@ namespace IxleTia.ERechnungAssistent
                     Assert(control != null, "Freischaltfenster: Steuerelement '" + name + "' fehlt.");
                     Rectangle r = control.RectangleToScreen(control.ClientRectangle);
                     Assert(
-                        r.Left >= form200Screen.Left && r.Right <= form200Screen.Right &&
-                        r.Top >= form200Screen.Top && r.Bottom <= form200Screen.Bottom,
-                        "Freischaltfenster: '" + name + "' ist abgeschnitten. Fenster=" + form200Screen + ", Element=" + r + ".");
+                        r.Left >= formScreen.Left && r.Right <= formScreen.Right &&
+                        r.Top >= formScreen.Top && r.Bottom <= formScreen.Bottom,
+                        "Freischaltfenster: '" + name + "' ist abgeschnitten. Fenster=" + formScreen + ", Element=" + r + ".");
                 }
 
                 var title = FindByName(form, "LicenseTitle") as Label;

@@ -279,7 +279,7 @@ namespace IxleTia.ERechnungAssistent
                 }
                 string outlookDefault = "";
                 try { outlookDefault = Convert.ToString(emailSignature.NewMessageSignature, System.Globalization.CultureInfo.CurrentCulture) ?? ""; } catch { }
-                string marker = ResolveSignatureName(signatureMode, signatureName, accountKey, available, outlookDefault);
+                string resolvedSignature = ResolveSignatureName(signatureMode, signatureName, accountKey, available, outlookDefault);
 
                 dynamic content = editor.Content;
                 // Clears everything already in the editor, so afterwards it holds only the body
@@ -287,9 +287,9 @@ namespace IxleTia.ERechnungAssistent
                 content.Delete();
                 dynamic anchor = editor.Range(0, 0);
                 anchor.InsertAfter((plainBody ?? "") + "\r\n");
-                if (!string.IsNullOrWhiteSpace(marker))
+                if (!string.IsNullOrWhiteSpace(resolvedSignature))
                 {
-                    InsertSignatureFile(editor, marker, messageFormat);
+                    InsertSignatureFile(editor, resolvedSignature, messageFormat);
                 }
             }
             catch (Exception ex)

@@ -70,10 +70,10 @@ namespace IxleTia.ERechnungAssistent
         {
             // A sentinel fallback that no stored value is expected to equal. Getting it back means
             // no entry exists, even when the stored value is empty.
-            const string WorkbookMarker = "{7840C07B-3D83-4A90-B13B-0ABFE80927A1}";
+            const string NoEntryMarker = "{7840C07B-3D83-4A90-B13B-0ABFE80927A1}";
             return !string.Equals(
-                GetWorkbook(workbook, category, key, WorkbookMarker),
-                WorkbookMarker,
+                GetWorkbook(workbook, category, key, NoEntryMarker),
+                NoEntryMarker,
                 StringComparison.Ordinal);
         }
 

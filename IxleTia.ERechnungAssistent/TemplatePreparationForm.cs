@@ -51,7 +51,7 @@ namespace IxleTia.ERechnungAssistent
         private readonly Label mappingStatus;
         private readonly PaddedComboBox storageScope;
         private ExcelRangeSelection selection;
-        private bool loadingScope;
+        private bool loadingSettings;
 
         public TemplatePreparationForm(object excelApplication)
         {
@@ -285,7 +285,7 @@ namespace IxleTia.ERechnungAssistent
         {
             // This ignores selection changes raised while LoadTemplateSettings is filling the
             // form, so loading never writes a scope back.
-            if (loadingScope) return;
+            if (loadingSettings) return;
             // Both keys always get the same scope, so mapping and template settings live in one
             // place. The initial selection reads only the "mapping" key.
             ScopedSettingsStore.SetSelectedScope("mapping", SelectedStorageScope);
@@ -298,7 +298,7 @@ namespace IxleTia.ERechnungAssistent
 
         private void LoadTemplateSettings()
         {
-            loadingScope = true;
+            loadingSettings = true;
             try
             {
                 var workbook = reader.ActiveWorkbook;
@@ -336,7 +336,7 @@ namespace IxleTia.ERechnungAssistent
                     selectionLabel.ForeColor = Color.FromArgb(160, 70, 25);
                 }
             }
-            finally { loadingScope = false; }
+            finally { loadingSettings = false; }
         }
 
         /// <summary>

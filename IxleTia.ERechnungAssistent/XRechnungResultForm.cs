@@ -230,15 +230,15 @@ namespace IxleTia.ERechnungAssistent
             card.Padding = new Padding(18, 14, 18, 14);
             card.Margin = new Padding(0, 0, 0, 12);
             card.BackColor = Color.FromArgb(242, 247, 251);
-            var h = NewLabel(heading, 13F, accent, true);
-            var b = NewLabel(text, 10F, Color.FromArgb(55, 65, 75), false);
-            h.Name = "CardHeading";
-            b.Name = "CardBody";
-            h.Dock = DockStyle.Top;
-            b.Dock = DockStyle.Top;
-            b.Padding = new Padding(0, 6, 0, 0);
-            card.Controls.Add(h, 0, 0);
-            card.Controls.Add(b, 0, 1);
+            var headingLabel = NewLabel(heading, 13F, accent, true);
+            var bodyLabel = NewLabel(text, 10F, Color.FromArgb(55, 65, 75), false);
+            headingLabel.Name = "CardHeading";
+            bodyLabel.Name = "CardBody";
+            headingLabel.Dock = DockStyle.Top;
+            bodyLabel.Dock = DockStyle.Top;
+            bodyLabel.Padding = new Padding(0, 6, 0, 0);
+            card.Controls.Add(headingLabel, 0, 0);
+            card.Controls.Add(bodyLabel, 0, 1);
             // Resizing a single card also updates its wrap width, not only resizing the table.
             card.SizeChanged += (sender, e) => UpdateCardTextWidth(card);
             return card;
