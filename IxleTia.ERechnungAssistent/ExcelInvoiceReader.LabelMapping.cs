@@ -24,7 +24,7 @@ internal sealed partial class ExcelInvoiceReader {
         int startColumn = (int)used.Column;
         int rows = (int)used.Rows.Count;
         int columns = (int)used.Columns.Count;
-        object?[,]? values = used.Value2 as object?[,];
+        object[,] values = used.Value2 as object[,];
         // A single-cell range yields a scalar rather than an array.
         if (values == null)
         {
@@ -43,7 +43,7 @@ internal sealed partial class ExcelInvoiceReader {
                 for (int c = 1; c <= columns && !assigned; c++)
                 {
                     string cell = Normalize(values [r, c]).TrimEnd(':');
-                    string? matched = kvp.Value.FirstOrDefault(label => cell.Contains(label));
+                    string matched = kvp.Value.FirstOrDefault(label => cell.Contains(label));
                     if (matched == null || labels.Any(other => other.Key != kvp.Key && other.Value.Any(label => label.Contains(matched) && cell.Contains(label))))
                     {
                         continue;

@@ -222,7 +222,7 @@ namespace IxleTia.ERechnungAssistent
                 InvoiceJournalStore.CreateSnapshot(temporaryDatabase);
                 List<InvoiceJournalRecord> records = InvoiceJournalStore.ListInvoices();
                 BackupManifest manifest = new BackupManifest();
-                manifest.AppVersion = "1.6.0";
+                manifest.AppVersion = LicenseService.CurrentVersion;
                 manifest.CreatedUtc = DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture);
                 manifest.Computer = Environment.MachineName;
                 manifest.User = Environment.UserDomainName + "\\" + Environment.UserName;
@@ -244,7 +244,7 @@ namespace IxleTia.ERechnungAssistent
                             if (!File.Exists(record.OutputPath)) { missingFiles++; continue; }
                             // The entry folder is the invoice id, so two invoices with the same
                             // file name do not collide.
-                            string entryName = "rechnungen/" + SafeSegment(record.Id) + "/" + SafeFileName(Path.GetFileName(record.OutputPath));
+                            string entryName = "rechnungen/" + SafeSegment(record.Id) + "/" + SafeSegment(Path.GetFileName(record.OutputPath));
                             AddFile(archive, record.OutputPath, entryName);
                             manifest.Files.Add(new BackupFileEntry()
                             {
@@ -312,7 +312,7 @@ namespace IxleTia.ERechnungAssistent
                     // inside the archive. Existing files with the same name are overwritten.
                     string targetDirectory = Path.Combine(root, SafeSegment(file.InvoiceNumber));
                     Directory.CreateDirectory(targetDirectory);
-                    string target = Path.Combine(targetDirectory, SafeFileName(Path.GetFileName(file.ArchiveEntry)));
+                    string target = Path.Combine(targetDirectory, SafeSegment(Path.GetFileName(file.ArchiveEntry)));
                     File.Copy(source, target, true);
                     InvoiceJournalStore.UpdateOutputPath(file.InvoiceId, target);
                 }
@@ -451,8 +451,6 @@ namespace IxleTia.ERechnungAssistent
             foreach (char character in Path.GetInvalidFileNameChars()) result = result.Replace(character, '_');
             return string.IsNullOrWhiteSpace(result) ? "ohne-bezeichnung" : result.Trim();
         }
-
-        private static string SafeFileName(string value) { return SafeSegment(value); }
     }
 
     internal sealed class DuplicateInvoiceException : InvalidOperationException
