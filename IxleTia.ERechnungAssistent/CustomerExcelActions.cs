@@ -17,9 +17,9 @@ namespace IxleTia.ERechnungAssistent
             string message = result.WrittenFieldCount + " Kundenfelder wurden eingefügt.";
             // The note about the created block and the list of missing fields appear only when
             // they apply.
-            string sourceNote = result.CustomerBlockCreated ? "\r\nDa noch keine Kundenfelder zugeordnet waren, wurde an der aktiven Zelle ein übersichtlicher Kundenblock angelegt." : "";
-            if (result.MissingFields.Count > 0) sourceNote += "\r\nNicht eingefügt: " + String.Join(", ", result.MissingFields.ToArray()) + ".";
-            MessageBox.Show(owner, message + sourceNote, "Kundendaten übernommen", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            string details = result.CustomerBlockCreated ? "\r\nDa noch keine Kundenfelder zugeordnet waren, wurde an der aktiven Zelle ein übersichtlicher Kundenblock angelegt." : "";
+            if (result.MissingFields.Count > 0) details += "\r\nNicht eingefügt: " + String.Join(", ", result.MissingFields.ToArray()) + ".";
+            MessageBox.Show(owner, message + details, "Kundendaten übernommen", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return true;
         }
     }
